@@ -1,0 +1,11 @@
+/// <summary>
+/// Serialized as integers; append new reward types rather than reordering.
+/// </summary>
+public enum GachaRewardType
+{
+    Operator,
+    OperatorSkin,
+    Weapon,
+    WeaponSkin,
+    InventoryItem
+}

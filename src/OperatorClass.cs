@@ -1,0 +1,10 @@
+/// <summary>
+/// Serialized as integers; append new classes rather than reordering.
+/// </summary>
+public enum OperatorClass
+{
+    Breacher,
+    Trooper,
+    Overwatch,
+    Gunner
+}
