@@ -1,0 +1,70 @@
+// Stand-in for Unity: textures, sprites and audio clips. Art and sound are blank placeholders that
+// keep the values set on them.
+using System;
+
+namespace UnityEngine
+{
+    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
+
+    public class Texture : Object
+    {
+        public virtual int width { get; set; }
+        public virtual int height { get; set; }
+        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
+        public TextureWrapMode wrapMode { get; set; }
+        public int anisoLevel { get; set; }
+    }
+
+    public class Texture2D : Texture
+    {
+        Color[] m_Pixels;
+        static Texture2D s_White, s_Black;
+
+        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, false) { }
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain)
+        {
+            this.width = width; this.height = height; this.format = format;
+            m_Pixels = new Color[Math.Max(0, width * height)];
+        }
+        public TextureFormat format { get; }
+        public static Texture2D whiteTexture => s_White ??= Filled(Color.white);
+        public static Texture2D blackTexture => s_Black ??= Filled(Color.black);
+        static Texture2D Filled(Color c) { var t = new Texture2D(4, 4); t.SetPixels(FillArray(c, 16)); return t; }
+        static Color[] FillArray(Color c, int n) { var a = new Color[n]; for (int i = 0; i < n; i++) a[i] = c; return a; }
+
+        public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) m_Pixels[y * width + x] = c; }
+        public Color GetPixel(int x, int y) => x >= 0 && y >= 0 && x < width && y < height ? m_Pixels[y * width + x] : Color.clear;
+        public void SetPixels(Color[] colors) { if (colors != null && colors.Length == m_Pixels.Length) Array.Copy(colors, m_Pixels, colors.Length); }
+        public Color[] GetPixels() => (Color[])m_Pixels.Clone();
+        public void Apply() { }
+        public void Apply(bool updateMipmaps) { }
+        public bool Reinitialize(int w, int h) { width = w; height = h; m_Pixels = new Color[w * h]; return true; }
+    }
+
+    public class Sprite : Object
+    {
+        public Texture2D texture { get; private set; }
+        public Rect rect { get; private set; }
+        public Rect textureRect => rect;
+        public Vector2 pivot { get; private set; }
+        public float pixelsPerUnit { get; private set; } = 100f;
+        public Bounds bounds => new Bounds(Vector3.zero, new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0f));
+
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
+            => new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit };
+    }
+
+    public class AudioClip : Object
+    {
+        public float length { get; set; } = 1f;
+        public int samples => (int)(length * frequency);
+        public int frequency { get; set; } = 44100;
+        public int channels { get; set; } = 1;
+
+        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
+            => new AudioClip { name = name, length = lengthSamples / (float)frequency, channels = channels, frequency = frequency };
+    }
+}
