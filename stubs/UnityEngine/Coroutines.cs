@@ -70,6 +70,7 @@ namespace UnityEngine
         internal IEnumerator m_Root;
         internal object m_Wait;
         internal float m_ResumeAt;
+        internal int m_YieldFrame;
         internal bool m_Done;
     }
 
@@ -119,6 +120,7 @@ namespace UnityEngine
                 if (co.m_Done) return;
                 if (!more) { co.m_Stack.Pop(); continue; }
                 object y = top.Current;
+                co.m_YieldFrame = Time.frameCount;
                 switch (y)
                 {
                     case IEnumerator nested when !(y is CustomYieldInstruction):
@@ -134,6 +136,8 @@ namespace UnityEngine
 
         static bool Ready(Coroutine co, Phase phase)
         {
+            // What yields in a frame's Update phase waits at least for the next frame.
+            if (phase == Phase.Update && co.m_YieldFrame >= Time.frameCount) return false;
             switch (co.m_Wait)
             {
                 case null: return phase == Phase.Update;

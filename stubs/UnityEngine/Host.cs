@@ -39,9 +39,14 @@ namespace UnityEngine.StandIn
             QuitRequested = false;
             LastException = null;
             Random.InitState(1);
-            ResetHooks();
+            ResetInput();
+            ResetPhysics();
+            ResetNetwork();
         }
 
-        static partial void ResetHooks();
+        // Each part of the stand-in that keeps static state clears it in its own part of this class.
+        static partial void ResetInput();
+        static partial void ResetPhysics();
+        static partial void ResetNetwork();
     }
 }
