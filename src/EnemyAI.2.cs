@@ -31,8 +31,8 @@ public partial class EnemyAI : NetworkBehaviour {
     }
 
     public void ReceiveTacticalAlert(Vector3 reportedPlayerPos, Transform reportedTarget) {
-        // Troopers never react to alerts.
-        if (!IsSafeServer() || currentAction.Value == ActionState.Dead || archetype.Value == AIState.Trooper) return;
+        // Peaceful enemies never react to alerts.
+        if (!IsSafeServer() || currentAction.Value == ActionState.Dead || archetype.Value == AIState.Peaceful) return;
         if (!_hasMemoryOfPlayer) {
             _hasMemoryOfPlayer = true;
             _lastKnownPlayerPos = reportedPlayerPos;
@@ -51,8 +51,8 @@ public partial class EnemyAI : NetworkBehaviour {
         }
         // A negative timer means no exit is scheduled yet, so only the first alert in range
         // schedules one.
-        if (currentAction.Value == ActionState.In_Vehicle && _delayedCarExitTimer < 0f) {
-            if (_carAmbushStyle == CarAmbushStyle.Immediate || _carAmbushStyle == CarAmbushStyle.Opportunist) {
+        if (currentAction.Value == ActionState.Seated && _delayedCarExitTimer < 0f) {
+            if (_carAmbushStyle == CarAmbushStyle.StandardWatch || _carAmbushStyle == CarAmbushStyle.Opportunist) {
                 if (Vector3.Distance(transform.position, reportedPlayerPos) <= detectionRadius * 0.9f) {
                     _delayedCarExitTimer = Time.time + Random.Range(0.15f, 0.85f);
                 }
@@ -90,8 +90,8 @@ public partial class EnemyAI : NetworkBehaviour {
         if (HighwayManager.Instance != null) {
             BiomeData biome = HighwayManager.Instance.GetBiomeAtZ(transform.position.z);
             if (biome != null) {
-                // Troopers take the Tier1 pool whatever their tier.
-                if (archetype.Value == AIState.Trooper && biome.biomeSkinsTier1 != null && biome.biomeSkinsTier1.Length > 0) activePool = biome.biomeSkinsTier1;
+                // Peaceful enemies take the Tier1 pool whatever their tier.
+                if (archetype.Value == AIState.Peaceful && biome.biomeSkinsTier1 != null && biome.biomeSkinsTier1.Length > 0) activePool = biome.biomeSkinsTier1;
                 else if (isExploder && biome.biomeSkinsExploder != null && biome.biomeSkinsExploder.Length > 0) activePool = biome.biomeSkinsExploder;
                 else if (tier == EnemyTier.Tier3_Elite && biome.biomeSkinsTier3 != null && biome.biomeSkinsTier3.Length > 0) activePool = biome.biomeSkinsTier3;
                 else if (tier == EnemyTier.Tier2_Mercenary && biome.biomeSkinsTier2 != null && biome.biomeSkinsTier2.Length > 0) activePool = biome.biomeSkinsTier2;
@@ -100,7 +100,7 @@ public partial class EnemyAI : NetworkBehaviour {
         }
         // Biome pools win. The serialized pools are used only when the biome gives nothing.
         if (activePool == null || activePool.Length == 0) {
-            if (archetype.Value == AIState.Trooper) activePool = skinsTier1;
+            if (archetype.Value == AIState.Peaceful) activePool = skinsTier1;
             else if (isExploder && skinsExploder != null && skinsExploder.Length > 0) activePool = skinsExploder;
             else if (tier == EnemyTier.Tier3_Elite && skinsTier3 != null && skinsTier3.Length > 0) activePool = skinsTier3;
             else if (tier == EnemyTier.Tier2_Mercenary && skinsTier2 != null && skinsTier2.Length > 0) activePool = skinsTier2;
@@ -118,7 +118,7 @@ public partial class EnemyAI : NetworkBehaviour {
             _baseScale = new Vector3(appliedScale, appliedScale, appliedScale);
             // The base scale is still stored while in a vehicle or dead, but it is not applied
             // then.
-            if (currentAction.Value != ActionState.In_Vehicle && currentAction.Value != ActionState.Dead && visualsTransform != null) {
+            if (currentAction.Value != ActionState.Seated && currentAction.Value != ActionState.Dead && visualsTransform != null) {
                 visualsTransform.localScale = _baseScale;
             }
             if (spriteRenderer.sprite != null && _col != null) {
@@ -202,7 +202,7 @@ public partial class EnemyAI : NetworkBehaviour {
         _nextCombatShoutTime = Time.time + Random.Range(minInterval, maxInterval);
         AudioClip[] targetPool = null;
         if (archetype.Value == AIState.Kamikaze) targetPool = voiceKamikazeScream;
-        else if (currentTier.Value == EnemyTier.Tier1_Roadblock) targetPool = voiceCombatT1;
+        else if (currentTier.Value == EnemyTier.Tier1_Scavenger) targetPool = voiceCombatT1;
         else if (currentTier.Value == EnemyTier.Tier2_Mercenary) targetPool = voiceCombatT2;
         else if (currentTier.Value == EnemyTier.Tier3_Elite) targetPool = voiceCombatT3;
         if (targetPool != null && targetPool.Length > 0) {
@@ -255,7 +255,7 @@ public partial class EnemyAI : NetworkBehaviour {
         }
         // This runs after the role switch, so a Tier1 bot gets a pistol weight of 15 even for
         // roles that set it to 0.
-        if (tier == EnemyTier.Tier3_Elite) wPistol *= 0.1f; else if (tier == EnemyTier.Tier1_Roadblock) wPistol += 15f; 
+        if (tier == EnemyTier.Tier3_Elite) wPistol *= 0.1f; else if (tier == EnemyTier.Tier1_Scavenger) wPistol += 15f; 
         // Marksman and Sniper both use wSniper, so when both categories have weapons that weight
         // counts twice in the total.
         var weights = new List<KeyValuePair<WeaponCategory, float>> {

@@ -26,7 +26,7 @@ public partial class EnemyAI : NetworkBehaviour
         
         // 120 applies only when the tier matches none of the three branches.
         float initialMaxHP = 120f;
-        if (tier == EnemyTier.Tier1_Grunt) initialMaxHP = Random.Range(100f, 130f);
+        if (tier == EnemyTier.Tier1_Scavenger) initialMaxHP = Random.Range(100f, 130f);
         else if (tier == EnemyTier.Tier2_Mercenary) initialMaxHP = Random.Range(200f, 230f);
         else if (tier == EnemyTier.Tier3_Elite) initialMaxHP = Random.Range(300f, 330f);
         // An exploder always has role Kamikaze_Bomber, so its HP is a flat 125 and the tier roll
@@ -66,7 +66,7 @@ public partial class EnemyAI : NetworkBehaviour
         _desiredCrouchState = aggressiveProning;
         crouchesInCombat.Value = aggressiveProning;
 
-        if (archetype.Value == AIState.Civilian)
+        if (archetype.Value == AIState.Peaceful)
         {
             weaponIndex.Value = -1;
             if (_t1Meds != null && _t1Meds.Count > 0 && Random.value < 0.85f) { _equippedMedkit = _t1Meds[Random.Range(0, _t1Meds.Count)]; _medkitsRemaining = 1; }
@@ -139,7 +139,7 @@ public partial class EnemyAI : NetworkBehaviour
                 if (rolledRole == CombatRole.Grenadier_Demo) { _equippedExplosive = tierExps[Random.Range(0, tierExps.Count)]; _explosivesRemaining = tier == EnemyTier.Tier3_Elite ? 4 : 3; }
                 else if (tier == EnemyTier.Tier3_Elite) { _equippedExplosive = tierExps[Random.Range(0, tierExps.Count)]; _explosivesRemaining = Random.Range(2, 4); }
                 else if (tier == EnemyTier.Tier2_Mercenary && Random.value <= 0.65f) { _equippedExplosive = tierExps[Random.Range(0, tierExps.Count)]; _explosivesRemaining = Random.Range(1, 3); }
-                else if (tier == EnemyTier.Tier1_Grunt && Random.value <= 0.25f) { _equippedExplosive = tierExps[Random.Range(0, tierExps.Count)]; _explosivesRemaining = 1; }
+                else if (tier == EnemyTier.Tier1_Scavenger && Random.value <= 0.25f) { _equippedExplosive = tierExps[Random.Range(0, tierExps.Count)]; _explosivesRemaining = 1; }
             }
         }
         else { weaponIndex.Value = -1; _equippedAmmo = null; _equippedMagazine = null; }
@@ -154,7 +154,7 @@ public partial class EnemyAI : NetworkBehaviour
     /// </summary>
     private CombatRole RollSpecialistRole(AIState state, EnemyTier tier)
     {
-        if (state == AIState.Civilian) return CombatRole.Civilian;
+        if (state == AIState.Peaceful) return CombatRole.Civilian;
         if (state == AIState.Kamikaze) return CombatRole.Kamikaze_Bomber;
         float r = Random.value;
         if (state == AIState.Ambusher) { if (r < 0.45f) return CombatRole.Marksman_Sniper; if (r < 0.80f) return CombatRole.Stalker_Ambusher; return CombatRole.Grenadier_Demo; }
@@ -167,16 +167,16 @@ public partial class EnemyAI : NetworkBehaviour
     private void AssignCarAmbushPersonality(CombatRole role, EnemyTier tier)
     {
         switch (role) {
-            case CombatRole.Stalker_Ambusher: _carAmbushStyle = Random.value < 0.65f ? CarAmbushStyle.Sniper : CarAmbushStyle.Grenadier; break;
-            case CombatRole.Breacher_Rusher: case CombatRole.Kamikaze_Bomber: _carAmbushStyle = Random.value < 0.50f ? CarAmbushStyle.Grenadier : CarAmbushStyle.Immediate; break;
-            case CombatRole.Ghost_Flanker: _carAmbushStyle = Random.value < 0.55f ? CarAmbushStyle.Flanker : CarAmbushStyle.Sniper; break;
-            default: _carAmbushStyle = Random.value < 0.25f ? CarAmbushStyle.Flanker : CarAmbushStyle.Immediate; break;
+            case CombatRole.Stalker_Ambusher: _carAmbushStyle = Random.value < 0.65f ? CarAmbushStyle.Opportunist : CarAmbushStyle.CloseTrap; break;
+            case CombatRole.Breacher_Rusher: case CombatRole.Kamikaze_Bomber: _carAmbushStyle = Random.value < 0.50f ? CarAmbushStyle.CloseTrap : CarAmbushStyle.StandardWatch; break;
+            case CombatRole.Ghost_Flanker: _carAmbushStyle = Random.value < 0.55f ? CarAmbushStyle.SneakyBackstabber : CarAmbushStyle.Opportunist; break;
+            default: _carAmbushStyle = Random.value < 0.25f ? CarAmbushStyle.SneakyBackstabber : CarAmbushStyle.StandardWatch; break;
         }
     }
     
     /// <summary>
     /// Returns comma-joined "slotIndex:itemName" pairs, where the index is the position in
-    /// availableSlots. Magazine slots are skipped, and the result is empty if nothing is attached.
+    /// availableSlots. Unset (None) slots are skipped, and the result is empty if nothing is attached.
     /// </summary>
     private static string GenerateRandomAttachmentsForWeapon(WeaponData wd, EnemyTier tier)
     {
@@ -187,7 +187,7 @@ public partial class EnemyAI : NetworkBehaviour
         for (int i = 0; i < wd.availableSlots.Count; i++)
         {
             AttachmentArchetype arch = wd.availableSlots[i];
-            if (arch != AttachmentArchetype.Magazine && Random.value < attachChance)
+            if (arch != AttachmentArchetype.None && Random.value < attachChance)
             {
                 if (_attachmentsByArchetype.TryGetValue(arch, out List<ItemData> options))
                 {
@@ -274,11 +274,11 @@ public partial class EnemyAI : NetworkBehaviour
         // Hit reactions apply only to armed enemies already in combat. Elites flip strafe and
         // crouch, and retreat below 45 percent of max HP, so below 135 of 300. Breachers never
         // retreat on hit.
-        if (currentAction.Value == ActionState.Combat && archetype.Value != AIState.Kamikaze && archetype.Value != AIState.Civilian)
+        if (currentAction.Value == ActionState.Combat && archetype.Value != AIState.Kamikaze && archetype.Value != AIState.Peaceful)
         {
             if (currentTier.Value == EnemyTier.Tier3_Elite) { _strafeSign = -_strafeSign; SetCrouchControlled(!_desiredCrouchState, 0.75f); if (health.Value < _maxHealthBase * 0.45f && specialistRole.Value != CombatRole.Breacher_Rusher) { InitiateCoverRetreat(); } }
             else if (currentTier.Value == EnemyTier.Tier2_Mercenary) { _strafeSign = -_strafeSign; if (health.Value < _maxHealthBase * 0.5f && Random.value < 0.65f && specialistRole.Value != CombatRole.Breacher_Rusher) { InitiateCoverRetreat(); } }
-            else if (currentTier.Value == EnemyTier.Tier1_Grunt) { if (health.Value < _maxHealthBase * 0.6f && Random.value < 0.55f) { ApplySuppression(2f); InitiateCoverRetreat(); } }
+            else if (currentTier.Value == EnemyTier.Tier1_Scavenger) { if (health.Value < _maxHealthBase * 0.6f && Random.value < 0.55f) { ApplySuppression(2f); InitiateCoverRetreat(); } }
         }
         // A seated enemy that survives leaves the car; a killed one dies seated.
         if (health.Value <= 0) Die(); else if (currentAction.Value == ActionState.Seated) ExitCar();

@@ -55,7 +55,7 @@ public partial class EnemyAI : NetworkBehaviour
 
             PlayEnemySound(deathSound, "Hit"); 
 
-            if (archetype.Value == AIState.Civilian && NetworkMenu.ChallengeNoCivilianCasualties)
+            if (archetype.Value == AIState.Peaceful && NetworkMenu.ChallengeNoCivilianCasualties)
             {
                 PlayerCombat.IsMatchLost.Value = true;
             }
@@ -67,14 +67,14 @@ public partial class EnemyAI : NetworkBehaviour
             {
                 // The integer Random.Range excludes its upper bound. Civilians cost 20 to 44
                 // credits and others pay 65 to 239.
-                int rewardCredits = archetype.Value == AIState.Civilian ? -UnityEngine.Random.Range(20, 45) : UnityEngine.Random.Range(65, 240);
+                int rewardCredits = archetype.Value == AIState.Peaceful ? -UnityEngine.Random.Range(20, 45) : UnityEngine.Random.Range(65, 240);
                 EconomyManager.Instance.AddMoneyToAllClientRpc(rewardCredits);
             }
 
             // =========================================================
             // НАЧИСЛЕНИЕ ОПЫТА
             // =========================================================
-            if (archetype.Value != AIState.Civilian) 
+            if (archetype.Value != AIState.Peaceful) 
             {
                 AwardKillXPClientRpc(_lastAttackerClientId);
 
@@ -113,7 +113,7 @@ public partial class EnemyAI : NetworkBehaviour
             {
                 corpseContainer.isSearchable.Value = true;
                 
-                if (archetype.Value == AIState.Civilian)
+                if (archetype.Value == AIState.Peaceful)
                 {
                     corpseContainer.containerName = "CIVILIAN CORPSE";
                     MedkitData medToDrop = _equippedMedkit;
@@ -418,8 +418,8 @@ public partial class EnemyAI : NetworkBehaviour
     {
         if (spriteRenderer != null) spriteRenderer.enabled = true; 
         // The weapon sprite shows only when a weapon is assigned and it is drawn, or when the
-        // enemy is idle and not a civilian.
-        if (weaponSpriteRenderer != null) weaponSpriteRenderer.enabled = (weaponIndex.Value != -1 && (isWeaponDrawn.Value || (currentAction.Value == ActionState.Idle && archetype.Value != AIState.Civilian))); 
+        // enemy is seated and not a civilian.
+        if (weaponSpriteRenderer != null) weaponSpriteRenderer.enabled = (weaponIndex.Value != -1 && (isWeaponDrawn.Value || (currentAction.Value == ActionState.Seated && archetype.Value != AIState.Peaceful))); 
         if (_col != null) _col.enabled = true; 
     }
 
@@ -428,7 +428,7 @@ public partial class EnemyAI : NetworkBehaviour
     { 
         ShowCorpseVisuals(); 
         ApplySkinForTier(currentTier.Value, archetype.Value == AIState.Kamikaze); 
-        if (currentAction.Value != ActionState.Idle && visualsTransform != null) 
+        if (currentAction.Value != ActionState.Seated && visualsTransform != null) 
             visualsTransform.localScale = _baseScale; 
     }
     

@@ -109,7 +109,7 @@ public partial class EnemyAI : NetworkBehaviour
         {
             // Once the corpse is looted, the weapon stays hidden whatever the other flags say.
             bool shouldShowWeapon = !isCorpseLooted.Value && (currentAction.Value == ActionState.Healing || isWeaponDrawn.Value || 
-                                  (currentAction.Value == ActionState.SeatedInCar && weaponIndex.Value != -1 && archetype.Value != AIState.Civilian)); 
+                                  (currentAction.Value == ActionState.Seated && weaponIndex.Value != -1 && archetype.Value != AIState.Peaceful)); 
             weaponSpriteRenderer.enabled = shouldShowWeapon;
         }
 
@@ -177,7 +177,7 @@ public partial class EnemyAI : NetworkBehaviour
 
         UpdateAimReactionTimers();
 
-        if (currentAction.Value == ActionState.SeatedInCar)
+        if (currentAction.Value == ActionState.Seated)
         {
             EvaluateSeatedCarBehavior();
 
@@ -188,7 +188,7 @@ public partial class EnemyAI : NetworkBehaviour
             }
         }
 
-        if (archetype.Value == AIState.Civilian && _currentSpeed > 1.5f && Time.time > _nextCivilianPanicTime)
+        if (archetype.Value == AIState.Peaceful && _currentSpeed > 1.5f && Time.time > _nextCivilianPanicTime)
         {
             _nextCivilianPanicTime = Time.time + UnityEngine.Random.Range(4.0f, 10.0f);
             if (civilianPanicSounds != null && civilianPanicSounds.Length > 0) PlayEnemySound(civilianPanicSounds[UnityEngine.Random.Range(0, civilianPanicSounds.Length)], "Move");
@@ -358,7 +358,7 @@ public partial class EnemyAI : NetworkBehaviour
         // Crouching or sliding shrinks detection only while the enemy is seated in a car and the
         // player's light is off. A lit light widens it by 1.25×. For example, a radius of 20
         // becomes 15.6 or 25.
-        if (isStealthCrouchedOrSliding && !hasTacticalLightOn && currentAction.Value == ActionState.SeatedInCar) effectiveDetection *= 0.78f; 
+        if (isStealthCrouchedOrSliding && !hasTacticalLightOn && currentAction.Value == ActionState.Seated) effectiveDetection *= 0.78f; 
         if (hasTacticalLightOn) effectiveDetection *= 1.25f; 
 
         if (dist > effectiveDetection) return false;
@@ -366,7 +366,7 @@ public partial class EnemyAI : NetworkBehaviour
         // The facing cone applies only in cars beyond 6.5 units. The car faces the remembered
         // position, or world -Z if none is known. Angles beyond 95° (120° with a light on) are
         // unseen.
-        if (dist > 6.5f && currentAction.Value == ActionState.SeatedInCar)
+        if (dist > 6.5f && currentAction.Value == ActionState.Seated)
         {
             Vector3 enemyFacingDir = _hasMemoryOfPlayer && _lastKnownPlayerPos != Vector3.zero ? (_lastKnownPlayerPos - transform.position).normalized : -Vector3.forward;
             Vector3 dirToPlayer = (playerTrans.position - transform.position).normalized;
@@ -481,7 +481,7 @@ public partial class EnemyAI : NetworkBehaviour
 
     private void EvaluateSeatedCarBehavior()
     {
-        if (currentAction.Value != ActionState.SeatedInCar || archetype.Value == AIState.Civilian) return;
+        if (currentAction.Value != ActionState.Seated || archetype.Value == AIState.Peaceful) return;
         
         // A pending exit stops all further evaluation. -1 marks it as consumed.
         if (_delayedCarExitTimer > 0f)
@@ -536,7 +536,7 @@ public partial class EnemyAI : NetworkBehaviour
 
     private void ExitCar()
     {
-        if (currentAction.Value != ActionState.SeatedInCar) return;
+        if (currentAction.Value != ActionState.Seated) return;
         currentAction.Value = ActionState.Exiting;
 
         // Results beyond the shared buffer's length are dropped.

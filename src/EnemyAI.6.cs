@@ -54,9 +54,9 @@ public partial class EnemyAI : NetworkBehaviour
             // Grenadiers may throw 1.5 s after landing, others after 3.5–7 s.
             _nextGrenadeTime = Time.time + ((specialistRole.Value == CombatRole.Grenadier_Demo) ? 1.5f : Random.Range(3.5f, 7.0f));
 
-            // Patrollers and Kamikazes land with weapons holstered and keep their current
+            // Peaceful enemies and Kamikazes land with weapons holstered and keep their current
             // maneuver.
-            if (archetype.Value != AIState.Patroller && archetype.Value != AIState.Kamikaze)
+            if (archetype.Value != AIState.Peaceful && archetype.Value != AIState.Kamikaze)
             {
                 isWeaponDrawn.Value = true;
                 SelectInitialManeuverOnExit();
@@ -178,10 +178,10 @@ public partial class EnemyAI : NetworkBehaviour
         // Facing is decided from world X alone.
         isFacingLeft.Value = rawTargetPos.x < transform.position.x;
 
-        if (archetype.Value == AIState.Patroller)
+        if (archetype.Value == AIState.Peaceful)
         {
             SetCrouchControlled(true, 3.0f);
-            // Patrollers crouch and pick fresh cover once their path ends or has under 1.5 m left.
+            // Peaceful enemies crouch and pick fresh cover once their path ends or has under 1.5 m left.
             if (!_agent.hasPath || _agent.remainingDistance < 1.5f)
             {
                 Vector3 coverCandidate = FindCoverPosition();
@@ -373,7 +373,7 @@ public partial class EnemyAI : NetworkBehaviour
 
         // Breachers that are not reloading always reach the switch in AggressivePush; other tiers
         // above grunt do the same while the target reloads, heals or is downed.
-        if (role == CombatRole.Breacher_Rusher || (playerIsVulnerable && currentTier.Value != EnemyTier.Tier1_Grunt))
+        if (role == CombatRole.Breacher_Rusher || (playerIsVulnerable && currentTier.Value != EnemyTier.Tier1_Scavenger))
         {
             if (!_isReloading)
                 _currentManeuver = TacticalManeuver.AggressivePush;
@@ -506,7 +506,7 @@ public partial class EnemyAI : NetworkBehaviour
 
                 // Moves 1.5 m sideways for grunts, 3.6 m otherwise, plus 3.2 m in or out outside
                 // the min–max band; if no NavMesh point is found the old destination stands.
-                float sideMove = (currentTier.Value == EnemyTier.Tier1_Grunt) ? 1.5f : 3.6f;
+                float sideMove = (currentTier.Value == EnemyTier.Tier1_Scavenger) ? 1.5f : 3.6f;
                 if (NavMesh.SamplePosition(transform.position + strafeVector * sideMove + dirToTarget * depthMove, out NavMeshHit sLoc, 3.5f, NavMesh.AllAreas))
                     SetAgentDestinationSafe(sLoc.position);
                 _targetLeanAngle = _strafeSign * 6.0f;

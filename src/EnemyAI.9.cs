@@ -8,7 +8,7 @@ public partial class EnemyAI : NetworkBehaviour
     public enum EnemyTier { Tier1_Scavenger, Tier2_Mercenary, Tier3_Elite }
     public enum MovementModifier { Normal, Jumper }
     public enum FirePattern { Single, Burst, Auto }
-    public enum ActionState { Seated, Exiting, Combat, Prone, Dead, Traversing, Throwing, Healing }
+    public enum ActionState { Seated, Exiting, Combat, Prone, Dead, Traversing, Throwing, Healing, Searching }
     
     /// <summary>
     /// Values are explicit because Unity serializes enum fields as integers; renumbering or

@@ -1102,8 +1102,8 @@ public class LobbyLoadoutUI : MonoBehaviour
         }
         else if (data is ArmorData ad)
         {
-            // The Backpack slot value is shown as VEST/HELMET.
-            string slotStr = ad.equipSlot != EquipSlot.Backpack ? ad.equipSlot.ToString().ToUpper() : "VEST/HELMET";
+            // The None slot value is shown as VEST/HELMET.
+            string slotStr = ad.equipSlot != EquipSlot.None ? ad.equipSlot.ToString().ToUpper() : "VEST/HELMET";
             return $"<color=#FFC107>[ARMOR - {slotStr}]</color> DURABILITY: {ad.armorDurability}\n" +
                    $"ABSORB: {ad.damageAbsorptionPercent:F0}% | RICOCHET: {ad.fullBlockChancePercent:F0}%";
         }

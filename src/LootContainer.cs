@@ -79,7 +79,7 @@ public class LootContainer : NetworkBehaviour
             {
                 if (setup == null || setup.item == null) continue;
 
-                if (isPeaceful && (setup.item.type == ItemType.Ammo || 
+                if (isPeaceful && (setup.item.type == ItemType.AmmoBox || 
                                    setup.item.type == ItemType.AmmoBox || 
                                    setup.item.type == ItemType.Armor || 
                                    setup.item.type == ItemType.Explosive || 
@@ -252,7 +252,7 @@ public class LootContainer : NetworkBehaviour
             {
                 if (setup == null || setup.item == null) continue;
 
-                if (isPeaceful && (setup.item.type == ItemType.Ammo || 
+                if (isPeaceful && (setup.item.type == ItemType.AmmoBox || 
                                    setup.item.type == ItemType.AmmoBox || 
                                    setup.item.type == ItemType.Armor || 
                                    setup.item.type == ItemType.Explosive || 

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using HighwaySurvivalRoguelike;
 using Unity.Netcode;
 using Unity.Netcode.Transports.UTP;
 using UnityEngine;

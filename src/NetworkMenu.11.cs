@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using UnityEngine.AI;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.Universal;
-using Outposts.Shared;
 using Random = UnityEngine.Random;
 
 public partial class NetworkMenu : NetworkBehaviour

@@ -26,7 +26,7 @@ public partial class NetworkMenu : NetworkBehaviour
         return EconomyManager.Profile != null && (EconomyManager.Profile.unlockedSkins.Contains(id) || EconomyManager.Profile.unlockedSkins.Contains(wd.itemName));
     }
 
-    public string GetUnlockSourceDescription(SkinData op, string skinId, WeaponData weapon)
+    public string GetUnlockSourceDescription(SkinData op, string skinId = null, WeaponData weapon = null)
     {
         // 1. Scan Requisition Terminal (Gacha Loot Tables)
         if (_gachaUI != null && _gachaUI.allBanners != null)
@@ -48,7 +48,7 @@ public partial class NetworkMenu : NetworkBehaviour
                             }
                             else
                             {
-                                if (entry.rewardType == GachaItemEntry.RewardType.Operator || string.IsNullOrEmpty(entry.targetSkinId) || entry.targetSkinId == "default")
+                                if (entry.rewardType == GachaRewardType.Operator || string.IsNullOrEmpty(entry.targetSkinId) || entry.targetSkinId == "default")
                                     return "LOCKED\n[ REQUISITION TERMINAL / GACHA ]";
                             }
                         }

@@ -122,7 +122,7 @@ private void DrawMainLobbyScreen(float vw, float vh)
         GUILayout.Space(6f);
         if (DrawLayoutBtn("RULES", _showMutatorsModal ? _navBtnActiveStyle : _navBtnStyle, "top_btn_rules", GUILayout.Width(110.0f), GUILayout.Height(54f)))
         {
-            _nextModalState = _showMutatorsModal ? ModalState.None : ModalState.Mutators;
+            _nextModalState = _showMutatorsModal ? ModalState.None : ModalState.GameRules;
         }
         GUILayout.Space(6f);
         if (DrawLayoutBtn("SETTINGS", _showSettingsModal ? _navBtnActiveStyle : _navBtnStyle, "top_btn_settings", GUILayout.Width(120.0f), GUILayout.Height(54f)))

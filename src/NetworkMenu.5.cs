@@ -31,12 +31,12 @@ public partial class NetworkMenu : NetworkBehaviour
         // Each card takes cardW plus its 12px trailing space, and 30px is reserved for scrollbar
         // and padding. Example: leftW 400 gives (400 - 30) / 157 = 2.35, so 2 columns.
         int columns = Mathf.Max(1, Mathf.FloorToInt((leftW - 30f) / (cardW + 12f)));
+        int groupHoveredThisFrame = -1;
 
         GUILayout.BeginVertical(GUILayout.Width(leftW), GUILayout.Height(contentH));
         {
             _operatorsScrollPos = GUILayout.BeginScrollView(_operatorsScrollPos, GUILayout.Width(leftW), GUILayout.Height(contentH));
             
-            int groupHoveredThisFrame = -1;
             Vector2 mousePos = Event.current.mousePosition;
             
             // Divisions appear in enum declaration order. A division with no matching skins is

@@ -470,7 +470,7 @@ public class PhysicalBullet : MonoBehaviour
                 float envBus = EconomyManager.Profile != null ? EconomyManager.Profile.worldEnvVol : 1f;
                 // Priority 120 so flybys yield to main gameplay audio under heavy fire.
                 ImpactAudioPool.PlayAt(flyby, closest, flybyBus * envBus * vol,
-                    spatialBlend: 1.2f, maxDistance: flybyRadius * 3.5f,
+                    minDistance: 1.2f, maxDistance: flybyRadius * 3.5f,
                     pitch: Random.Range(0.95f, 1.07f), priority: 120);
             }
         }
@@ -564,7 +564,7 @@ public class PhysicalBullet : MonoBehaviour
             occlusion = Mathf.Clamp01(occlusion);
             // 80-unit audible range, priority 100.
             ImpactAudioPool.PlayAt(soundToPlay, playPos, occlusion,
-                spatialBlend: 3f, maxDistance: 80f,
+                minDistance: 3f, maxDistance: 80f,
                 pitch: Random.Range(0.92f, 1.08f), priority: 100);
         }
     }

@@ -8,7 +8,7 @@ public class PlayerCombat : NetworkBehaviour
     public static PlayerCombat LocalInstance { get; private set; }
 
     [Header("Class Alignment")]
-    public OperatorClass currentOperatorClass = OperatorClass.Cleaner;
+    public OperatorClass currentOperatorClass = OperatorClass.Breacher;
 
     // --- REVIVE STATE ---
     [HideInInspector] public PlayerCombat targetToRevive = null;
@@ -779,7 +779,7 @@ public class PlayerCombat : NetworkBehaviour
                     _soundManager.PlayOperatorVoice(PlayerSoundManager.VoiceType.SpottedKamikaze, false);
                     return;
                 }
-                if (enemy.currentTier.Value == EnemyAI.EnemyTier.Tier1_Irregular)
+                if (enemy.currentTier.Value == EnemyAI.EnemyTier.Tier1_Scavenger)
                 {
                     _soundManager.PlayOperatorVoice(PlayerSoundManager.VoiceType.SpottedTier1, false);
                     return;
@@ -1026,9 +1026,9 @@ public class PlayerCombat : NetworkBehaviour
         isSwitching = true;
         _targetSlot = newSlot;
         actionDuration = newSlot == 2 ? 0.5f : 1.5f;
-        if (currentOperatorClass == OperatorClass.Cleaner)
+        if (currentOperatorClass == OperatorClass.Breacher)
         {
-            actionDuration *= 0.65f; // Cleaner class 35% quick swap
+            actionDuration *= 0.65f; // Breacher class 35% quick swap
         }
         actionEndTime = Time.time + actionDuration;
 

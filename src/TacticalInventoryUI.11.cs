@@ -6,10 +6,6 @@ using System.Linq;
 public partial class TacticalInventoryUI : NetworkBehaviour
 {
     /// <summary>
-    /// A value of -1 means no drop cell was chosen.
-    /// </summary>
-    private int _targetDropX, _targetDropY;
-    /// <summary>
     /// Actions requested while another is running wait here. CompleteAction starts at most one of
     /// them per completion, and CancelAction empties the whole queue.
     /// </summary>

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 
 public partial class TacticalInventoryUI : NetworkBehaviour
 {
-    private PlayerCombat _combat;
 
     /// <summary>Returns a matching magazine for the player's active weapon or given caliber.</summary>
     public InventoryItem GetMagFor(AmmoCaliber c)
@@ -139,7 +138,6 @@ public partial class TacticalInventoryUI : NetworkBehaviour
         public int dropX;
         public int dropY;
     }
-    private readonly System.Collections.Generic.Queue<QueuedAction> _pendingActionQueue = new System.Collections.Generic.Queue<QueuedAction>();
 
     /// <summary>
     /// -1 means no container item is being dragged.
@@ -163,7 +161,7 @@ public partial class TacticalInventoryUI : NetworkBehaviour
     // ─────────────────────────────────────────────────────────────────────────
     // Item type sorting rank helper
     // ─────────────────────────────────────────────────────────────────────────
-    internal static int GetTypeSortRank(ItemType type, ItemData data)
+    internal static int GetPriority(ItemType type, ItemData data)
     {
         // Check order matters. A Weapon ranks 1 whatever its equipSlot, and Helmet or Vest slots
         // rank 2 before the Explosive/Tactical test. data must be non-null for any type other than

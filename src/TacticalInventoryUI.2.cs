@@ -18,7 +18,7 @@ public partial class TacticalInventoryUI : NetworkBehaviour
                 // A partly loaded magazine only accepts its loaded ammo type. An empty one accepts
                 // any box of its category and caliber.
                 ItemData matchingType = mag.currentAmmo > 0 ? mag.loadedAmmoData : null;
-                string category = mag.data.GetEffectiveAmmoCategory();
+                AmmoCategory category = mag.data.GetEffectiveAmmoCategory();
                 List<InventoryItem> ammo = GetCandidateAmmoBoxes(category, matchingType, mag.data.caliber);
                 if (ammo.Count > 0)
                 {

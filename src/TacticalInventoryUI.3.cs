@@ -675,7 +675,7 @@ public partial class TacticalInventoryUI : NetworkBehaviour
 
                 // Check if hovered target is a hostage/civilian
                 EnemyAI enemy = hit.collider.GetComponentInParent<EnemyAI>();
-                if (enemy != null && enemy.archetype.Value == EnemyAI.EnemyArchetype.Civilian &&
+                if (enemy != null && enemy.archetype.Value == EnemyAI.AIState.Peaceful &&
                     enemy.currentAction.Value != EnemyAI.ActionState.Dead && !enemy.transform.IsChildOf(transform))
                 {
                     _hoveredCivilian = enemy;

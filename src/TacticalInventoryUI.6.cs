@@ -5,7 +5,6 @@ using UnityEngine;
 public partial class TacticalInventoryUI : NetworkBehaviour
 {
     // --- ДИНАМИЧЕСКИЙ ПРОГРЕСС-БАР ДЕЙСТВИЙ ---
-    private enum ActionType { None, LoadMag, EmptyMag, UseMedkit, EquipArmor, UnequipArmor }
 
     /// <summary>
     /// Draws the operative card: callsign, operator name, HP text and a vertical health gauge with

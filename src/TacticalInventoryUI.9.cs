@@ -5,11 +5,6 @@ using System.Linq;
 
 public partial class TacticalInventoryUI : NetworkBehaviour
 {
-    /// <summary>
-    /// Kinds of timed action handed to StartAction; UseMedkit covers every consumable used from a
-    /// quick slot.
-    /// </summary>
-    private enum ActionType { Reload, Unload, LoadMag, InsertMag, UnequipArmor, SwapArmor, UseMedkit, InternalPromptLoad, InternalPromptUnload, LootContainerCrate }
 
     // ====================================================================
     // DRAG & DROP ENGINE LOGIC
@@ -287,9 +282,9 @@ public partial class TacticalInventoryUI : NetworkBehaviour
                 AmmoCategory draggedCategory = _draggedItem.data.GetEffectiveAmmoCategory();
                 AmmoCategory magCategory = targetMag.data.GetEffectiveAmmoCategory();
 
-                // The caliber check applies only when both sides name a caliber. CaliberType.None
+                // The caliber check applies only when both sides name a caliber. AmmoCaliber.None
                 // on either side skips it.
-                if (targetMag.data.caliber != CaliberType.None && _draggedItem.data.caliber != CaliberType.None && targetMag.data.caliber != _draggedItem.data.caliber)
+                if (targetMag.data.caliber != AmmoCaliber.None && _draggedItem.data.caliber != AmmoCaliber.None && targetMag.data.caliber != _draggedItem.data.caliber)
                 {
                     Notify("CALIBER MISMATCH! REQUIRED: " + ItemData.GetCaliberDisplayName(targetMag.data.caliber));
                 }
@@ -324,7 +319,7 @@ public partial class TacticalInventoryUI : NetworkBehaviour
                 // weapon's own currentAmmo and loadedAmmoData.
                 bool isBoltOrOpenChamber = wd != null && wd.noMagazineRequired;
 
-                if (wd != null && wd.caliber != CaliberType.None && _draggedItem.data.caliber != CaliberType.None && wd.caliber != _draggedItem.data.caliber)
+                if (wd != null && wd.caliber != AmmoCaliber.None && _draggedItem.data.caliber != AmmoCaliber.None && wd.caliber != _draggedItem.data.caliber)
                 {
                     Notify("CALIBER MISMATCH! REQUIRED: " + ItemData.GetCaliberDisplayName(wd.caliber));
                 }
@@ -361,7 +356,7 @@ public partial class TacticalInventoryUI : NetworkBehaviour
                     AmmoCategory draggedCategory = _draggedItem.data.GetEffectiveAmmoCategory();
                     AmmoCategory magCategory = targetMag.data.GetEffectiveAmmoCategory();
 
-                    if (targetMag.data.caliber != CaliberType.None && _draggedItem.data.caliber != CaliberType.None && targetMag.data.caliber != _draggedItem.data.caliber)
+                    if (targetMag.data.caliber != AmmoCaliber.None && _draggedItem.data.caliber != AmmoCaliber.None && targetMag.data.caliber != _draggedItem.data.caliber)
                     {
                         Notify("CALIBER MISMATCH! REQUIRED: " + ItemData.GetCaliberDisplayName(targetMag.data.caliber));
                     }
@@ -402,7 +397,7 @@ public partial class TacticalInventoryUI : NetworkBehaviour
             {
                 Notify("THIS WEAPON DOES NOT ACCEPT MAGAZINES!");
             }
-            else if (wd != null && wd.caliber != CaliberType.None && _draggedItem.data.caliber != CaliberType.None && wd.caliber != _draggedItem.data.caliber)
+            else if (wd != null && wd.caliber != AmmoCaliber.None && _draggedItem.data.caliber != AmmoCaliber.None && wd.caliber != _draggedItem.data.caliber)
             {
                 Notify("MAGAZINE CALIBER MISMATCH! REQUIRED: " + ItemData.GetCaliberDisplayName(wd.caliber));
             }
