@@ -312,6 +312,7 @@ namespace UnityEngine
         internal static void DestroyGameObject(GameObject go)
         {
             if (go.m_Destroyed) return;
+            foreach (var c in go.m_Components.ToArray()) if (c is IEngineDestroy d && !c.m_Destroyed) PlayerLoop.Guard(d.EngineBeforeDestroy);
             foreach (var child in go.transform.m_Children.ToArray()) DestroyGameObject(child.gameObject);
             foreach (var c in go.m_Components.ToArray())
                 if (!(c is Transform)) DestroyComponent(c);

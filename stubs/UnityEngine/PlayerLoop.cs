@@ -162,6 +162,8 @@ namespace UnityEngine.StandIn
     internal interface IEngineTick { void EngineUpdate(); }
     /// <summary>A stand-in component that works each fixed step (bodies …).</summary>
     internal interface IEngineFixedTick { void EngineFixedUpdate(); }
+    /// <summary>A stand-in component told first when its GameObject is destroyed (a spawned NetworkObject despawns).</summary>
+    internal interface IEngineDestroy { void EngineBeforeDestroy(); }
 
     internal static class ObjectExtensions
     {

@@ -1,0 +1,19 @@
+// Stand-in for Unity Netcode for GameObjects: its place in the player loop. This stand-in runs host
+// mode in one process (no object or variable replication between processes). Once a frame the
+// NetworkManager ends a pending shutdown and lets its transport work; Reset leaves no NetworkManager
+// singleton, no spawned object and no message handler.
+using Unity.Netcode;
+
+namespace UnityEngine.StandIn
+{
+    public static partial class PlayerLoop
+    {
+        static partial void NetworkTick()
+        {
+            var nm = NetworkManager.Singleton;
+            if (nm != null) Guard(nm.Tick);
+        }
+
+        static partial void ResetNetwork() => NetworkManager.ResetAll();
+    }
+}
