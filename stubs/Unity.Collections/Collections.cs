@@ -1,7 +1,7 @@
 // Stand-in for the Unity.Collections package: the allocator kinds the scripts name (the stand-in
-// allocates managed memory whatever is asked) and FixedString32Bytes, a short string of at most 29
-// UTF-8 bytes (32 less 2 for the length and 1 for a terminator); a longer string is refused with an
-// exception, as the package does.
+// allocates managed memory whatever is asked) and the FixedString types, short strings of at most
+// their size less 3 UTF-8 bytes (2 for the length and 1 for a terminator: 29 for FixedString32Bytes);
+// a longer string is refused with an exception, as the package does.
 using System;
 using System.Text;
 
@@ -15,14 +15,7 @@ namespace Unity.Collections
         public const int UTF8MaxLengthInBytes = 29;
         string m_Value;
 
-        public FixedString32Bytes(string source)
-        {
-            source = source ?? "";
-            int bytes = Encoding.UTF8.GetByteCount(source);
-            if (bytes > UTF8MaxLengthInBytes)
-                throw new ArgumentException($"String '{source}' ({bytes} UTF-8 bytes) is too long to fit in a FixedString32Bytes (at most {UTF8MaxLengthInBytes} bytes).");
-            m_Value = source;
-        }
+        public FixedString32Bytes(string source) { m_Value = FixedStrings.Checked(source, UTF8MaxLengthInBytes, nameof(FixedString32Bytes)); }
 
         /// <summary>The length in UTF-8 bytes, as the package counts it.</summary>
         public int Length => Encoding.UTF8.GetByteCount(m_Value ?? "");
@@ -35,5 +28,45 @@ namespace Unity.Collections
         public override int GetHashCode() => ToString().GetHashCode();
         public static bool operator ==(FixedString32Bytes a, FixedString32Bytes b) => a.Equals(b);
         public static bool operator !=(FixedString32Bytes a, FixedString32Bytes b) => !a.Equals(b);
+    }
+
+    [Serializable]
+    public struct FixedString64Bytes : IEquatable<FixedString64Bytes>
+    {
+        public const int UTF8MaxLengthInBytes = 61;
+        string m_Value;
+        public FixedString64Bytes(string source) { m_Value = FixedStrings.Checked(source, UTF8MaxLengthInBytes, nameof(FixedString64Bytes)); }
+        public int Length => Encoding.UTF8.GetByteCount(m_Value ?? "");
+        public override string ToString() => m_Value ?? "";
+        public static implicit operator FixedString64Bytes(string s) => new FixedString64Bytes(s);
+        public bool Equals(FixedString64Bytes other) => ToString() == other.ToString();
+        public override bool Equals(object obj) => obj is FixedString64Bytes o && Equals(o);
+        public override int GetHashCode() => ToString().GetHashCode();
+    }
+
+    [Serializable]
+    public struct FixedString512Bytes : IEquatable<FixedString512Bytes>
+    {
+        public const int UTF8MaxLengthInBytes = 509;
+        string m_Value;
+        public FixedString512Bytes(string source) { m_Value = FixedStrings.Checked(source, UTF8MaxLengthInBytes, nameof(FixedString512Bytes)); }
+        public int Length => Encoding.UTF8.GetByteCount(m_Value ?? "");
+        public override string ToString() => m_Value ?? "";
+        public static implicit operator FixedString512Bytes(string s) => new FixedString512Bytes(s);
+        public bool Equals(FixedString512Bytes other) => ToString() == other.ToString();
+        public override bool Equals(object obj) => obj is FixedString512Bytes o && Equals(o);
+        public override int GetHashCode() => ToString().GetHashCode();
+    }
+
+    static class FixedStrings
+    {
+        internal static string Checked(string source, int maxBytes, string typeName)
+        {
+            source = source ?? "";
+            int bytes = Encoding.UTF8.GetByteCount(source);
+            if (bytes > maxBytes)
+                throw new ArgumentException($"String '{source}' ({bytes} UTF-8 bytes) is too long to fit in a {typeName} (at most {maxBytes} bytes).");
+            return source;
+        }
     }
 }
