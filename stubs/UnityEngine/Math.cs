@@ -193,6 +193,7 @@ namespace UnityEngine
         public override bool Equals(object o) => o is Vector4 v && Equals(v);
         public override int GetHashCode() => HashCode.Combine(x, y, z, w);
         public override string ToString() => $"({Mathf.F(x)}, {Mathf.F(y)}, {Mathf.F(z)}, {Mathf.F(w)})";
+        public float magnitude => (float)Math.Sqrt(x * x + y * y + z * z + w * w);
     }
 
     [Serializable]
@@ -418,6 +419,8 @@ namespace UnityEngine
                 }
             return r;
         }
+        /// <summary>The rotation part of a TRS matrix (its scale taken out of the axes).</summary>
+        public Quaternion rotation => Quaternion.LookRotation(((Vector3)GetColumn(2)).normalized, ((Vector3)GetColumn(1)).normalized);
     }
 
     public static class Mathf

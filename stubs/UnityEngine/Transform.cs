@@ -113,6 +113,16 @@ namespace UnityEngine
             ? Matrix4x4.TRS(m_LocalPosition, m_LocalRotation, m_LocalScale)
             : m_Parent.localToWorldMatrix * Matrix4x4.TRS(m_LocalPosition, m_LocalRotation, m_LocalScale);
 
+        public Matrix4x4 worldToLocalMatrix
+        {
+            get
+            {
+                Vector3 s = m_LocalScale;
+                var inv = Matrix4x4.Scale(new Vector3(Div(1f, s.x), Div(1f, s.y), Div(1f, s.z))) * Matrix4x4.Rotate(Quaternion.Inverse(m_LocalRotation)) * Matrix4x4.Translate(-m_LocalPosition);
+                return m_Parent == null ? inv : inv * m_Parent.worldToLocalMatrix;
+            }
+        }
+
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
         public void SetLocalPositionAndRotation(Vector3 p, Quaternion r) { localPosition = p; localRotation = r; }
         public void GetPositionAndRotation(out Vector3 p, out Quaternion r) { p = position; r = rotation; }

@@ -1,0 +1,92 @@
+// Stand-in for Unity: audio sources and the listener. Nothing is heard; a source keeps what is set on
+// it and counts as playing after Play or PlayOneShot until the clip's length has passed at its pitch
+// (a looping clip plays on until Stop).
+using System;
+using System.Collections.Generic;
+using UnityEngine.Audio;
+using UnityEngine.StandIn;
+
+namespace UnityEngine
+{
+    public enum AudioRolloffMode { Logarithmic = 0, Linear = 1, Custom = 2 }
+
+    public class AudioSource : Behaviour, IEngineTick
+    {
+        [NonSerialized] bool m_Playing, m_Paused;
+        [NonSerialized] float m_Time;
+        [NonSerialized] readonly List<float> m_OneShots = new List<float>();
+
+        public AudioClip clip { get; set; }
+        public float volume { get; set; } = 1f;
+        public float pitch { get; set; } = 1f;
+        public bool loop { get; set; }
+        public bool playOnAwake { get; set; } = true;
+        public bool mute { get; set; }
+        public float spatialBlend { get; set; }
+        public float minDistance { get; set; } = 1f;
+        public float maxDistance { get; set; } = 500f;
+        public AudioRolloffMode rolloffMode { get; set; } = AudioRolloffMode.Logarithmic;
+        public float dopplerLevel { get; set; } = 1f;
+        public int priority { get; set; } = 128;
+        public AudioMixerGroup outputAudioMixerGroup { get; set; }
+
+        /// <summary>True while the clip (or a one-shot) is playing.</summary>
+        public bool isPlaying => m_Playing || m_OneShots.Count > 0;
+        /// <summary>The play position of the clip in seconds.</summary>
+        public float time { get => m_Time; set => m_Time = Mathf.Max(0f, value); }
+
+        public void Play()
+        {
+            if (clip == null) return;
+            if (!m_Paused) m_Time = 0f;
+            m_Playing = true;
+            m_Paused = false;
+        }
+        public void Stop() { m_Playing = false; m_Paused = false; m_Time = 0f; m_OneShots.Clear(); }
+        public void Pause() { if (m_Playing) { m_Playing = false; m_Paused = true; } }
+        public void UnPause() { if (m_Paused) { m_Playing = true; m_Paused = false; } }
+        public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
+        public void PlayOneShot(AudioClip clip, float volumeScale)
+        {
+            if (clip == null) return;
+            m_OneShots.Add(clip.length);
+        }
+
+        /// <summary>Plays a clip at a point from a temporary object that is destroyed when the clip ends.</summary>
+        public static void PlayClipAtPoint(AudioClip clip, Vector3 position) => PlayClipAtPoint(clip, position, 1f);
+        public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume)
+        {
+            if (clip == null) return;
+            var go = new GameObject("One shot audio");
+            go.transform.position = position;
+            var src = go.AddComponent<AudioSource>();
+            src.clip = clip;
+            src.spatialBlend = 1f;
+            src.volume = volume;
+            src.Play();
+            Object.Destroy(go, clip.length * (Time.timeScale < 0.01f ? 0.01f : Time.timeScale));
+        }
+
+        void OnEnable() { if (playOnAwake && clip != null) Play(); }
+        void OnDisable() { m_Playing = false; m_Paused = false; m_OneShots.Clear(); }
+
+        void IEngineTick.EngineUpdate()
+        {
+            float step = Time.deltaTime * Math.Abs(pitch);
+            for (int i = m_OneShots.Count - 1; i >= 0; i--)
+            {
+                m_OneShots[i] -= step;
+                if (m_OneShots[i] <= 0f) m_OneShots.RemoveAt(i);
+            }
+            if (!m_Playing) return;
+            if (clip == null) { m_Playing = false; return; }
+            m_Time += step;
+            if (m_Time < clip.length) return;
+            if (loop && clip.length > 0f) m_Time %= clip.length;
+            else { m_Playing = false; m_Time = 0f; }
+        }
+    }
+
+    /// <summary>Where sources are heard from; it only holds its enabled state.</summary>
+    public class AudioListener : Behaviour { }
+}
