@@ -27,7 +27,6 @@ namespace UnityEngine
         public Rigidbody() { PhysicsWorld.Register(this); }
 
         public Vector3 linearVelocity { get; set; }
-        public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
         public Vector3 angularVelocity { get; set; }
         public bool isKinematic { get; set; }
         public bool useGravity { get; set; } = true;
