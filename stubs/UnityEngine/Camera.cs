@@ -1,5 +1,5 @@
 // Stand-in for Unity: cameras and lights. Nothing is drawn; a camera keeps its settings and projects
-// with a real perspective (or orthographic) projection from its transform onto the 1920x1080 screen
+// with a real perspective (or orthographic) projection from its transform onto the screen
 // (or its target texture). Camera.main is the first enabled camera tagged "MainCamera".
 using System;
 using System.Collections.Generic;
@@ -13,7 +13,6 @@ namespace UnityEngine
     public class Camera : Behaviour
     {
         /// <summary>The stand-in screen, in pixels.</summary>
-        internal const int ScreenWidth = 1920, ScreenHeight = 1080;
 
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
@@ -29,8 +28,8 @@ namespace UnityEngine
         public bool allowMSAA { get; set; } = true;
         public bool useOcclusionCulling { get; set; } = true;
 
-        public int pixelWidth => targetTexture != null ? targetTexture.width : ScreenWidth;
-        public int pixelHeight => targetTexture != null ? targetTexture.height : ScreenHeight;
+        public int pixelWidth => targetTexture != null ? targetTexture.width : Screen.width;
+        public int pixelHeight => targetTexture != null ? targetTexture.height : Screen.height;
         public float aspect => pixelHeight > 0 ? (float)pixelWidth / pixelHeight : 1f;
 
         static IEnumerable<Camera> Enabled() => Registry.Find<Camera>(false).Where(c => c.enabled);
@@ -107,11 +106,6 @@ namespace UnityEngine
         public static float fogDensity { get; set; } = 0.01f;
         public static FogMode fogMode { get; set; } = FogMode.ExponentialSquared;
         public static Color ambientLight { get; set; } = new Color(0.2f, 0.2f, 0.2f, 1f);
-    }
-
-    public static class QualitySettings
-    {
-        public static int vSyncCount { get; set; } = 1;
     }
 
     /// <summary>Editor drawing of gizmos: nothing is drawn.</summary>
