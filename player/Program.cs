@@ -1,5 +1,16 @@
-// The start: does the host's part (a later issue builds the scene and reads commands).
+// The start: does the host's part. It builds the scene, runs Unity's player loop on the stand-in,
+// reads the user's commands from standard input and prints what the screen shows as text.
+using System;
+
 public static class Program
 {
-    public static int Main(string[] args) => 0;
+    public static int Main(string[] args)
+    {
+        Session.Boot();
+        var session = new Session(Console.Out);
+        string line;
+        while ((line = Console.ReadLine()) != null)
+            if (!session.Execute(line)) break;
+        return 0;
+    }
 }
