@@ -15,9 +15,12 @@ public sealed class Session
     /// <summary>Registers the scene, loads it and runs the first frames, as the engine does at start-up.</summary>
     public static void Boot()
     {
+        // The scripts keep the profile under the user's documents folder, which Unity's runtime takes
+        // to be the home folder; .NET answers "" unless ~/Documents exists.
+        Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Documents"));
         PlayerLoop.RegisterScene(0, "Main", SceneBuilder.Build);
         PlayerLoop.LoadScene(0);
-        PlayerLoop.Run(2);
+        PlayerLoop.Step();
     }
 
     /// <summary>Runs one command; false once the session should end.</summary>

@@ -85,7 +85,7 @@ namespace UnityEngine
                 sb.Append(']');
                 return;
             }
-            WriteObject(sb, value ?? Activator.CreateInstance(type, true), pretty, depth);
+            WriteObject(sb, value ?? New(type), pretty, depth);
         }
 
         // ---- reading ----
@@ -93,7 +93,7 @@ namespace UnityEngine
         public static object FromJson(string json, Type type)
         {
             if (string.IsNullOrWhiteSpace(json)) return null;
-            object obj = Activator.CreateInstance(type, true);
+            object obj = New(type);
             FromJsonOverwrite(json, obj);
             return obj;
         }
@@ -101,6 +101,13 @@ namespace UnityEngine
         {
             using var doc = JsonDocument.Parse(json);
             ReadInto(doc.RootElement, objectToOverwrite);
+        }
+
+        /// <summary>A new value as Unity makes one: by its parameterless constructor, or without one if it has none.</summary>
+        static object New(Type type)
+        {
+            try { return Activator.CreateInstance(type, true); }
+            catch (MissingMethodException) { return RuntimeHelpers.GetUninitializedObject(type); }
         }
 
         static void ReadInto(JsonElement e, object target)
@@ -137,7 +144,7 @@ namespace UnityEngine
                 foreach (var item in items) list.Add(item);
                 return list;
             }
-            object target = existing ?? Activator.CreateInstance(type, true);
+            object target = existing ?? New(type);
             if (v.ValueKind == JsonValueKind.Object) ReadInto(v, target);
             return target;
         }
