@@ -380,6 +380,9 @@ public static partial class SceneBuilder
     {
         a.Breacher = Operator("Breacher", OperatorClass.Breacher, "Marcus", "Vance", 34, new Color(0.55f, 0.35f, 0.3f), "operator_default",
             Mastery(WeaponCategory.SMG, 1.1f, 0.9f, 0.9f, 1.1f), Mastery(WeaponCategory.Shotgun, 1.15f, 0.85f, 0.9f, 1.0f));
+        // A dossier longer than the 120-character summary, so "[ VIEW FULL DOSSIER ]" has something to open.
+        a.Breacher.description = "Door-kicker of the Breacher class. Fifteen years of close-quarters entry work, from "
+            + "ship boardings to highway blockades; first through the door, last out of the vehicle.";
         a.Breacher.hpBonus = 120f;
         a.Breacher.staminaBonus = 110f;
         a.Breacher.walkSpeedBase = 3.1f;
