@@ -463,7 +463,8 @@ public partial class NetworkMenu : NetworkBehaviour
 
         _networkManager.CustomMessagingManager.RegisterNamedMessageHandler("StartMatch", (senderId, payload) =>
         {
-            StartCoroutine(ClientDeploySequence());
+            // The host deploys through DeploySequence; only guests deploy on this message.
+            if (!_networkManager.IsServer) StartCoroutine(ClientDeploySequence());
         });
 
         _networkManager.CustomMessagingManager.RegisterNamedMessageHandler("ReturnLobby", (senderId, payload) =>

@@ -1,9 +1,8 @@
 // Stand-in for Unity Netcode for GameObjects: named messages and the buffers they carry, in host mode
 // in one process (no object or variable replication between processes). FastBufferWriter really
-// writes the values into bytes and FastBufferReader reads them back; a named message a client sends to
-// its own id reaches the local handler at once with a reader over those bytes; a server (the host)
-// sends none to itself; a message to any other client goes to the transport
-// (NetworkManager.DeliverNamedMessage).
+// writes the values into bytes and FastBufferReader reads them back; a named message sent to the local
+// client (to all, or to its own id) reaches the local handler at once with a reader over those bytes;
+// a message to any other client goes to the transport (NetworkManager.DeliverNamedMessage).
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -37,7 +36,7 @@ namespace Unity.Netcode
             foreach (var id in clientIds) m_Manager.DeliverNamedMessage(id, messageName, bytes);
         }
 
-        /// <summary>From the server to every connected client but the host's own.</summary>
+        /// <summary>From the server to every connected client (the host's own client included).</summary>
         public void SendNamedMessageToAll(string messageName, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
         {
             if (!m_Manager.IsServer) { Debug.LogError("[Netcode] Only the server can send a named message to all clients"); return; }

@@ -246,12 +246,10 @@ namespace Unity.Netcode
             => CustomMessagingManager?.Invoke(senderClientId, name, payload);
 
         /// <summary>Sends a named message to a peer: to the local client's own handlers at once, to
-        /// anyone else through the transport. As in Netcode, a server never sends one to itself, so
-        /// a host's message to all reaches only the other clients.</summary>
+        /// anyone else through the transport.</summary>
         internal void DeliverNamedMessage(ulong targetClientId, string name, byte[] payload)
         {
-            if (targetClientId == LocalClientId && IsServer) return;
-            if (targetClientId == LocalClientId && IsConnectedClient)
+            if (targetClientId == LocalClientId && (IsServer || IsConnectedClient))
                 CustomMessagingManager?.Invoke(LocalClientId, name, payload);
             else if (IsListening)
                 NetworkConfig.NetworkTransport?.SendNamed(targetClientId, name, payload);
