@@ -18,7 +18,7 @@ public static class Isolation
     public static void Run(Type type, string method)
     {
         string home = Path.Combine(Path.GetTempPath(), "game-test-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(home);
+        Directory.CreateDirectory(Path.Combine(home, "Documents"));
         Environment.SetEnvironmentVariable("HOME", home);
         Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", Path.Combine(home, "persistent"));
         var context = new FreshContext();
@@ -66,4 +66,22 @@ public sealed class Play
 
     /// <summary>What the last frame showed (the screen command's text).</summary>
     public string Screen => UnityEngine.StandIn.GuiRecord.Describe();
+}
+
+/// <summary>The files the game saves, where the game itself puts them.</summary>
+public static class Saved
+{
+    public static string ProfilePath => PathOf(typeof(EconomyManager));
+    public static string StatisticsPath => PathOf(typeof(PlayerStatsManager));
+
+    public static PlayerProfileData Profile() => UnityEngine.JsonUtility.FromJson<PlayerProfileData>(File.ReadAllText(ProfilePath));
+
+    /// <summary>Writes the profile the game then loads at start, as the game saves it.</summary>
+    public static void ProfileBeforeStart(PlayerProfileData profile)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(ProfilePath));
+        File.WriteAllText(ProfilePath, UnityEngine.JsonUtility.ToJson(profile, true));
+    }
+
+    static string PathOf(Type owner) => (string)owner.GetProperty("SavePath", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
 }

@@ -16,14 +16,14 @@ public class LobbyTests
         ClickCard(play, "TROOPER");
 
         Assert.Contains("CALLSIGN: TROOPER", play.Screen);
-        Assert.Equal(Array.IndexOf(SceneBuilder.Assets.Operators, SceneBuilder.Assets.Trooper), SavedProfile().selectedOperatorIndex);
+        Assert.Equal(Array.IndexOf(SceneBuilder.Assets.Operators, SceneBuilder.Assets.Trooper), Saved.Profile().selectedOperatorIndex);
     }
 
     [Fact] public void EquippingAWeaponSkinSavesIt() => Isolation.Run(typeof(LobbyTests), nameof(EquipWeaponSkin));
     static void EquipWeaponSkin()
     {
         // The pass's tier 2 reward, won earlier.
-        SaveProfileBeforeStart(new PlayerProfileData { unlockedSkins = { "m4_woodland" } });
+        Saved.ProfileBeforeStart(new PlayerProfileData { unlockedSkins = { "m4_woodland" } });
         var play = Play.Start().Do("key Space", "wait 60", "click ARSENAL", "wait 2");
         ClickCard(play, "M4A1 CARBINE");
         play.Do("click CUSTOMIZE WEAPON SKINS", "wait 2");
@@ -34,7 +34,7 @@ public class LobbyTests
         play.Do("click EQUIP CAMOUFLAGE", "wait 2");
 
         Assert.Contains("CURRENTLY FIELD EQUIPPED", play.Screen);
-        Assert.Equal("m4_woodland", SavedProfile().GetEquippedWeaponSkinId("M4A1 Carbine"));
+        Assert.Equal("m4_woodland", Saved.Profile().GetEquippedWeaponSkinId("M4A1 Carbine"));
     }
 
     [Fact] public void RebindingAKeySavesItAndAConflictIsRefused() => Isolation.Run(typeof(LobbyTests), nameof(RebindKey));
@@ -44,13 +44,13 @@ public class LobbyTests
             "click [ R ]", "wait 2", "key T", "wait 2");
 
         Assert.Equal(KeyCode.T, PlayerInputBindings.GetBinding(PlayerInputBindings.CombatAction.Reload));
-        Assert.Equal((int)KeyCode.T, SavedProfile().GetKeyBinding("Reload", 0));
+        Assert.Equal((int)KeyCode.T, Saved.Profile().GetKeyBinding("Reload", 0));
 
         play.Do("click [ X ]", "wait 2", "key T", "wait 2");
 
         Assert.Contains("KEY CONFLICT: 'T' IS ALREADY ASSIGNED TO 'RELOAD SERVICE WEAPON'", play.Screen);
         Assert.Equal(KeyCode.X, PlayerInputBindings.GetBinding(PlayerInputBindings.CombatAction.FireMode));
-        Assert.Equal((int)KeyCode.X, SavedProfile().GetKeyBinding("FireMode", 0));
+        Assert.Equal((int)KeyCode.X, Saved.Profile().GetKeyBinding("FireMode", 0));
     }
 
     [Fact] public void AMutatorToggleAndABiomeChoiceChangeTheRules() => Isolation.Run(typeof(LobbyTests), nameof(Rules));
@@ -75,7 +75,7 @@ public class LobbyTests
     static void Loadout()
     {
         // A profile that has spent most of its money: less than the rifle's $2,125.
-        SaveProfileBeforeStart(new PlayerProfileData { totalMoney = 2000 });
+        Saved.ProfileBeforeStart(new PlayerProfileData { totalMoney = 2000 });
         var play = Play.Start().Do("key Space", "wait 60", "click LOADOUT", "wait 2", "click ASSAULT DIVISION", "wait 2",
             "click ADD TO LOADOUT", "wait 2", "click CONFIRM LOADOUT MANIFEST", "wait 2");
 
@@ -92,7 +92,7 @@ public class LobbyTests
 
         Assert.True(NetworkMenu.IsGameActive);
         Assert.Equal(7000 - cost, EconomyManager.Profile.totalMoney);
-        Assert.Equal(7000 - cost, SavedProfile().totalMoney);
+        Assert.Equal(7000 - cost, Saved.Profile().totalMoney);
         Assert.Same(SceneBuilder.Assets.Rifle, TacticalInventoryUI.LocalInstance.equippedPrimary.data);
     }
 
@@ -100,7 +100,7 @@ public class LobbyTests
     static void BattlePass()
     {
         // A profile that has spent most of its money: less than the pass's $1,500.
-        SaveProfileBeforeStart(new PlayerProfileData { totalMoney = 1000 });
+        Saved.ProfileBeforeStart(new PlayerProfileData { totalMoney = 1000 });
         var play = Play.Start().Do("key Space", "wait 60", "click BATTLEPASS", "wait 2", "click SET AS ACTIVE CONTRACT", "wait 2");
 
         Assert.False(Button("UNLOCK PASS").Enabled);
@@ -109,7 +109,7 @@ public class LobbyTests
         EconomyManager.Instance.AddXPLocal(BattlePassUI.XP_PER_TIER);
         play.Do("click UNLOCK PASS", "wait 2");
 
-        var saved = SavedProfile();
+        var saved = Saved.Profile();
         Assert.Contains("BP_SEASON_1", saved.unlockedBattlePasses);
         Assert.Equal(16000 - 1500, saved.totalMoney);
         Assert.Equal(new[] { "BP1_REWARD_01" }, saved.unlockedRewards);
@@ -128,7 +128,7 @@ public class LobbyTests
         EconomyManager.Instance.AddGoldCoinsLocal(1f);
         play.Do("click LAUNCH REQUISITION", "wait 2");
 
-        var saved = SavedProfile();
+        var saved = Saved.Profile();
         Assert.Equal(0f, saved.goldCoins);
         var won = SceneBuilder.Assets.Banner.lootPool.Where(lot => saved.unlockedSkins.Contains(GachaRoller.GetUnlockKey(lot))).ToList();
         Assert.Single(won);
@@ -144,30 +144,8 @@ public class LobbyTests
 
         Assert.Equal("1", Control("1", "TOTAL COMBAT DEPLOYMENTS").PlainText);
         Assert.Contains("1 drops", play.Screen);
-        var saved = JsonUtility.FromJson<PlayerStatsData>(File.ReadAllText(Path.Combine(Folder, "player_statistics.json")));
+        var saved = JsonUtility.FromJson<PlayerStatsData>(File.ReadAllText(Saved.StatisticsPath));
         Assert.Equal(1, saved.totalDeployments);
-    }
-
-    // ---- the profile file, where the game keeps it ----
-
-    static string Folder
-    {
-        get
-        {
-            // ~/Documents must exist for .NET to name it (the player makes it at start too).
-            Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Documents"));
-            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "GANFE - HIGHWAY");
-        }
-    }
-
-    static PlayerProfileData SavedProfile()
-        => JsonUtility.FromJson<PlayerProfileData>(File.ReadAllText(Path.Combine(Folder, "player_profile.json")));
-
-    /// <summary>Writes the profile the game then loads at start, as the game saves it.</summary>
-    static void SaveProfileBeforeStart(PlayerProfileData profile)
-    {
-        Directory.CreateDirectory(Folder);
-        File.WriteAllText(Path.Combine(Folder, "player_profile.json"), JsonUtility.ToJson(profile, true));
     }
 
     // ---- the screen ----
