@@ -11,6 +11,10 @@ public static partial class SceneBuilder
 {
     static SceneAssets s_Assets;
 
+    /// <summary>The port the scene's UnityTransport hosts and joins at: the player's `--port N`, else the
+    /// PLAYER_PORT environment variable, else the transport's own. The address stays the code's default.</summary>
+    public static string Port;
+
     /// <summary>The project's assets and prefabs (made on first use, and again once destroyed).</summary>
     public static SceneAssets Assets
     {
@@ -48,6 +52,7 @@ public static partial class SceneBuilder
         var transport = nmGo.AddComponent<UnityTransport>();
         networkManager.NetworkConfig.PlayerPrefab = a.PlayerPrefab;
         networkManager.NetworkConfig.NetworkTransport = transport;
+        if (ushort.TryParse(Port ?? System.Environment.GetEnvironmentVariable("PLAYER_PORT"), out ushort port)) transport.ConnectionData.Port = port;
 
         var menu = nmGo.AddComponent<NetworkMenu>();
         menu.menuBackgroundTexture = a.MenuBackground;

@@ -410,6 +410,7 @@ public partial class NetworkMenu : NetworkBehaviour
         yield return null;
 
         _transport.ConnectionData.Address = _ipAddress;
+        if (_networkManager.IsListening) { _networkManager.Shutdown(); _msgSetupDone = false; yield return null; } // the lobby's own host stops first; the next session registers its handlers anew
         if (_networkManager.StartClient())
         {
             _isAttemptingConnection = true;

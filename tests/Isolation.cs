@@ -1,7 +1,10 @@
 // Each test runs the game in a fresh load of its assemblies, so the scripts' static state (instances,
-// flags, caches) and the stand-in's start clean; the profile and settings go to a new home folder.
+// flags, caches) and the stand-in's start clean; the profile and settings go to a new home folder, and
+// the session hosts at a free port (PLAYER_PORT).
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Runtime.Loader;
@@ -21,6 +24,7 @@ public static class Isolation
         Directory.CreateDirectory(home);
         Environment.SetEnvironmentVariable("HOME", home);
         Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", Path.Combine(home, "persistent"));
+        Environment.SetEnvironmentVariable("PLAYER_PORT", FreePort().ToString()); // the session hosts at a port of its own
         var context = new FreshContext();
         try
         {
@@ -29,6 +33,16 @@ public static class Isolation
         }
         catch (TargetInvocationException ex) { ExceptionDispatchInfo.Capture(ex.InnerException).Throw(); }
         finally { context.Unload(); }
+    }
+
+    /// <summary>A port no one listens at now (the system gives one for port 0).</summary>
+    public static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
     }
 
     sealed class FreshContext : AssemblyLoadContext

@@ -1,8 +1,9 @@
-// Stand-in for Unity Netcode for GameObjects: named messages and the buffers they carry, in host mode
-// in one process (no object or variable replication between processes). FastBufferWriter really
+// Stand-in for Unity Netcode for GameObjects: named messages and the buffers they carry (named messages
+// cross between processes through the transport; objects and variables do not). FastBufferWriter really
 // writes the values into bytes and FastBufferReader reads them back; a named message sent to the local
 // client (to all, or to its own id) reaches the local handler at once with a reader over those bytes;
-// a message to any other client goes to the transport (NetworkManager.DeliverNamedMessage).
+// a message to any other peer goes to the transport (NetworkManager.DeliverNamedMessage), which hands it
+// to the other process's handlers.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;

@@ -1,5 +1,5 @@
-// Stand-in for Unity Netcode for GameObjects: its place in the player loop. This stand-in runs host
-// mode in one process (no object or variable replication between processes). Once a frame the
+// Stand-in for Unity Netcode for GameObjects: its place in the player loop (only the connection and
+// named messages cross between processes, not objects or variables). Once a frame the
 // NetworkManager ends a pending shutdown and lets its transport work; Reset leaves no NetworkManager
 // singleton, no spawned object and no message handler.
 using Unity.Netcode;

@@ -1,9 +1,12 @@
 // Stand-in for Unity Netcode for GameObjects (package com.unity.netcode.gameobjects): the NetworkManager.
-// It runs host mode in one process: StartHost makes the local client 0 both server and client, spawns
-// the scene's NetworkObjects and the player prefab as client 0's player object, and named messages to
-// the local client reach its handlers. Object and variable replication between processes is not done.
-// The connection side (client ids, connected/disconnected callbacks, named-message delivery) is kept
-// in one place below ("Connections") so that a transport can feed it from another process.
+// StartHost makes the local client 0 both server and client and spawns the scene's NetworkObjects and
+// the player prefab as client 0's player object; named messages to the local client reach its handlers.
+// Between processes (through the transport, UnityTransport) only the connection and named messages
+// cross: a client gets its id from the host, both sides raise the connected and disconnected callbacks,
+// the host spawns the new client's player object on its side, and named messages reach the other side's
+// handlers with their bytes. Objects, network variables and RPCs are not replicated: a client, once
+// accepted, spawns the scene's NetworkObjects and its own player object locally and sees no other
+// player's. The connection side is kept in one place below ("Connections"), which the transport feeds.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -115,7 +118,8 @@ namespace Unity.Netcode
         }
 
         /// <summary>Stops the session: everything spawned is despawned (objects not placed in the scene
-        /// are destroyed), clients are dropped; ShutdownInProgress stays true until the network tick.</summary>
+        /// are destroyed), remote clients are dropped (the server hears of each), the local client raises
+        /// no disconnected callback of its own; ShutdownInProgress stays true until the network tick.</summary>
         public void Shutdown(bool discardMessageQueue = false)
         {
             if (!IsServer && !IsClient) return;
@@ -126,7 +130,6 @@ namespace Unity.Netcode
         void ShutdownNow()
         {
             bool wasServer = IsServer;
-            bool localConnected = IsConnectedClient;
             ulong localId = LocalClientId;
             if (wasServer)
                 foreach (var id in m_ClientIds.Where(id => id != localId).ToArray()) HandleRemoteClientDisconnected(id);
@@ -134,7 +137,6 @@ namespace Unity.Netcode
                 if (no != null && no.IsSpawned) DespawnObject(no, !no.m_IsSceneObject);
             SpawnManager.Clear();
             NetworkConfig.NetworkTransport?.ShutdownSide();
-            if (localConnected) RaiseDisconnected(localId);
             m_Clients.Clear();
             m_ClientList.Clear();
             m_ClientIds.Clear();
@@ -206,15 +208,16 @@ namespace Unity.Netcode
         void RaiseConnected(ulong clientId) { var cb = OnClientConnectedCallback; if (cb != null) PlayerLoopGuard(() => cb(clientId)); }
         void RaiseDisconnected(ulong clientId) { var cb = OnClientDisconnectCallback; if (cb != null) PlayerLoopGuard(() => cb(clientId)); }
 
-        /// <summary>Server side: a remote client has connected. Gives it the next id, spawns its player
-        /// object and raises the connected callback; returns the id for the transport to send back.</summary>
-        internal ulong HandleRemoteClientConnected()
+        /// <summary>Server side: a remote client has connected. Gives it the next id (handed to the
+        /// transport at once, to send back before anything else), spawns its player object and raises
+        /// the connected callback.</summary>
+        internal void HandleRemoteClientConnected(Action<ulong> accepted)
         {
             ulong id = m_NextRemoteClientId++;
             AddClient(new NetworkClient { ClientId = id });
+            accepted(id);
             SpawnPlayerFor(id);
             RaiseConnected(id);
-            return id;
         }
 
         /// <summary>Server side: a remote client has gone; its player and owned objects are destroyed.</summary>
@@ -229,17 +232,28 @@ namespace Unity.Netcode
             RaiseDisconnected(clientId);
         }
 
-        /// <summary>Client side: the server has accepted this client under the given id.</summary>
+        /// <summary>Client side: the server has accepted this client under the given id. As Netcode does
+        /// on a connecting client, the scene's NetworkObjects and this client's own player object are
+        /// spawned before the connected callback; here they are made locally (nothing is replicated, so
+        /// the other players' objects and whatever the server spawns later do not appear).</summary>
         internal void HandleConnectedToServer(ulong localClientId)
         {
             m_LocalClient.ClientId = localClientId;
             IsConnectedClient = true;
             AddClient(m_LocalClient);
+            SpawnSceneObjects();
+            SpawnPlayerFor(localClientId);
             RaiseConnected(localClientId);
         }
 
-        /// <summary>Client side: the connection to the server is lost; the session ends.</summary>
-        internal void HandleDisconnectedFromServer() => Shutdown();
+        /// <summary>Client side: the connection to the server is lost: the disconnected callback is raised
+        /// for this client (a session stopped by its own Shutdown raises none for the local client), then
+        /// the session ends.</summary>
+        internal void HandleDisconnectedFromServer()
+        {
+            RaiseDisconnected(LocalClientId);
+            Shutdown();
+        }
 
         /// <summary>A named message has arrived from another peer.</summary>
         internal void HandleNamedMessage(ulong senderClientId, string name, byte[] payload)

@@ -1,8 +1,8 @@
-// Stand-in for Unity Netcode for GameObjects: NetworkObject and NetworkBehaviour, in host mode in one
-// process (no replication between processes). Spawn gives the object an id (from 1), registers it with
-// the NetworkManager and calls OnNetworkSpawn on the NetworkBehaviours it carries (on itself and its
-// children, up to a nested NetworkObject); Despawn calls OnNetworkDespawn and destroys it; destroying
-// a spawned object despawns it first.
+// Stand-in for Unity Netcode for GameObjects: NetworkObject and NetworkBehaviour, not replicated
+// between processes (each process spawns its own; only the connection and named messages cross). Spawn
+// gives the object an id (from 1), registers it with the NetworkManager and calls OnNetworkSpawn on the
+// NetworkBehaviours it carries (on itself and its children, up to a nested NetworkObject); Despawn
+// calls OnNetworkDespawn and destroys it; destroying a spawned object despawns it first.
 using System;
 using System.Collections.Generic;
 using UnityEngine;

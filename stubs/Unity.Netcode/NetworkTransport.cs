@@ -1,9 +1,9 @@
-// Stand-in for Unity Netcode for GameObjects: the transport base class. This stand-in runs host mode
-// in one process (no object or variable replication between processes). A transport is what carries a
-// session to other processes: the NetworkManager asks it to start, to send a named message to a remote
-// client, to poll once a frame and to stop; it reports what happens through the NetworkManager's
-// connection methods (HandleRemoteClientConnected, HandleConnectedToServer,
-// HandleRemoteClientDisconnected, HandleDisconnectedFromServer, HandleNamedMessage).
+// Stand-in for Unity Netcode for GameObjects: the transport base class. A transport carries the
+// connection and named messages to other processes (objects, network variables and RPCs do not cross):
+// the NetworkManager asks it to start, to send a named message to a remote client, to poll once a frame
+// and to stop; it reports what happens through the NetworkManager's connection methods
+// (HandleRemoteClientConnected, HandleConnectedToServer, HandleRemoteClientDisconnected,
+// HandleDisconnectedFromServer, HandleNamedMessage).
 using UnityEngine;
 
 namespace Unity.Netcode

@@ -1,6 +1,7 @@
-// Stand-in for Unity Netcode for GameObjects: NetworkVariable, in host mode in one process (no
-// replication between processes). It holds its value in a plain field (so Instantiate copies it) and
-// raises OnValueChanged(previous, current) when a different value is set; the permissions are kept.
+// Stand-in for Unity Netcode for GameObjects: NetworkVariable, not replicated between processes (only
+// the connection and named messages cross). It holds its value in a plain field (so Instantiate copies
+// it) and raises OnValueChanged(previous, current) when a different value is set; the permissions are
+// kept.
 using System;
 using System.Collections.Generic;
 

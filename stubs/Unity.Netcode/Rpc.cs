@@ -1,7 +1,7 @@
 // Stand-in for Unity Netcode for GameObjects: the RPC attributes and parameter types. In this stand-in
-// (host mode in one process, no replication between processes) an RPC is a plain method call that
-// runs where it is called; the attributes only mark methods, and the sender an RPC sees is the local
-// client.
+// RPCs do not cross between processes (only the connection and named messages do): an RPC is a plain
+// method call that runs where it is called; the attributes only mark methods, and the sender an RPC
+// sees is the local client.
 using System;
 using System.Collections.Generic;
 
