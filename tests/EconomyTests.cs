@@ -1,0 +1,65 @@
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+/// <summary>Economy and progression (job 25): money, XP, level-ups, prestige, gold, the saved profile.</summary>
+public class EconomyTests
+{
+    [Fact] public void XpPastALevelPaysTheLevelUpRewardIntoTheSavedProfile() => Isolation.Run(typeof(EconomyTests), nameof(LevelUp));
+    static void LevelUp()
+    {
+        var play = Field.Deploy();
+        var profile = EconomyManager.Profile;
+        profile.currentXP = EconomyManager.FIXED_XP_PER_LEVEL - 5; // most of level 1 already earned
+        int money = profile.totalMoney;
+
+        int sale = SellFirstAmmoBox(play); // selling pays money and 10 XP
+
+        Assert.Equal(2, profile.currentLevel);
+        Assert.Equal(5, profile.currentXP);
+        Assert.Equal(money + sale + 5000, profile.totalMoney);
+        Assert.Equal(0.1f, profile.goldCoins, 3);
+        var saved = SavedProfile();
+        Assert.Equal(2, saved.currentLevel);
+        Assert.Equal(5, saved.currentXP);
+        Assert.Equal(profile.totalMoney, saved.totalMoney);
+        Assert.Equal(0.1f, saved.goldCoins, 3);
+    }
+
+    [Fact] public void TheLastLevelUpPrestigesAndStartsAgainAtLevelOne() => Isolation.Run(typeof(EconomyTests), nameof(Prestige));
+    static void Prestige()
+    {
+        var play = Field.Deploy();
+        var profile = EconomyManager.Profile;
+        profile.currentLevel = EconomyManager.MAX_LEVEL - 1; // a long career behind
+        profile.currentXP = EconomyManager.FIXED_XP_PER_LEVEL - 5;
+        int money = profile.totalMoney;
+
+        int sale = SellFirstAmmoBox(play);
+
+        Assert.Equal(1, profile.currentLevel);
+        Assert.Equal(1, profile.prestige);
+        Assert.Equal(money + sale + 15000 + 100000, profile.totalMoney);
+        Assert.Equal(5.3f, profile.goldCoins, 3);
+        Assert.Equal(1, SavedProfile().prestige);
+    }
+
+    static int SellFirstAmmoBox(Play play)
+    {
+        var box = Field.Inv.backpackItems.First(i => i.data.type == ItemType.AmmoBox);
+        play.Do("key Tab");
+        play.Do(Field.MouseAt(Field.RuckIcon(box.data.itemName)), "down 1", "up 1");
+        string sell = UnityEngine.StandIn.GuiRecord.LastFrame.First(g => g.Kind == "Button" && g.Text.StartsWith("• SELL")).Text;
+        play.Do("click " + sell);
+        Assert.DoesNotContain(box, Field.Inv.backpackItems);
+        return int.Parse(sell.Substring(sell.IndexOf('$') + 1).TrimEnd(')').Replace(",", ""));
+    }
+
+    static PlayerProfileData SavedProfile()
+    {
+        string home = System.Environment.GetEnvironmentVariable("HOME");
+        string file = Directory.GetFiles(Path.Combine(home, "Documents"), "player_profile.json", SearchOption.AllDirectories).Single();
+        return JsonUtility.FromJson<PlayerProfileData>(File.ReadAllText(file));
+    }
+}
