@@ -12,12 +12,14 @@ static class Field
     /// <summary>Title, lobby, deploy; then a quiet highway and a starter kit with a magazine-fed primary.</summary>
     public static Play Deploy()
     {
-        var play = Play.Start().Do("key Space", "wait 60", "click DEPLOY SQUAD", "wait 60");
+        var play = Play.Start().Do("key Space", "wait 60", "click DEPLOY SQUAD");
         // Enemies open fire ~3 s after deploy; take them off the highway before then, so nothing hurts the
         // player during the test.
-        Assert.NotEmpty(UnityEngine.Object.FindObjectsByType<EnemyAI>(FindObjectsSortMode.None));
-        foreach (var enemy in UnityEngine.Object.FindObjectsByType<EnemyAI>(FindObjectsSortMode.None)) UnityEngine.Object.Destroy(enemy.gameObject);
-        play.Do("wait 140");
+        foreach (int frames in new[] { 60, 140 })
+        {
+            play.Do("wait " + frames);
+            foreach (var enemy in UnityEngine.Object.FindObjectsByType<EnemyAI>(FindObjectsSortMode.None)) UnityEngine.Object.Destroy(enemy.gameObject);
+        }
         // The starter kit is drawn from the clock-seeded session: draw it again from fixed seeds until it
         // holds a magazine-fed primary with a spare magazine in the ruck.
         var inv = TacticalInventoryUI.LocalInstance;
@@ -48,7 +50,7 @@ static class Field
 
     /// <summary>An item's icon in the main ruck compartment (between its header and the loadout's).</summary>
     public static Rect RuckIcon(string itemName) =>
-        Drawn("Icon_" + itemName, Drawn("// MAIN RUCK COMPARTMENT [ 10x5 CELLS ]").y, Drawn("// OPERATIVE LOADOUT & RIG").y);
+        Drawn("Icon_" + itemName, GuiRecord.LastFrame.First(g => g.Text.StartsWith("// MAIN RUCK COMPARTMENT")).Rect.y, Drawn("// OPERATIVE LOADOUT & RIG").y);
 
     /// <summary>The primary weapon slot (its header sits at the slot's top).</summary>
     public static Rect PrimarySlot() { var h = Drawn("PRIMARY WEAPON 1"); return new Rect(h.x, h.y, h.width, 100f); }
@@ -128,22 +130,24 @@ public class InventoryTests
         Assert.Equal(charges, Field.InRuck(name).currentAmmo);
     }
 
-    [Fact] public void AMagazineFedWeaponPickedUpComesWithItsDefaultMagazineLoaded() => Isolation.Run(typeof(InventoryTests), nameof(WeaponComesWithMagazine));
+    [Fact] public void AMagazineFedWeaponPickedUpComesWithItsDefaultMagazineHoldingItsRounds() => Isolation.Run(typeof(InventoryTests), nameof(WeaponComesWithMagazine));
     static void WeaponComesWithMagazine()
     {
         var play = Field.Deploy();
         var rifle = (WeaponData)SceneBuilder.Assets.FindItem("M4A1 Carbine");
-        // A rifle lying on the highway in front of the player, as world loot leaves it.
+        // A rifle with a part-loaded magazine in front of the player, as a searched crate spills one
+        // (LootContainer.SpawnDrop).
         var player = PlayerController.LocalInstance.transform;
         var drop = UnityEngine.Object.Instantiate(rifle.dropPrefab, player.position + player.forward * 1.2f + Vector3.up * 0.3f, Quaternion.identity);
         drop.GetComponent<NetworkObject>().Spawn();
+        drop.GetComponent<PickupItem>().Setup(1, false, 23, "", "weapon_default", true);
 
         play.Do("wait 60", "look 0 -30", "wait 2", "key F", "wait 2");
 
         var taken = Field.Inv.equippedSecondary;
         Assert.Same(rifle, taken.data);
         Assert.Same(rifle.defaultMagazine, taken.attachedMagazine.data);
-        Assert.Equal(rifle.defaultMagazine.maxCapacity, taken.attachedMagazine.currentAmmo);
+        Assert.Equal(23, taken.attachedMagazine.currentAmmo);
         Assert.NotSame(taken.attachedMagazine, Field.Inv.equippedPrimary.attachedMagazine);
     }
 }
