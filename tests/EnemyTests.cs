@@ -1,0 +1,226 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.AI;
+using Object = UnityEngine.Object;
+using Xunit;
+
+/// <summary>Enemies and loot, as the player meets them on the highway (jobs 17 and 20).</summary>
+public class EnemyTests
+{
+    [Fact] public void ASeatedEnemyThatSeesThePlayerLeavesItsCarAndComesForIt() => Isolation.Run(typeof(EnemyTests), nameof(SeatedEnemyLeavesCar));
+    static void SeatedEnemyLeavesCar()
+    {
+        var play = Deploy();
+        Transform player = PlayerController.LocalInstance.transform;
+        // A breacher, the role that rushes the player once out of its car.
+        var breacher = NearestSeated(e => e.specialistRole.Value == EnemyAI.CombatRole.Breacher_Rusher);
+        var crew = CrewOf(CarOf(breacher));
+        KeepOnly(crew.ToArray());
+        // Its car stands 12 m ahead on the player's lane, as the player meets cars walking up the highway.
+        MoveCar(crew, new Vector3(player.position.x, 0f, player.position.z + 12f));
+        float seated = Flat(breacher.transform.position - player.position);
+
+        float nearest = seated;
+        bool left = false;
+        for (int i = 0; i < 30; i++)
+        {
+            play.Do("wait 10");
+            left |= breacher.currentAction.Value == EnemyAI.ActionState.Combat || breacher.currentAction.Value == EnemyAI.ActionState.Traversing;
+            nearest = Mathf.Min(nearest, Flat(breacher.transform.position - player.position));
+            // Out of the car it runs on the road, not at the height of the car's doors.
+            if (breacher.currentAction.Value == EnemyAI.ActionState.Combat) Assert.InRange(breacher.transform.position.y, -0.05f, 0.05f);
+        }
+
+        Assert.True(left);
+        Assert.True(nearest < seated - 5f, $"{seated} -> {nearest}");
+    }
+
+    [Fact] public void AnEnemyThatSeesThePlayerFiresAtIt() => Isolation.Run(typeof(EnemyTests), nameof(EnemyFires));
+    static void EnemyFires()
+    {
+        var play = Deploy();
+        Transform player = PlayerController.LocalInstance.transform;
+        var enemy = NearestSeated(e => e.archetype.Value != EnemyAI.AIState.Peaceful && e.archetype.Value != EnemyAI.AIState.Kamikaze);
+        KeepOnly(enemy);
+        // The enemy stands on the road 5 m ahead of the player.
+        Place(enemy, player.position + player.forward * 5f);
+
+        // Its bullets (those fired before are still in the air), seen as they fly at the player.
+        var earlier = Object.FindObjectsByType<PhysicalBullet>(FindObjectsSortMode.None).ToList();
+        int shots = 0;
+        for (int frame = 0; frame < 300 && shots == 0; frame++)
+        {
+            play.Do("wait 1");
+            shots += Object.FindObjectsByType<PhysicalBullet>(FindObjectsSortMode.None)
+                .Count(b => !earlier.Contains(b) && Vector3.Angle(b.transform.forward, player.position + Vector3.up - b.transform.position) < 25f);
+        }
+
+        Assert.Contains(enemy.currentAction.Value, new[] { EnemyAI.ActionState.Combat, EnemyAI.ActionState.Traversing });
+        Assert.True(shots > 0);
+    }
+
+    [Fact] public void AnEnemyKilledByThePlayerPaysAndLeavesACorpseToLoot() => Isolation.Run(typeof(EnemyTests), nameof(KillAndLoot));
+    static void KillAndLoot()
+    {
+        var play = Deploy();
+        Transform player = PlayerController.LocalInstance.transform;
+        var enemy = NearestSeated(e => e.archetype.Value != EnemyAI.AIState.Peaceful && e.archetype.Value != EnemyAI.AIState.Kamikaze);
+        KeepOnly(enemy);
+        Vector3 spot = player.position + player.forward * 3f;
+        play.Do("hold Mouse1", "wait 5");
+        AimAt(play, spot + Vector3.up);
+        // A wounded enemy (the fight has left it 1 HP) steps in front of the player's sights.
+        enemy.health.Value = 1f;
+        Place(enemy, spot);
+        int money = EconomyManager.Profile.totalMoney;
+        int xp = EconomyManager.Profile.currentXP, level = EconomyManager.Profile.currentLevel;
+        int kills = PlayerStatsManager.Data.totalEnemiesKilled;
+
+        for (int shot = 0; shot < 4 && enemy.currentAction.Value != EnemyAI.ActionState.Dead; shot++)
+        {
+            if (shot > 0) AimAt(play, enemy.transform.position + Vector3.up);
+            play.Do("key Mouse0", "wait 30");
+        }
+        play.Do("release Mouse1");
+
+        Assert.Equal(EnemyAI.ActionState.Dead, enemy.currentAction.Value);
+        Assert.InRange(EconomyManager.Profile.totalMoney - money, 65, 239);
+        Assert.True(EconomyManager.Profile.currentXP > xp || EconomyManager.Profile.currentLevel > level);
+        Assert.Equal(kills + 1, PlayerStatsManager.Data.totalEnemiesKilled);
+
+        var corpse = enemy.GetComponent<LootContainer>();
+        var loot = corpse.storedItems.Select(i => i.itemName).ToList();
+        Assert.NotEmpty(loot);
+        WalkTo(play, enemy.transform.position, 1.4f);
+        AimAt(play, enemy.transform.position + Vector3.up * 0.3f);
+        Assert.Contains("SEARCH CORPSE", play.Screen);
+
+        play.Do("key F", "wait 2");
+        Assert.Contains("// CONTAINER: CORPSE", play.Screen);
+        var inv = player.GetComponent<TacticalInventoryUI>();
+
+        play.Do("click TAKE ALL", "wait 2");
+
+        var carried = Names(inv);
+        foreach (var name in loot) Assert.True(carried.Remove(name), name + " taken");
+        Assert.True(enemy.isCorpseLooted.Value);
+        Assert.False(corpse.isSearchable.Value);
+    }
+
+    [Fact] public void ACivilianRescuedWithZipTiesPaysTheSquadAndUsesATie() => Isolation.Run(typeof(EnemyTests), nameof(RescueCivilian));
+    static void RescueCivilian()
+    {
+        var play = Deploy();
+        Transform player = PlayerController.LocalInstance.transform;
+        var inv = player.GetComponent<TacticalInventoryUI>();
+        // A civilian in a sedan, whose head shows above the roof.
+        var crew = CrewOf(CarOf(NearestSeated(e => e.archetype.Value == EnemyAI.AIState.Peaceful && CarOf(e).name.StartsWith("Car_Sedan"))));
+        KeepOnly(crew.ToArray());
+        // The player carries zip ties (the shop sells them) and stands by the civilian's car.
+        inv.GrantDirectItem("Zip Ties", 5, true, -1, "", "weapon_default", false);
+        MoveCar(crew, new Vector3(player.position.x + 2f, 0f, player.position.z + 1f));
+        play.Do("wait 2");
+        var civilian = crew.OrderBy(e => Flat(e.transform.position - player.position)).First();
+        int money = EconomyManager.Profile.totalMoney;
+        int rescued = PlayerStatsManager.Data.totalCiviliansRescued;
+
+        AimAt(play, civilian.transform.position + Vector3.up * 1.9f);
+        Assert.Contains("RESCUE CIVILIAN", play.Screen);
+        play.Do("key F", "wait 2");
+
+        Assert.InRange(EconomyManager.Profile.totalMoney - money, 60, 80);
+        Assert.Equal(rescued + 1, PlayerStatsManager.Data.totalCiviliansRescued);
+        Assert.Equal(4, inv.backpackItems.Single(i => i.data.itemName == "Zip Ties").currentAmmo);
+        Assert.True(civilian.transform.position.y < -100f);
+    }
+
+    // ---------------------------------------------------------------- the player's moves
+
+    static Play Deploy() => Play.Start().Do("key Space", "wait 60", "click DEPLOY SQUAD", "wait 200");
+
+    /// <summary>Turns the mouse until the camera looks at the point, as the user aims.</summary>
+    static void AimAt(Play play, Vector3 point)
+    {
+        var combat = PlayerController.LocalInstance.GetComponent<PlayerCombat>();
+        for (int i = 0; i < 3; i++)
+        {
+            Transform cam = PlayerController.LocalCamera.transform;
+            Vector3 to = point - cam.position;
+            float yaw = Mathf.DeltaAngle(cam.eulerAngles.y, Mathf.Atan2(to.x, to.z) * Mathf.Rad2Deg);
+            float pitch = Mathf.Asin(Mathf.Clamp(to.normalized.y, -1f, 1f)) * Mathf.Rad2Deg - Mathf.Asin(Mathf.Clamp(cam.forward.y, -1f, 1f)) * Mathf.Rad2Deg;
+            float sens = EconomyManager.Profile.mouseSens * (combat.isReady ? 0.85f : 1f);
+            play.Do(FormattableString.Invariant($"look {yaw / sens} {pitch / sens}"), "wait 1");
+        }
+    }
+
+    /// <summary>Walks (W) towards the point until it is within the distance.</summary>
+    static void WalkTo(Play play, Vector3 point, float distance)
+    {
+        Transform player = PlayerController.LocalInstance.transform;
+        AimAt(play, new Vector3(point.x, PlayerController.LocalCamera.transform.position.y, point.z));
+        play.Do("hold W");
+        for (int i = 0; i < 600 && Flat(point - player.position) > distance; i++) play.Do("wait 1");
+        play.Do("release W", "wait 10");
+    }
+
+    // ---------------------------------------------------------------- the arranged highway
+
+    static List<EnemyAI> Active() => Object.FindObjectsByType<EnemyAI>(FindObjectsSortMode.None)
+        .Where(e => e.transform.position.y > -100f && e.currentAction.Value != EnemyAI.ActionState.Dead).ToList();
+
+    static float Flat(Vector3 v) => new Vector2(v.x, v.z).magnitude;
+
+    static EnemyAI NearestSeated(Func<EnemyAI, bool> which)
+    {
+        Vector3 p = PlayerController.LocalInstance.transform.position;
+        return Active().Where(e => e.currentAction.Value == EnemyAI.ActionState.Seated && which(e)).OrderBy(e => Flat(e.transform.position - p)).First();
+    }
+
+    static CarSeats CarOf(EnemyAI seated) => Object.FindObjectsByType<CarSeats>(FindObjectsSortMode.None)
+        .OrderBy(c => Flat(c.transform.position - seated.transform.position)).First();
+
+    static List<EnemyAI> CrewOf(CarSeats car) => Active()
+        .Where(e => e.currentAction.Value == EnemyAI.ActionState.Seated && Flat(e.transform.position - car.transform.position) < 2.5f).ToList();
+
+    /// <summary>
+    /// Sends every other enemy back to the pool as the highway does when it recycles a stretch, so
+    /// the test meets only the ones it keeps.
+    /// </summary>
+    static void KeepOnly(params EnemyAI[] keep)
+    {
+        foreach (var e in Active())
+        {
+            if (keep.Contains(e)) continue;
+            e.GetComponent<NavMeshAgent>().enabled = false;
+            e.transform.position = new Vector3(0f, -1000f, 0f);
+            e.OnReturnToPool();
+        }
+    }
+
+    /// <summary>Moves a car and its seated crew together, as the highway places a car.</summary>
+    static void MoveCar(List<EnemyAI> crew, Vector3 to)
+    {
+        CarSeats car = CarOf(crew[0]);
+        Vector3 shift = to - new Vector3(car.transform.position.x, 0f, car.transform.position.z);
+        car.transform.position += shift;
+        foreach (var e in crew) { e.transform.position += shift; e.netPosition.Value = e.transform.position; }
+        Physics.SyncTransforms();
+    }
+
+    static void Place(EnemyAI enemy, Vector3 at)
+    {
+        enemy.transform.position = at;
+        enemy.netPosition.Value = at;
+        Physics.SyncTransforms();
+    }
+
+    static List<string> Names(TacticalInventoryUI inv)
+    {
+        var names = inv.backpackItems.Select(i => i.data.itemName).ToList();
+        foreach (var w in new[] { inv.equippedPrimary, inv.equippedSecondary, inv.equippedPistol, inv.equippedHelmet, inv.equippedVest, inv.equippedTactical })
+            if (w != null && w.data != null) names.Add(w.data.itemName);
+        return names;
+    }
+}
