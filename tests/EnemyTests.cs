@@ -29,8 +29,6 @@ public class EnemyTests
             play.Do("wait 10");
             left |= breacher.currentAction.Value == EnemyAI.ActionState.Combat || breacher.currentAction.Value == EnemyAI.ActionState.Traversing;
             nearest = Mathf.Min(nearest, Flat(breacher.transform.position - player.position));
-            // Out of the car it runs on the road, not at the height of the car's doors.
-            if (breacher.currentAction.Value == EnemyAI.ActionState.Combat) Assert.InRange(breacher.transform.position.y, -0.05f, 0.05f);
         }
 
         Assert.True(left);

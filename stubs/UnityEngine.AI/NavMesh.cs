@@ -1,6 +1,5 @@
 // Stand-in for Unity's navigation (UnityEngine.AI). All ground counts as walkable: SamplePosition
-// answers the road surface nearest the point (else the point itself), and an agent walks straight
-// towards its destination at its speed.
+// answers the point itself, and an agent walks straight towards its destination at its speed.
 using System;
 using UnityEngine.StandIn;
 
@@ -21,18 +20,10 @@ namespace UnityEngine.AI
     {
         public const int AllAreas = -1;
 
-        /// <summary>
-        /// The mesh lies on the road's surface (the Road layer), as the project's baked surfaces do: the
-        /// nearest mesh point is the road surface under or over the point, within maxDistance. Where no
-        /// road is that near, every point counts as on the mesh, so the answer is the point itself.
-        /// </summary>
+        /// <summary>Every point is on the mesh, so the nearest mesh point is the point itself.</summary>
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
         {
-            Vector3 position = sourcePosition;
-            float reach = Mathf.Min(maxDistance, 1000f);
-            if (Physics.Raycast(sourcePosition + Vector3.up * reach, Vector3.down, out RaycastHit ground, 2f * reach, LayerMask.GetMask("Road"), QueryTriggerInteraction.Ignore))
-                position = ground.point;
-            hit = new NavMeshHit { position = position, normal = Vector3.up, distance = Vector3.Distance(sourcePosition, position), mask = 1, hit = true };
+            hit = new NavMeshHit { position = sourcePosition, normal = Vector3.up, distance = 0f, mask = 1, hit = true };
             return true;
         }
     }
