@@ -265,6 +265,7 @@ public static partial class SceneBuilder
         a.Shotgun.isShotgun = true;
         a.Shotgun.pelletsCount = 8;
         a.Shotgun.noMagazineRequired = true;
+        a.Shotgun.caliber = AmmoCaliber.Shell_12Gauge; // reload takes loose shells of the weapon's own caliber
         a.Shotgun.insertRoundDuration = 0.5f;
         a.Shotgun.maxCapacity = 6;
         a.Shotgun.ammoBoxTemplate = a.Ammo12Ga;

@@ -72,7 +72,7 @@ public class MatchDebriefManager : MonoBehaviour
     [Tooltip("Sector distance (m) the squad must reach for the debrief rewards.")]
     public float minQualifyingDistance = 200f;
     [Tooltip("Money paid per award star.")]
-    public int starBonus = 1000;
+    public int starBonus = 5000;
     [Tooltip("Money paid to the match MVP on top of the stars.")]
     public int mvpBonus = 10000;
     [Tooltip("Seconds the server waits for missing reports before it sends the squad list.")]

@@ -846,7 +846,8 @@ public class PlayerCombat : NetworkBehaviour
         }
 
         Ray ray = new Ray(_cam.transform.position, _cam.transform.forward);
-        if (Physics.Raycast(ray, out RaycastHit hit, 3.5f, _combatIgnoreMask))
+        // Teammates stand on the Player layer that the combat mask leaves out, so it is added back here
+        if (Physics.Raycast(ray, out RaycastHit hit, 3.5f, _combatIgnoreMask | (1 << LayerMask.NameToLayer("Player"))))
         {
             PlayerCombat target = hit.collider.GetComponentInParent<PlayerCombat>();
             if (target != null && target.isDowned.Value && target != this)

@@ -1,6 +1,6 @@
 // Stand-in for Unity: audio sources and the listener. Nothing is heard; a source keeps what is set on
 // it and counts as playing after Play or PlayOneShot until the clip's length has passed at its pitch
-// (a looping clip plays on until Stop).
+// (a looping clip plays on until Stop); AudioRecord tells the host which clips a source is sounding.
 using System;
 using System.Collections.Generic;
 using UnityEngine.Audio;
@@ -15,6 +15,7 @@ namespace UnityEngine
         [NonSerialized] bool m_Playing, m_Paused;
         [NonSerialized] float m_Time;
         [NonSerialized] readonly List<float> m_OneShots = new List<float>();
+        [NonSerialized] readonly List<AudioClip> m_OneShotClips = new List<AudioClip>();
 
         public AudioClip clip { get; set; }
         public float volume { get; set; } = 1f;
@@ -42,7 +43,7 @@ namespace UnityEngine
             m_Playing = true;
             m_Paused = false;
         }
-        public void Stop() { m_Playing = false; m_Paused = false; m_Time = 0f; m_OneShots.Clear(); }
+        public void Stop() { m_Playing = false; m_Paused = false; m_Time = 0f; m_OneShots.Clear(); m_OneShotClips.Clear(); }
         public void Pause() { if (m_Playing) { m_Playing = false; m_Paused = true; } }
         public void UnPause() { if (m_Paused) { m_Playing = true; m_Paused = false; } }
         public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
@@ -50,6 +51,7 @@ namespace UnityEngine
         {
             if (clip == null) return;
             m_OneShots.Add(clip.length);
+            m_OneShotClips.Add(clip);
         }
 
         /// <summary>Plays a clip at a point from a temporary object that is destroyed when the clip ends.</summary>
@@ -68,7 +70,7 @@ namespace UnityEngine
         }
 
         void OnEnable() { if (playOnAwake && clip != null) Play(); }
-        void OnDisable() { m_Playing = false; m_Paused = false; m_OneShots.Clear(); }
+        void OnDisable() { m_Playing = false; m_Paused = false; m_OneShots.Clear(); m_OneShotClips.Clear(); }
 
         void IEngineTick.EngineUpdate()
         {
@@ -76,7 +78,7 @@ namespace UnityEngine
             for (int i = m_OneShots.Count - 1; i >= 0; i--)
             {
                 m_OneShots[i] -= step;
-                if (m_OneShots[i] <= 0f) m_OneShots.RemoveAt(i);
+                if (m_OneShots[i] <= 0f) { m_OneShots.RemoveAt(i); m_OneShotClips.RemoveAt(i); }
             }
             if (!m_Playing) return;
             if (clip == null) { m_Playing = false; return; }
@@ -85,8 +87,25 @@ namespace UnityEngine
             if (loop && clip.length > 0f) m_Time %= clip.length;
             else { m_Playing = false; m_Time = 0f; }
         }
+
+        /// <summary>The clips sounding now: the played clip and the one-shots not yet over.</summary>
+        internal List<AudioClip> SoundingClips()
+        {
+            var clips = new List<AudioClip>(m_OneShotClips);
+            if (m_Playing && clip != null) clips.Insert(0, clip);
+            return clips;
+        }
     }
 
     /// <summary>Where sources are heard from; it only holds its enabled state.</summary>
     public class AudioListener : Behaviour { }
+}
+
+namespace UnityEngine.StandIn
+{
+    /// <summary>For the host: what a source is sounding, as nothing is heard.</summary>
+    public static class AudioRecord
+    {
+        public static List<AudioClip> Sounding(AudioSource source) => source.SoundingClips();
+    }
 }
