@@ -4,8 +4,8 @@ using Unity.Netcode;
 /// <summary>
 /// First-person hands of the local player: the timed animations the inventory waits on
 /// (consumables, manual magazine packing, armor), the bodycam aim drift, the visual recoil, the
-/// muzzle point and the owner's own aim-in/out sound. All timers advance in Update; TacticalInventoryUI finishes its actions when the
-/// matching Is...Active flag drops.
+/// muzzle point and the owner's own aim-in/out sound. All timers advance in Update;
+/// TacticalInventoryUI finishes its actions when the matching Is...Active flag drops.
 /// </summary>
 [RequireComponent(typeof(NetworkObject))]
 public class PlayerWeaponViewModel : NetworkBehaviour
