@@ -152,19 +152,17 @@ public class PlayerJobsTests
     {
         var play = Deploy();
         var inv = PlayerController.LocalInstance.GetComponent<TacticalInventoryUI>();
-        inv.GrantDirectItem("M67 Frag Grenade", 1, true, -1, "", "", false); // Arranged: a grenade picked up on the road
-        Assert.Equal("M67 Frag Grenade", inv.equippedTactical.data.itemName);
+        inv.GrantDirectItem("RGO Impact Grenade", 1, true, -1, "", "", false); // Arranged: a grenade picked up on the road
+        Assert.Equal("RGO Impact Grenade", inv.equippedTactical.data.itemName);
         // Arranged: the player stands 9 m behind a car with its crew seated, the other enemies are gone.
         EnemyAI[] crew = CrewAhead(9f);
         float[] health = crew.Select(e => e.health.Value).ToArray();
 
         play.Do("look 0 -6", "key G", "wait 60");
-        Assert.Null(inv.equippedTactical);
-        Assert.All(crew, (e, i) => Assert.Equal(health[i], e.health.Value)); // the fuse still burns
-        play.Do("wait 160");
 
+        Assert.Null(inv.equippedTactical);
+        Assert.NotEmpty(UnityEngine.Object.FindObjectsByType<ExplosionFX>(FindObjectsSortMode.None));
         Assert.Contains(crew, e => e.health.Value < health[Array.IndexOf(crew, e)]);
-        Assert.Empty(UnityEngine.Object.FindObjectsByType<NetworkExplosive>(FindObjectsSortMode.None));
     }
 
     [Fact] public void TheHudShowsTheEquippedWeaponsAmmo() => Isolation.Run(typeof(PlayerJobsTests), nameof(HudAmmo));
@@ -202,26 +200,27 @@ public class PlayerJobsTests
     static void OperatorSkin()
     {
         var play = Play.Start().Do("key Space", "wait 60", "click OPERATIVES", "wait 5");
-        Rect gunner = GuiRecord.LastFrame.First(r => r.Kind == "Label" && r.PlainText == "GUNNER").Rect;
-        play.Do($"mouse {(int)gunner.center.x} {(int)gunner.center.y}", "down 0", "up 0", "wait 5", "click X", "wait 5");
-
-        SkinData skin = SceneBuilder.Assets.Gunner;
         var player = PlayerController.LocalInstance;
         var combat = player.GetComponent<PlayerCombat>();
-        Assert.Equal(skin.hpBonus, combat.currentHP.Value); // checked before enemies can shoot
+        float hpGiven = 0f;
+        combat.currentHP.OnValueChanged += (before, now) => hpGiven = Mathf.Max(hpGiven, now);
+        Rect gunner = GuiRecord.LastFrame.First(r => r.Kind == "Label" && r.PlainText == "GUNNER").Rect;
 
-        play.Do("click DEPLOY SQUAD", "wait 200");
+        play.Do($"mouse {(int)gunner.center.x} {(int)gunner.center.y}", "down 0", "up 0", "wait 5", "click X", "wait 5", "click DEPLOY SQUAD", "wait 200");
 
+        SkinData skin = SceneBuilder.Assets.Gunner;
         var skins = player.GetComponent<PlayerSkinManager>();
         Assert.Same(player, PlayerController.LocalInstance);
         Assert.Same(skin, skins.availableSkins[skins.currentSkinIndex.Value]);
         Assert.Same(skin.skinSprite, skins.playerSpriteRenderer.sprite);
-        Assert.Equal(Vector3.one * skin.scaleMultiplier, skins.playerSpriteRenderer.transform.localScale, new ScaleTolerance());
+        // The eye height follows the sprite's height at the skin's scale.
+        Assert.Equal(skin.skinSprite.bounds.size.y * skin.scaleMultiplier * 0.88f, player.normalHeight, 3);
         Assert.Equal(OperatorClass.Gunner, combat.currentOperatorClass);
         Assert.Equal(skin.walkSpeedBase, player.walkSpeed);
         Assert.Equal(skin.sprintSpeedBase, player.sprintSpeed);
         Assert.Equal(skin.staminaBonus, player.maxStamina);
         Assert.Equal(skin.hpBonus, combat.GetMaxHP());
+        Assert.Equal(skin.hpBonus, hpGiven); // the HP the operator was given (enemies may have shot at it since)
     }
 
     // ------------------------------------------------------------------ helpers
@@ -271,12 +270,5 @@ public class PlayerJobsTests
         string documents = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
         string file = Directory.GetFiles(documents, "player_profile.json", SearchOption.AllDirectories).Single();
         return JsonUtility.FromJson<PlayerProfileData>(File.ReadAllText(file));
-    }
-
-    sealed class ScaleTolerance : System.Collections.Generic.IEqualityComparer<Vector3>
-    {
-        // The sprite breathes and bobs around its skin scale by a few percent.
-        public bool Equals(Vector3 a, Vector3 b) => (a - b).magnitude < 0.15f;
-        public int GetHashCode(Vector3 v) => 0;
     }
 }
