@@ -2,7 +2,6 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.StandIn;
@@ -130,8 +129,10 @@ public class PlayerJobsTests
     {
         var play = Deploy();
         KeepEnemies(); // Arranged: no enemy interrupts the revive (a hit throws the aim off the teammate)
-        // A second player joins: the transport reports it to the host as it would from another process.
-        typeof(NetworkManager).GetMethod("HandleRemoteClientConnected", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(NetworkManager.Singleton, null);
+        // A second player joins from another process on this machine, through the IP field.
+        using var other = new PlayerProcess(int.Parse(Environment.GetEnvironmentVariable("PLAYER_PORT")));
+        other.Do("key Space", "wait 60", "click CONNECT VIA IP", "click CONNECT");
+        for (int i = 0; i < 60 && NetworkManager.Singleton.ConnectedClients.Count < 2; i++) { play.Do("wait 5"); other.Screen(5); }
         play.Do("wait 300"); // grenades the enemies threw before they went have gone off
         var mate = NetworkManager.Singleton.ConnectedClients[1].PlayerObject.GetComponent<PlayerCombat>();
         Transform me = PlayerController.LocalInstance.transform;
