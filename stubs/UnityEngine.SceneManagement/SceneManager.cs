@@ -17,9 +17,7 @@ namespace UnityEngine.SceneManagement
         internal string m_Name;
         public int buildIndex => m_Index;
         public string name => m_Name;
-        public bool isLoaded => m_Name != null;
         public bool IsValid() => m_Name != null;
-        public int handle => m_Index;
     }
 
     public static class SceneManager
@@ -27,25 +25,15 @@ namespace UnityEngine.SceneManagement
         static readonly Dictionary<int, (string name, Action build)> s_Scenes = new Dictionary<int, (string, Action)>();
         static Scene s_Active;
         static int? s_Pending;
-        static AsyncOperation s_PendingOp;
 
         public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
-        public static event UnityAction<Scene> sceneUnloaded;
 
-        public static int sceneCountInBuildSettings => s_Scenes.Count;
-        public static int sceneCount => 1;
         public static Scene GetActiveScene() => s_Active;
 
         public static void LoadScene(int sceneBuildIndex) => LoadScene(sceneBuildIndex, LoadSceneMode.Single);
         public static void LoadScene(int sceneBuildIndex, LoadSceneMode mode) { s_Pending = sceneBuildIndex; }
         public static void LoadScene(string sceneName) => LoadScene(IndexOf(sceneName));
         public static void LoadScene(string sceneName, LoadSceneMode mode) => LoadScene(IndexOf(sceneName));
-        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex)
-        {
-            LoadScene(sceneBuildIndex);
-            return s_PendingOp = new AsyncOperation();
-        }
-        public static AsyncOperation LoadSceneAsync(string sceneName) => LoadSceneAsync(IndexOf(sceneName));
 
         static int IndexOf(string sceneName)
         {
@@ -66,21 +54,15 @@ namespace UnityEngine.SceneManagement
         internal static void LoadNow(int index)
         {
             if (!s_Scenes.TryGetValue(index, out var scene)) { Debug.LogError($"Scene {index} is not registered."); return; }
-            var old = s_Active;
             PlayerLoop.DestroyNow(Registry.AllGameObjects.Where(g => !g.m_Destroyed && g.transform.parent == null && !g.m_AssetRoot && !g.m_DontDestroyOnLoad).Cast<Object>());
-            if (old.IsValid()) sceneUnloaded?.Invoke(old);
             s_Active = new Scene { m_Index = index, m_Name = scene.name };
-            Time.LevelLoadTime = Time.time;
             Lifecycle.BeginDefer();
             try { scene.build(); }
             finally { Lifecycle.EndDefer(); }
-            var op = s_PendingOp;
-            s_PendingOp = null;
             sceneLoaded?.Invoke(s_Active, LoadSceneMode.Single);
-            op?.Complete();
         }
 
-        internal static void Reset() { s_Pending = null; s_PendingOp = null; s_Active = default; sceneLoaded = null; sceneUnloaded = null; }
+        internal static void Reset() { s_Pending = null; s_Active = default; sceneLoaded = null; }
     }
 }
 

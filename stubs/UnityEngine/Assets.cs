@@ -14,13 +14,12 @@ namespace UnityEngine
         public virtual int height { get; set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; }
-        public int anisoLevel { get; set; }
     }
 
     public class Texture2D : Texture
     {
         Color[] m_Pixels;
-        static Texture2D s_White, s_Black;
+
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, false) { }
         public Texture2D(int width, int height, TextureFormat format, bool mipChain)
@@ -28,19 +27,15 @@ namespace UnityEngine
             this.width = width; this.height = height; this.format = format;
             m_Pixels = new Color[Math.Max(0, width * height)];
         }
+        static Texture2D s_White;
         public TextureFormat format { get; }
         public static Texture2D whiteTexture => s_White ??= Filled(Color.white);
-        public static Texture2D blackTexture => s_Black ??= Filled(Color.black);
         static Texture2D Filled(Color c) { var t = new Texture2D(4, 4); t.SetPixels(FillArray(c, 16)); return t; }
         static Color[] FillArray(Color c, int n) { var a = new Color[n]; for (int i = 0; i < n; i++) a[i] = c; return a; }
 
-        public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) m_Pixels[y * width + x] = c; }
-        public Color GetPixel(int x, int y) => x >= 0 && y >= 0 && x < width && y < height ? m_Pixels[y * width + x] : Color.clear;
         public void SetPixels(Color[] colors) { if (colors != null && colors.Length == m_Pixels.Length) Array.Copy(colors, m_Pixels, colors.Length); }
-        public Color[] GetPixels() => (Color[])m_Pixels.Clone();
         public void Apply() { }
         public void Apply(bool updateMipmaps) { }
-        public bool Reinitialize(int w, int h) { width = w; height = h; m_Pixels = new Color[w * h]; return true; }
     }
 
     public class Sprite : Object

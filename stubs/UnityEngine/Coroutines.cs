@@ -16,7 +16,6 @@ namespace UnityEngine
         public WaitForSeconds(float seconds) { m_Seconds = seconds; }
     }
     public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
 
     public abstract class CustomYieldInstruction : IEnumerator
     {
@@ -57,10 +56,6 @@ namespace UnityEngine
     public class AsyncOperation : YieldInstruction
     {
         public bool isDone { get; internal set; }
-        public float progress => isDone ? 1f : 0f;
-        public bool allowSceneActivation { get; set; } = true;
-        public event Action<AsyncOperation> completed;
-        internal void Complete() { isDone = true; completed?.Invoke(this); }
     }
 
     public sealed class Coroutine : YieldInstruction
@@ -143,10 +138,8 @@ namespace UnityEngine
                 case null: return phase == Phase.Update;
                 case WaitForSeconds _: return phase == Phase.Update && Time.time >= co.m_ResumeAt - 1e-6f;
                 case WaitForEndOfFrame _: return phase == Phase.EndOfFrame;
-                case WaitForFixedUpdate _: return phase == Phase.FixedUpdate;
                 case CustomYieldInstruction c: return phase == Phase.Update && !c.keepWaiting;
                 case Coroutine other: return phase == Phase.Update && other.m_Done;
-                case AsyncOperation op: return phase == Phase.Update && op.isDone;
                 default: return phase == Phase.Update;
             }
         }

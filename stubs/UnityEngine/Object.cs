@@ -8,8 +8,6 @@ using UnityEngine.StandIn;
 namespace UnityEngine
 {
     public enum FindObjectsSortMode { None, InstanceID }
-    public enum FindObjectsInactive { Exclude, Include }
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
 
     public class Object
     {
@@ -20,7 +18,6 @@ namespace UnityEngine
         [NonSerialized] string m_Name = "";
 
         public string name { get => m_Name; set => m_Name = value ?? ""; }
-        public HideFlags hideFlags { get; set; }
         public int GetInstanceID() => m_InstanceId;
         public override string ToString() => $"{m_Name} ({GetType().FullName})";
 
@@ -68,15 +65,12 @@ namespace UnityEngine
 
         // ---- finding ----
         public static T FindFirstObjectByType<T>() where T : Object => Registry.Find<T>(false).FirstOrDefault();
-        public static T FindFirstObjectByType<T>(FindObjectsInactive inactive) where T : Object => Registry.Find<T>(inactive == FindObjectsInactive.Include).FirstOrDefault();
         public static T FindAnyObjectByType<T>() where T : Object => FindFirstObjectByType<T>();
-        public static T FindAnyObjectByType<T>(FindObjectsInactive inactive) where T : Object => FindFirstObjectByType<T>(inactive);
         public static T FindObjectOfType<T>() where T : Object => FindFirstObjectByType<T>();
         public static T FindObjectOfType<T>(bool includeInactive) where T : Object => Registry.Find<T>(includeInactive).FirstOrDefault();
         public static T[] FindObjectsOfType<T>() where T : Object => Registry.Find<T>(false).ToArray();
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => Registry.Find<T>(includeInactive).ToArray();
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => Registry.Find<T>(false).ToArray();
-        public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode sortMode) where T : Object => Registry.Find<T>(inactive == FindObjectsInactive.Include).ToArray();
     }
 
     public class ScriptableObject : Object

@@ -180,19 +180,12 @@ namespace UnityEngine
         public static float timeScale { get; set; } = 1f;
         public static float deltaTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
-        public static float smoothDeltaTime => deltaTime;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedUnscaledDeltaTime => fixedDeltaTime;
         public static float time => s_InFixed ? s_FixedTime : s_Time;
-        public static float timeSinceLevelLoad => s_Time - LevelLoadTime;
         public static float fixedTime => s_FixedTime;
         public static float unscaledTime => s_Unscaled;
         public static float realtimeSinceStartup => s_Unscaled;
-        public static double timeAsDouble => s_Time;
-        public static double realtimeSinceStartupAsDouble => s_Unscaled;
         public static int frameCount { get; private set; }
-        public static bool inFixedTimeStep => s_InFixed;
-        internal static float LevelLoadTime;
 
         internal static void BeginFrame()
         {
@@ -210,12 +203,6 @@ namespace UnityEngine
     {
         public static int targetFrameRate { get; set; } = -1;
         public static bool isPlaying => true;
-        public static bool isEditor => false;
-        public static bool isFocused => true;
-        public static bool runInBackground { get; set; }
-        public static string productName => "Game";
-        public static string version => "1.0";
-        public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
         public static string persistentDataPath
         {
             get
@@ -228,13 +215,7 @@ namespace UnityEngine
             }
         }
         public static void Quit() { StandIn.PlayerLoop.QuitRequested = true; }
-        public static void Quit(int exitCode) => Quit();
-        public static void OpenURL(string url) { Debug.Log("OpenURL " + url); }
     }
-
-    public enum RuntimePlatform { WindowsPlayer = 2, LinuxPlayer = 13, WindowsEditor = 7 }
-
-    public enum LogType { Error, Assert, Warning, Log, Exception }
 
     public static class Debug
     {
@@ -248,11 +229,5 @@ namespace UnityEngine
         public static void LogError(object message) => Write("Error: ", message);
         public static void LogError(object message, Object context) => Write("Error: ", message);
         public static void LogException(Exception exception) => Write("Exception: ", exception);
-        public static void LogFormat(string format, params object[] args) => Write("", string.Format(format, args));
-        public static void LogWarningFormat(string format, params object[] args) => Write("Warning: ", string.Format(format, args));
-        public static void LogErrorFormat(string format, params object[] args) => Write("Error: ", string.Format(format, args));
-        public static void DrawLine(Vector3 start, Vector3 end, Color color = default, float duration = 0f) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color = default, float duration = 0f) { }
-        public static bool isDebugBuild => false;
     }
 }

@@ -53,7 +53,6 @@ namespace UnityEngine
                 return p;
             }
         }
-        public static Vector3 onUnitSphere { get { Vector3 p; do p = insideUnitSphere; while (p.sqrMagnitude < 1e-6f); return p.normalized; } }
         public static Vector2 insideUnitCircle
         {
             get
@@ -63,8 +62,5 @@ namespace UnityEngine
                 return p;
             }
         }
-        public static Quaternion rotation => Quaternion.Euler(Range(0f, 360f), Range(0f, 360f), Range(0f, 360f));
-        public static Color ColorHSV(float hMin, float hMax, float sMin, float sMax, float vMin, float vMax)
-            => Color.HSVToRGB(Range(hMin, hMax), Range(sMin, sMax), Range(vMin, vMax));
     }
 }

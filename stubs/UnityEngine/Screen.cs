@@ -75,9 +75,7 @@ namespace UnityEngine
         public static AsyncOperation MoveMainWindowTo(ref DisplayInfo display, Vector2Int position)
         {
             mainWindowPosition = position;
-            var op = new AsyncOperation();
-            op.Complete();
-            return op;
+            return new AsyncOperation { isDone = true };
         }
 
         static DisplayInfo MainDisplay() => new DisplayInfo
