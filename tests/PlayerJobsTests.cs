@@ -1,6 +1,5 @@
 using System;
 using System.Globalization;
-using System.IO;
 using System.Linq;
 using Unity.Netcode;
 using UnityEngine;
@@ -14,8 +13,7 @@ public class PlayerJobsTests
     [Fact] public void WalkingMovesThePlayerAndPaysMoneyPerMetreIntoTheSavedProfile() => Isolation.Run(typeof(PlayerJobsTests), nameof(Walk));
     static void Walk()
     {
-        var play = Deploy();
-        KeepEnemies(); // Arranged: no enemy cuts the walk short (where and when they engage is random)
+        var play = Deploy(NoEnemy);
         var player = PlayerController.LocalInstance;
         Vector3 start = player.transform.position;
         int money = EconomyManager.Profile.totalMoney;
@@ -27,15 +25,14 @@ public class PlayerJobsTests
         // Every step of about 1.3 m pays 10 to 30.
         int earned = EconomyManager.Profile.totalMoney - money;
         Assert.InRange(earned, (int)(7f * (walked - 1.3f)), (int)(24f * walked));
-        Assert.Equal(EconomyManager.Profile.totalMoney, SavedProfile().totalMoney);
+        Assert.Equal(EconomyManager.Profile.totalMoney, Saved.Profile().totalMoney);
     }
 
     [Fact] public void AShotAtAnEnemyInFrontOfThePlayerHitsItAndLowersItsHealth() => Isolation.Run(typeof(PlayerJobsTests), nameof(ShootEnemy));
     static void ShootEnemy()
     {
-        var play = Deploy();
-        EnemyAI enemy = ArmedEnemy();
-        KeepEnemies(enemy);
+        EnemyAI enemy = null;
+        var play = Deploy(() => new[] { enemy = ArmedEnemy() });
         float health = enemy.health.Value;
         InventoryItem weapon = PlayerCombat.LocalInstance.GetActiveWeapon();
         int ammo = Ammo(weapon);
@@ -55,8 +52,7 @@ public class PlayerJobsTests
     [Fact] public void TheShotgunReloadsShellByShellFromTheBackpack() => Isolation.Run(typeof(PlayerJobsTests), nameof(ReloadShotgun));
     static void ReloadShotgun()
     {
-        var play = Deploy();
-        KeepEnemies(); // Arranged: no enemy interrupts the reload
+        var play = Deploy(NoEnemy);
         var combat = PlayerCombat.LocalInstance;
         var inv = combat.GetComponent<TacticalInventoryUI>();
         // Arranged: a shotgun and shells picked up on the road (the kit's weapon is random).
@@ -80,9 +76,8 @@ public class PlayerJobsTests
     [Fact] public void APlayerAloneAtZeroHpLosesTheDebriefShowsTheTalliesAndQuitReturnsToTheLobby() => Isolation.Run(typeof(PlayerJobsTests), nameof(MatchLost));
     static void MatchLost()
     {
-        var play = Deploy();
-        EnemyAI enemy = ArmedEnemy();
-        KeepEnemies(enemy); // Arranged: one enemy is left on the road
+        EnemyAI enemy = null;
+        var play = Deploy(() => new[] { enemy = ArmedEnemy() }); // one enemy is left on the road
         play.Do("hold W", "wait 120", "release W", "wait 20");
         int kills = MatchDebriefManager.MatchKills;
         // Arranged: that enemy, already wounded, stands 5 m in front; once more if its armour
@@ -127,13 +122,11 @@ public class PlayerJobsTests
     [Fact] public void HoldingInteractOnADownedTeammateRevivesIt() => Isolation.Run(typeof(PlayerJobsTests), nameof(Revive));
     static void Revive()
     {
-        var play = Deploy();
-        KeepEnemies(); // Arranged: no enemy interrupts the revive (a hit throws the aim off the teammate)
+        var play = Deploy(NoEnemy);
         // A second player joins from another process on this machine, through the IP field.
         using var other = new PlayerProcess(int.Parse(Environment.GetEnvironmentVariable("PLAYER_PORT")));
         other.Do("key Space", "wait 60", "click CONNECT VIA IP", "click CONNECT");
         for (int i = 0; i < 60 && NetworkManager.Singleton.ConnectedClients.Count < 2; i++) { play.Do("wait 5"); other.Screen(5); }
-        play.Do("wait 300"); // grenades the enemies threw before they went have gone off
         var mate = NetworkManager.Singleton.ConnectedClients[1].PlayerObject.GetComponent<PlayerCombat>();
         Transform me = PlayerController.LocalInstance.transform;
         mate.transform.position = me.position + me.forward * 1.5f; // Arranged: the teammate fell just in front
@@ -151,7 +144,8 @@ public class PlayerJobsTests
     [Fact] public void AThrownGrenadesBlastDamagesAnEnemyInItsRadius() => Isolation.Run(typeof(PlayerJobsTests), nameof(Grenade));
     static void Grenade()
     {
-        var play = Deploy();
+        // The game is on a few frames into the deploy; the throw comes before any crew has seen the player.
+        var play = Play.Start().Do("key Space", "wait 60", "click DEPLOY SQUAD", "wait 30");
         var inv = PlayerController.LocalInstance.GetComponent<TacticalInventoryUI>();
         inv.GrantDirectItem("RGO Impact Grenade", 1, true, -1, "", "", false); // Arranged: a grenade picked up on the road
         Assert.Equal("RGO Impact Grenade", inv.equippedTactical.data.itemName);
@@ -169,8 +163,7 @@ public class PlayerJobsTests
     [Fact] public void TheHudShowsTheEquippedWeaponsAmmo() => Isolation.Run(typeof(PlayerJobsTests), nameof(HudAmmo));
     static void HudAmmo()
     {
-        var play = Deploy();
-        KeepEnemies(); // Arranged: no enemy fire on the HUD
+        var play = Deploy(NoEnemy);
         InventoryItem weapon = PlayerCombat.LocalInstance.GetActiveWeapon();
         int capacity = weapon.attachedMagazine != null ? weapon.attachedMagazine.data.maxCapacity : weapon.data.maxCapacity;
         Assert.Contains($"Label \"{Ammo(weapon)}\"", play.Screen);
@@ -186,8 +179,7 @@ public class PlayerJobsTests
     [Fact] public void FiringStartsTheWeaponsSoundOnTheShootersSource() => Isolation.Run(typeof(PlayerJobsTests), nameof(FireSound));
     static void FireSound()
     {
-        var play = Deploy();
-        KeepEnemies(); // Arranged: no other shots
+        var play = Deploy(NoEnemy);
         var sound = PlayerController.LocalInstance.GetComponent<PlayerSoundManager>();
         var weapon = (WeaponData)PlayerCombat.LocalInstance.GetActiveWeapon().data;
         Assert.DoesNotContain(weapon.fireSound, AudioRecord.Sounding(sound.spatialSource));
@@ -226,7 +218,17 @@ public class PlayerJobsTests
 
     // ------------------------------------------------------------------ helpers
 
-    static Play Deploy() => Play.Start().Do("key Space", "wait 60", "click DEPLOY SQUAD", "wait 200");
+    /// <summary>Deploys. Arranged: 30 frames in, before any enemy has seen the player, every enemy but
+    /// those the test keeps is taken off the road (where and when enemies engage is random); then the
+    /// deploy runs on to its end.</summary>
+    static Play Deploy(Func<EnemyAI[]> keep)
+    {
+        var play = Play.Start().Do("key Space", "wait 60", "click DEPLOY SQUAD", "wait 30");
+        KeepEnemies(keep());
+        return play.Do("wait 170");
+    }
+
+    static EnemyAI[] NoEnemy() => new EnemyAI[0];
 
     static EnemyAI[] LiveEnemies() => UnityEngine.Object.FindObjectsByType<EnemyAI>(FindObjectsSortMode.None)
         .Where(e => e.transform.position.y > -100f && e.currentAction.Value != EnemyAI.ActionState.Dead).ToArray();
@@ -264,12 +266,4 @@ public class PlayerJobsTests
     }
 
     static int Ammo(InventoryItem weapon) => weapon.attachedMagazine != null ? weapon.attachedMagazine.currentAmmo : weapon.currentAmmo;
-
-    /// <summary>The profile as saved on disk.</summary>
-    static PlayerProfileData SavedProfile()
-    {
-        string documents = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
-        string file = Directory.GetFiles(documents, "player_profile.json", SearchOption.AllDirectories).Single();
-        return JsonUtility.FromJson<PlayerProfileData>(File.ReadAllText(file));
-    }
 }

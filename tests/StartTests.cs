@@ -24,7 +24,8 @@ public class StartTests
     [Fact] public void DeployGeneratesTheHighwayPlacesThePlayerAndShowsTheHud() => Isolation.Run(typeof(StartTests), nameof(Deploy));
     static void Deploy()
     {
-        var play = Play.Start().Do("key Space", "wait 60", "click DEPLOY SQUAD", "wait 200");
+        // Read before the crews have seen the player (they engage at random, later).
+        var play = Play.Start().Do("key Space", "wait 60", "click DEPLOY SQUAD", "wait 90");
 
         Assert.True(NetworkMenu.IsGameActive);
         Assert.True(Object.FindObjectsByType<ChunkSettings>(FindObjectsSortMode.None).Length >= HighwayManager.Instance.initialChunks);
