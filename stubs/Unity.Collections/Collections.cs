@@ -7,7 +7,7 @@ using System.Text;
 
 namespace Unity.Collections
 {
-    public enum Allocator { Invalid = 0, None = 1, Temp = 2, TempJob = 3, Persistent = 4 }
+    public enum Allocator { Temp = 2 }
 
     [Serializable]
     public struct FixedString32Bytes : IEquatable<FixedString32Bytes>
@@ -17,17 +17,12 @@ namespace Unity.Collections
 
         public FixedString32Bytes(string source) { m_Value = FixedStrings.Checked(source, UTF8MaxLengthInBytes, nameof(FixedString32Bytes)); }
 
-        /// <summary>The length in UTF-8 bytes, as the package counts it.</summary>
-        public int Length => Encoding.UTF8.GetByteCount(m_Value ?? "");
-
         public override string ToString() => m_Value ?? "";
         public static implicit operator FixedString32Bytes(string s) => new FixedString32Bytes(s);
 
         public bool Equals(FixedString32Bytes other) => ToString() == other.ToString();
         public override bool Equals(object obj) => obj is FixedString32Bytes o && Equals(o);
         public override int GetHashCode() => ToString().GetHashCode();
-        public static bool operator ==(FixedString32Bytes a, FixedString32Bytes b) => a.Equals(b);
-        public static bool operator !=(FixedString32Bytes a, FixedString32Bytes b) => !a.Equals(b);
     }
 
     [Serializable]
@@ -36,7 +31,6 @@ namespace Unity.Collections
         public const int UTF8MaxLengthInBytes = 61;
         string m_Value;
         public FixedString64Bytes(string source) { m_Value = FixedStrings.Checked(source, UTF8MaxLengthInBytes, nameof(FixedString64Bytes)); }
-        public int Length => Encoding.UTF8.GetByteCount(m_Value ?? "");
         public override string ToString() => m_Value ?? "";
         public static implicit operator FixedString64Bytes(string s) => new FixedString64Bytes(s);
         public bool Equals(FixedString64Bytes other) => ToString() == other.ToString();
@@ -50,7 +44,6 @@ namespace Unity.Collections
         public const int UTF8MaxLengthInBytes = 509;
         string m_Value;
         public FixedString512Bytes(string source) { m_Value = FixedStrings.Checked(source, UTF8MaxLengthInBytes, nameof(FixedString512Bytes)); }
-        public int Length => Encoding.UTF8.GetByteCount(m_Value ?? "");
         public override string ToString() => m_Value ?? "";
         public static implicit operator FixedString512Bytes(string s) => new FixedString512Bytes(s);
         public bool Equals(FixedString512Bytes other) => ToString() == other.ToString();

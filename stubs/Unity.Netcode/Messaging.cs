@@ -8,13 +8,12 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using System.Text;
 using Unity.Collections;
 using UnityEngine;
 
 namespace Unity.Netcode
 {
-    public enum NetworkDelivery { Unreliable, UnreliableSequenced, Reliable, ReliableSequenced, ReliableFragmentedSequenced }
+    public enum NetworkDelivery { ReliableSequenced = 3 }
 
     public class CustomMessagingManager
     {
@@ -69,12 +68,6 @@ namespace Unity.Netcode
             m_MaxCapacity = maxSize < size ? size : maxSize;
         }
 
-        public int Position => m_Position;
-        public int Length => m_Length;
-        public int Capacity => m_Buffer?.Length ?? 0;
-        public int MaxCapacity => m_MaxCapacity;
-        public bool IsInitialized => m_Buffer != null;
-
         public byte[] ToArray()
         {
             var copy = new byte[m_Length];
@@ -114,13 +107,6 @@ namespace Unity.Netcode
                 else { span[2 * i] = (byte)s[i]; span[2 * i + 1] = (byte)(s[i] >> 8); }
             }
         }
-
-        public void WriteValueSafe(in FixedString32Bytes value)
-        {
-            byte[] utf8 = Encoding.UTF8.GetBytes(value.ToString());
-            WriteValueSafe((ushort)utf8.Length);
-            utf8.CopyTo(Reserve(utf8.Length));
-        }
     }
 
     /// <summary>Reads back, in order, the values a FastBufferWriter wrote.</summary>
@@ -137,9 +123,6 @@ namespace Unity.Netcode
             m_Length = m_Buffer.Length;
         }
 
-        public int Position => m_Position;
-        public int Length => m_Length;
-        public bool IsInitialized => m_Buffer != null;
         public void Dispose() { m_Buffer = null; m_Position = m_Length = 0; }
 
         ReadOnlySpan<byte> Take(int count)
@@ -162,12 +145,6 @@ namespace Unity.Netcode
             for (int i = 0; i < chars.Length; i++)
                 chars[i] = oneByteChars ? (char)span[i] : (char)(span[2 * i] | (span[2 * i + 1] << 8));
             s = new string(chars);
-        }
-
-        public void ReadValueSafe(out FixedString32Bytes value)
-        {
-            ReadValueSafe(out ushort length);
-            value = new FixedString32Bytes(Encoding.UTF8.GetString(Take(length)));
         }
     }
 }

@@ -66,8 +66,6 @@ namespace Unity.Netcode
             if (ReferenceEquals(Singleton, this)) Singleton = null;
         }
 
-        public void AddNetworkPrefab(GameObject prefab) => NetworkConfig.Prefabs.Add(new NetworkPrefab { Prefab = prefab });
-
         // ---------------------------------------------------------------- starting and stopping
 
         public bool StartHost() => StartSession(server: true, client: true, "Host");
@@ -349,5 +347,4 @@ namespace Unity.Netcode
 
     public class NotListeningException : Exception { public NotListeningException(string message) : base(message) { } }
     public class NotServerException : Exception { public NotServerException(string message) : base(message) { } }
-    public class SpawnStateException : Exception { public SpawnStateException(string message) : base(message) { } }
 }

@@ -23,8 +23,6 @@ namespace Unity.Netcode
 
         public NetworkManager NetworkManager => m_Manager != null ? m_Manager : NetworkManager.Singleton;
         public bool IsOwner => IsSpawned && NetworkManager != null && OwnerClientId == NetworkManager.LocalClientId;
-        public bool IsLocalPlayer => IsOwner && IsPlayerObject;
-        public bool IsOwnedByServer => OwnerClientId == NetworkManager.ServerClientId;
 
         public void Spawn(bool destroyWithScene = false) => SpawnInternal(NetworkManager.ServerClientId, false);
         public void SpawnWithOwnership(ulong clientId, bool destroyWithScene = false) => SpawnInternal(clientId, false);
@@ -50,8 +48,6 @@ namespace Unity.Netcode
             if (!IsSpawned) { Debug.LogError($"[Netcode] {name} is not spawned"); return; }
             OwnerClientId = newOwnerClientId;
         }
-
-        public void RemoveOwnership() => ChangeOwnership(NetworkManager.ServerClientId);
 
         /// <summary>The NetworkBehaviours this object carries: on it and its children, not under a nested NetworkObject.</summary>
         internal List<NetworkBehaviour> Behaviours()
@@ -79,8 +75,7 @@ namespace Unity.Netcode
         public bool IsHost => NetworkManager != null && NetworkManager.IsHost;
         public bool IsSpawned { get { var no = NetworkObject; return no != null && no.IsSpawned; } }
         public bool IsOwner { get { var no = NetworkObject; return no != null && no.IsOwner; } }
-        public bool IsLocalPlayer { get { var no = NetworkObject; return no != null && no.IsLocalPlayer; } }
-        public bool IsOwnedByServer { get { var no = NetworkObject; return no == null || no.IsOwnedByServer; } }
+        public bool IsLocalPlayer { get { var no = NetworkObject; return no != null && no.IsOwner && no.IsPlayerObject; } }
         public ulong OwnerClientId { get { var no = NetworkObject; return no != null ? no.OwnerClientId : 0; } }
         public ulong NetworkObjectId { get { var no = NetworkObject; return no != null ? no.NetworkObjectId : 0; } }
 

@@ -7,7 +7,7 @@ using System.Collections.Generic;
 
 namespace Unity.Netcode
 {
-    public enum NetworkVariableReadPermission { Everyone, Owner }
+    public enum NetworkVariableReadPermission { Everyone }
     public enum NetworkVariableWritePermission { Server, Owner }
 
     [Serializable]

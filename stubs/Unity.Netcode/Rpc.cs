@@ -8,8 +8,8 @@ using System.Collections.Generic;
 namespace Unity.Netcode
 {
     public enum SendTo { Owner, Server, NotServer, Everyone }
-    public enum RpcInvokePermission { Server, Owner, Everyone }
-    public enum RpcDelivery { Reliable, Unreliable }
+    public enum RpcInvokePermission { Everyone }
+    public enum RpcDelivery { Reliable }
 
     [AttributeUsage(AttributeTargets.Method)]
     public class RpcAttribute : Attribute
@@ -45,10 +45,8 @@ namespace Unity.Netcode
         ulong? m_Sender;
         public ulong SenderClientId { get => m_Sender ?? LocalSender.Id; set => m_Sender = value; }
     }
-    public struct RpcSendParams { }
     public struct RpcParams
     {
-        public RpcSendParams Send;
         public RpcReceiveParams Receive;
     }
 
@@ -57,10 +55,8 @@ namespace Unity.Netcode
         ulong? m_Sender;
         public ulong SenderClientId { get => m_Sender ?? LocalSender.Id; set => m_Sender = value; }
     }
-    public struct ServerRpcSendParams { }
     public struct ServerRpcParams
     {
-        public ServerRpcSendParams Send;
         public ServerRpcReceiveParams Receive;
     }
 
@@ -68,10 +64,8 @@ namespace Unity.Netcode
     {
         public IReadOnlyList<ulong> TargetClientIds;
     }
-    public struct ClientRpcReceiveParams { }
     public struct ClientRpcParams
     {
         public ClientRpcSendParams Send;
-        public ClientRpcReceiveParams Receive;
     }
 }

@@ -8,13 +8,9 @@ namespace UnityEngine.AI
     public struct NavMeshHit
     {
         public Vector3 position { get; set; }
-        public Vector3 normal { get; set; }
-        public float distance { get; set; }
-        public int mask { get; set; }
-        public bool hit { get; set; }
     }
 
-    public enum NavMeshPathStatus { PathComplete = 0, PathPartial = 1, PathInvalid = 2 }
+    public enum NavMeshPathStatus { PathComplete = 0, PathPartial = 1 }
 
     public static class NavMesh
     {
@@ -23,7 +19,7 @@ namespace UnityEngine.AI
         /// <summary>Every point is on the mesh, so the nearest mesh point is the point itself.</summary>
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
         {
-            hit = new NavMeshHit { position = sourcePosition, normal = Vector3.up, distance = 0f, mask = 1, hit = true };
+            hit = new NavMeshHit { position = sourcePosition };
             return true;
         }
     }
@@ -35,7 +31,6 @@ namespace UnityEngine.AI
         [NonSerialized] bool m_HasPath;
 
         public float speed { get; set; } = 3.5f;
-        public float angularSpeed { get; set; } = 120f;
         public float acceleration { get; set; } = 8f;
         public float stoppingDistance { get; set; }
         public bool updatePosition { get; set; } = true;
@@ -47,7 +42,6 @@ namespace UnityEngine.AI
         public bool hasPath => m_HasPath;
         public bool pathPending => false;
         public NavMeshPathStatus pathStatus => NavMeshPathStatus.PathComplete;
-        public Vector3 destination { get => m_HasPath ? m_Destination : transform.position; set => SetDestination(value); }
         public float remainingDistance => m_HasPath ? Vector3.Distance(transform.position, m_Destination) : 0f;
 
         public bool SetDestination(Vector3 target)
@@ -57,8 +51,6 @@ namespace UnityEngine.AI
             m_HasPath = true;
             return true;
         }
-
-        public void ResetPath() { m_HasPath = false; velocity = Vector3.zero; }
 
         public bool Warp(Vector3 newPosition)
         {
@@ -90,7 +82,7 @@ namespace UnityEngine.AI
         }
     }
 
-    public enum NavMeshObstacleShape { Capsule = 0, Box = 1 }
+    public enum NavMeshObstacleShape { Box = 1 }
 
     /// <summary>Holds its carving settings; nothing routes around it.</summary>
     public class NavMeshObstacle : Behaviour

@@ -6,8 +6,8 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering.Universal
 {
-    public enum UpscalingFilterSelection { Auto = 0, Linear = 1, Point = 2, FSR = 3, STP = 4 }
-    public enum AntialiasingMode { None = 0, FastApproximateAntialiasing = 1, SubpixelMorphologicalAntiAliasing = 2, TemporalAntiAliasing = 3 }
+    public enum UpscalingFilterSelection { Auto = 0, Linear = 1, FSR = 3 }
+    public enum AntialiasingMode { None = 0 }
 
     public class UniversalRenderPipelineAsset : RenderPipelineAsset
     {
@@ -35,25 +35,25 @@ namespace UnityEngine.Rendering.Universal
         }
     }
 
-    public enum FilmGrainLookup { Thin1 = 0, Thin2 = 1, Medium1 = 2, Medium2 = 3, Medium3 = 4, Medium4 = 5, Medium5 = 6, Medium6 = 7, Large01 = 8, Large02 = 9, Custom = 10 }
+    public enum FilmGrainLookup { Thin1 = 0, Medium1 = 2, Medium3 = 4, Medium4 = 5, Large01 = 8 }
 
     [Serializable]
     public sealed class FilmGrainLookupParameter : VolumeParameter<FilmGrainLookup>
     {
-        public FilmGrainLookupParameter(FilmGrainLookup value, bool overrideState = false) : base(value, overrideState) { }
+        public FilmGrainLookupParameter(FilmGrainLookup value) : base(value) { }
     }
 
     public sealed class ColorAdjustments : VolumeComponent
     {
         public FloatParameter postExposure = new FloatParameter(0f);
         public ClampedFloatParameter contrast = new ClampedFloatParameter(0f, -100f, 100f);
-        public ColorParameter colorFilter = new ColorParameter(Color.white, true, false, true);
+        public ColorParameter colorFilter = new ColorParameter(Color.white);
         public ClampedFloatParameter saturation = new ClampedFloatParameter(0f, -100f, 100f);
     }
 
     public sealed class Vignette : VolumeComponent
     {
-        public ColorParameter color = new ColorParameter(Color.black, false, false, true);
+        public ColorParameter color = new ColorParameter(Color.black);
         public ClampedFloatParameter intensity = new ClampedFloatParameter(0f, 0f, 1f);
         public ClampedFloatParameter smoothness = new ClampedFloatParameter(0.2f, 0.01f, 1f);
     }

@@ -1,6 +1,6 @@
 // Stand-in for Unity's scriptable render pipeline core (UnityEngine.Rendering): the render pipeline
 // setting, post-processing volumes, their profiles and the effect parameters. Nothing is rendered;
-// a profile keeps the effects added to it and each parameter keeps its value and override state.
+// a profile keeps the effects added to it and each parameter keeps its value.
 using System;
 using System.Collections.Generic;
 
@@ -21,7 +21,6 @@ namespace UnityEngine.Rendering
         public bool isGlobal { get; set; } = true;
         public float priority { get; set; }
         public float weight { get; set; } = 1f;
-        public float blendDistance { get; set; }
         public VolumeProfile sharedProfile { get; set; }
         /// <summary>The profile this volume uses (in the stand-in, the shared one).</summary>
         public VolumeProfile profile { get => sharedProfile; set => sharedProfile = value; }
@@ -40,12 +39,11 @@ namespace UnityEngine.Rendering
         }
         public bool Has<T>() where T : VolumeComponent => TryGet<T>(out _);
 
-        /// <summary>Adds an effect; with overrides true every parameter starts overridden.</summary>
+        /// <summary>Adds an effect (the stand-in keeps no override state, so <paramref name="overrides"/> changes nothing).</summary>
         public T Add<T>(bool overrides = false) where T : VolumeComponent
         {
             if (Has<T>()) throw new InvalidOperationException("Component already exists in the volume");
             var c = CreateInstance<T>();
-            c.SetAllOverridesTo(overrides);
             components.Add(c);
             return c;
         }
@@ -55,56 +53,41 @@ namespace UnityEngine.Rendering
     public class VolumeComponent : ScriptableObject
     {
         public bool active = true;
-
-        internal void SetAllOverridesTo(bool state)
-        {
-            foreach (var f in GetType().GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public))
-                if (f.GetValue(this) is VolumeParameter p) p.overrideState = state;
-        }
-    }
-
-    public abstract class VolumeParameter
-    {
-        public bool overrideState { get; set; }
     }
 
     [Serializable]
-    public class VolumeParameter<T> : VolumeParameter
+    public class VolumeParameter<T>
     {
         protected T m_Value;
         public VolumeParameter() { }
-        public VolumeParameter(T value, bool overrideState = false) { m_Value = value; this.overrideState = overrideState; }
+        public VolumeParameter(T value) { m_Value = value; }
         public virtual T value { get => m_Value; set => m_Value = value; }
-        /// <summary>Sets the value and marks it overridden.</summary>
-        public void Override(T x) { overrideState = true; value = x; }
-        public static implicit operator T(VolumeParameter<T> prop) => prop.m_Value;
+        public void Override(T x) { value = x; }
     }
 
     [Serializable]
     public class FloatParameter : VolumeParameter<float>
     {
-        public FloatParameter(float value, bool overrideState = false) : base(value, overrideState) { }
+        public FloatParameter(float value) : base(value) { }
     }
 
     [Serializable]
     public class ClampedFloatParameter : FloatParameter
     {
         public float min, max;
-        public ClampedFloatParameter(float value, float min, float max, bool overrideState = false) : base(value, overrideState) { this.min = min; this.max = max; }
+        public ClampedFloatParameter(float value, float min, float max) : base(value) { this.min = min; this.max = max; }
         public override float value { get => m_Value; set => m_Value = Mathf.Clamp(value, min, max); }
     }
 
     [Serializable]
     public class ColorParameter : VolumeParameter<Color>
     {
-        public bool hdr, showAlpha = true;
-        public ColorParameter(Color value, bool overrideState = false) : base(value, overrideState) { }
-        public ColorParameter(Color value, bool hdr, bool showAlpha, bool showEyeDropper, bool overrideState = false) : base(value, overrideState) { this.hdr = hdr; this.showAlpha = showAlpha; }
+        public ColorParameter(Color value) : base(value) { }
     }
 
     [Serializable]
     public class Vector4Parameter : VolumeParameter<Vector4>
     {
-        public Vector4Parameter(Vector4 value, bool overrideState = false) : base(value, overrideState) { }
+        public Vector4Parameter(Vector4 value) : base(value) { }
     }
 }

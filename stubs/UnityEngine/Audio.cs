@@ -8,11 +8,11 @@ using UnityEngine.StandIn;
 
 namespace UnityEngine
 {
-    public enum AudioRolloffMode { Logarithmic = 0, Linear = 1, Custom = 2 }
+    public enum AudioRolloffMode { Logarithmic = 0, Linear = 1 }
 
     public class AudioSource : Behaviour, IEngineTick
     {
-        [NonSerialized] bool m_Playing, m_Paused;
+        [NonSerialized] bool m_Playing;
         [NonSerialized] float m_Time;
         [NonSerialized] readonly List<float> m_OneShots = new List<float>();
         [NonSerialized] readonly List<AudioClip> m_OneShotClips = new List<AudioClip>();
@@ -22,7 +22,6 @@ namespace UnityEngine
         public float pitch { get; set; } = 1f;
         public bool loop { get; set; }
         public bool playOnAwake { get; set; } = true;
-        public bool mute { get; set; }
         public float spatialBlend { get; set; }
         public float minDistance { get; set; } = 1f;
         public float maxDistance { get; set; } = 500f;
@@ -39,14 +38,10 @@ namespace UnityEngine
         public void Play()
         {
             if (clip == null) return;
-            if (!m_Paused) m_Time = 0f;
+            m_Time = 0f;
             m_Playing = true;
-            m_Paused = false;
         }
-        public void Stop() { m_Playing = false; m_Paused = false; m_Time = 0f; m_OneShots.Clear(); m_OneShotClips.Clear(); }
-        public void Pause() { if (m_Playing) { m_Playing = false; m_Paused = true; } }
-        public void UnPause() { if (m_Paused) { m_Playing = true; m_Paused = false; } }
-        public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
+        public void Stop() { m_Playing = false; m_Time = 0f; m_OneShots.Clear(); m_OneShotClips.Clear(); }
         public void PlayOneShot(AudioClip clip, float volumeScale)
         {
             if (clip == null) return;
@@ -55,7 +50,6 @@ namespace UnityEngine
         }
 
         /// <summary>Plays a clip at a point from a temporary object that is destroyed when the clip ends.</summary>
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position) => PlayClipAtPoint(clip, position, 1f);
         public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume)
         {
             if (clip == null) return;
@@ -70,7 +64,7 @@ namespace UnityEngine
         }
 
         void OnEnable() { if (playOnAwake && clip != null) Play(); }
-        void OnDisable() { m_Playing = false; m_Paused = false; m_OneShots.Clear(); m_OneShotClips.Clear(); }
+        void OnDisable() { m_Playing = false; m_OneShots.Clear(); m_OneShotClips.Clear(); }
 
         void IEngineTick.EngineUpdate()
         {

@@ -1,19 +1,17 @@
-// Stand-in for Unity: cameras and lights. Nothing is drawn; a camera keeps its settings and projects
-// with a real perspective (or orthographic) projection from its transform onto the screen
-// (or its target texture). Camera.main is the first enabled camera tagged "MainCamera".
-using System;
+// Stand-in for Unity: cameras and lights. Nothing is drawn; a camera keeps its settings and casts
+// viewport rays with a real perspective (or orthographic) projection from its transform, at the
+// aspect of the screen (or its target texture). Camera.main is the first enabled camera tagged
+// "MainCamera".
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine.StandIn;
 
 namespace UnityEngine
 {
-    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Nothing = 4 }
 
     public class Camera : Behaviour
     {
-        /// <summary>The stand-in screen, in pixels.</summary>
-
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
@@ -36,10 +34,6 @@ namespace UnityEngine
 
         /// <summary>The first enabled camera tagged "MainCamera".</summary>
         public static Camera main => Enabled().FirstOrDefault(c => c.CompareTag("MainCamera"));
-        public static Camera[] allCameras => Enabled().ToArray();
-
-        /// <summary>Draws nothing (there is no renderer in the stand-in).</summary>
-        public void Render() { }
 
         // ---- projection ----
         float TanHalf => Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
@@ -57,28 +51,10 @@ namespace UnityEngine
             Vector3 dir = t.rotation * local;
             return new Ray(t.position + dir * nearClipPlane, dir);
         }
-
-        public Ray ScreenPointToRay(Vector3 pos) => ViewportPointToRay(new Vector3(pos.x / pixelWidth, pos.y / pixelHeight, pos.z));
-
-        public Vector3 WorldToViewportPoint(Vector3 position)
-        {
-            var t = transform;
-            Vector3 l = Quaternion.Inverse(t.rotation) * (position - t.position);
-            if (orthographic)
-                return new Vector3(l.x / (2f * orthographicSize * aspect) + 0.5f, l.y / (2f * orthographicSize) + 0.5f, l.z);
-            float z = Math.Abs(l.z) < 1e-6f ? 1e-6f : l.z;
-            return new Vector3(l.x / (z * TanHalf * aspect) * 0.5f + 0.5f, l.y / (z * TanHalf) * 0.5f + 0.5f, l.z);
-        }
-
-        public Vector3 WorldToScreenPoint(Vector3 position)
-        {
-            Vector3 v = WorldToViewportPoint(position);
-            return new Vector3(v.x * pixelWidth, v.y * pixelHeight, v.z);
-        }
     }
 
     public enum LightType { Spot = 0, Directional = 1, Point = 2 }
-    public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
+    public enum LightShadows { Soft = 2 }
 
     public class Light : Behaviour
     {
@@ -96,15 +72,12 @@ namespace UnityEngine
         public int cullingMask { get; set; } = -1;
     }
 
-    public enum FogMode { Linear = 1, Exponential = 2, ExponentialSquared = 3 }
-
     /// <summary>The scene's fog and ambient light (held values).</summary>
     public static class RenderSettings
     {
         public static bool fog { get; set; }
         public static Color fogColor { get; set; } = new Color(0.5f, 0.5f, 0.5f, 1f);
         public static float fogDensity { get; set; } = 0.01f;
-        public static FogMode fogMode { get; set; } = FogMode.ExponentialSquared;
         public static Color ambientLight { get; set; } = new Color(0.2f, 0.2f, 0.2f, 1f);
     }
 

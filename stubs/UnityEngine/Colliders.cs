@@ -75,12 +75,9 @@ namespace UnityEngine
         public float radius { get; set; } = 0.5f;
         public float height { get; set; } = 2f;
         public float stepOffset { get; set; } = 0.3f;
-        public float slopeLimit { get; set; } = 45f;
         public float skinWidth { get; set; } = 0.08f;
-        public float minMoveDistance { get; set; } = 0.001f;
         [field: NonSerialized] public bool isGrounded { get; private set; }
         [field: NonSerialized] public Vector3 velocity { get; private set; }
-        [field: NonSerialized] public CollisionFlags collisionFlags { get; private set; }
 
         internal override Shape GetShape() => Shape.Capsule(transform, center, radius, height, 1);
 
@@ -150,7 +147,6 @@ namespace UnityEngine
 
             t.position = pos;
             PhysicsWorld.Refresh(this);
-            collisionFlags = flags;
             isGrounded = (flags & CollisionFlags.Below) != 0;
             velocity = Time.deltaTime > 0f ? (pos - start) / Time.deltaTime : Vector3.zero;
             return flags;

@@ -11,7 +11,6 @@ namespace UnityEngine
     {
         public float time, value, inTangent, outTangent;
         public Keyframe(float time, float value) { this.time = time; this.value = value; inTangent = 0f; outTangent = 0f; }
-        public Keyframe(float time, float value, float inTangent, float outTangent) { this.time = time; this.value = value; this.inTangent = inTangent; this.outTangent = outTangent; }
     }
 
     [Serializable]
@@ -20,12 +19,10 @@ namespace UnityEngine
         [SerializeField] internal Keyframe[] m_Keys = new Keyframe[0];
 
         public AnimationCurve() { }
-        public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
-
-        public Keyframe[] keys
+        public AnimationCurve(params Keyframe[] keys)
         {
-            get => (Keyframe[])m_Keys.Clone();
-            set { m_Keys = value != null ? (Keyframe[])value.Clone() : new Keyframe[0]; Array.Sort(m_Keys, (a, b) => a.time.CompareTo(b.time)); }
+            m_Keys = keys != null ? (Keyframe[])keys.Clone() : new Keyframe[0];
+            Array.Sort(m_Keys, (a, b) => a.time.CompareTo(b.time));
         }
 
         /// <summary>Adds a key and returns its index; the keys get smooth tangents (the slope between their neighbours).</summary>

@@ -1,7 +1,7 @@
 // Stand-in for Unity: automatic GUI layout (GUILayout, GUILayoutUtility, GUILayoutOption). As in
 // Unity, the Layout event of each OnGUI call collects what the call asks for (controls, spaces,
 // horizontal and vertical groups, areas, scroll views) into a tree, the tree is sized (natural sizes
-// from the styles' text, margins and padding, Width/Height/Min/Max/Expand options, flexible space),
+// from the styles' text, margins and padding, Width/Height/ExpandWidth options, flexible space),
 // and the later events of that call get their rects back from the tree in the same order.
 using System;
 using System.Collections.Generic;
@@ -11,7 +11,7 @@ namespace UnityEngine
 {
     public sealed class GUILayoutOption
     {
-        internal enum Kind { Width, Height, MinWidth, MaxWidth, MinHeight, MaxHeight, ExpandWidth, ExpandHeight }
+        internal enum Kind { Width, Height, ExpandWidth }
         internal readonly Kind kind;
         internal readonly float value;
         internal GUILayoutOption(Kind kind, float value) { this.kind = kind; this.value = value; }
@@ -21,52 +21,26 @@ namespace UnityEngine
     {
         public static GUILayoutOption Width(float width) => new GUILayoutOption(GUILayoutOption.Kind.Width, width);
         public static GUILayoutOption Height(float height) => new GUILayoutOption(GUILayoutOption.Kind.Height, height);
-        public static GUILayoutOption MinWidth(float minWidth) => new GUILayoutOption(GUILayoutOption.Kind.MinWidth, minWidth);
-        public static GUILayoutOption MaxWidth(float maxWidth) => new GUILayoutOption(GUILayoutOption.Kind.MaxWidth, maxWidth);
-        public static GUILayoutOption MinHeight(float minHeight) => new GUILayoutOption(GUILayoutOption.Kind.MinHeight, minHeight);
-        public static GUILayoutOption MaxHeight(float maxHeight) => new GUILayoutOption(GUILayoutOption.Kind.MaxHeight, maxHeight);
         public static GUILayoutOption ExpandWidth(bool expand) => new GUILayoutOption(GUILayoutOption.Kind.ExpandWidth, expand ? 1f : 0f);
-        public static GUILayoutOption ExpandHeight(bool expand) => new GUILayoutOption(GUILayoutOption.Kind.ExpandHeight, expand ? 1f : 0f);
 
         // ---- Label, Box ----
-        public static void Label(string text, params GUILayoutOption[] options) => DoLabel("Label", GUIContent.Temp(text), GUI.skin.label, options);
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => DoLabel("Label", GUIContent.Temp(text), style, options);
-        public static void Label(GUIContent content, params GUILayoutOption[] options) => DoLabel("Label", content, GUI.skin.label, options);
-        public static void Label(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => DoLabel("Label", content, style, options);
-        public static void Label(Texture image, params GUILayoutOption[] options) => DoLabel("Label", GUIContent.Temp(image), GUI.skin.label, options);
-        public static void Label(Texture image, GUIStyle style, params GUILayoutOption[] options) => DoLabel("Label", GUIContent.Temp(image), style, options);
 
-        public static void Box(string text, params GUILayoutOption[] options) => DoLabel("Box", GUIContent.Temp(text), GUI.skin.box, options);
         public static void Box(string text, GUIStyle style, params GUILayoutOption[] options) => DoLabel("Box", GUIContent.Temp(text), style, options);
-        public static void Box(GUIContent content, params GUILayoutOption[] options) => DoLabel("Box", content, GUI.skin.box, options);
-        public static void Box(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => DoLabel("Box", content, style, options);
-        public static void Box(Texture image, params GUILayoutOption[] options) => DoLabel("Box", GUIContent.Temp(image), GUI.skin.box, options);
-        public static void Box(Texture image, GUIStyle style, params GUILayoutOption[] options) => DoLabel("Box", GUIContent.Temp(image), style, options);
 
         static void DoLabel(string kind, GUIContent content, GUIStyle style, GUILayoutOption[] options)
             => GUI.DoLabel(kind, GUILayoutUtility.GetRect(content, style, options), content, style);
 
         // ---- controls ----
-        public static bool Button(string text, params GUILayoutOption[] options) => DoButton(GUIContent.Temp(text), GUI.skin.button, options);
         public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => DoButton(GUIContent.Temp(text), style, options);
-        public static bool Button(GUIContent content, params GUILayoutOption[] options) => DoButton(content, GUI.skin.button, options);
-        public static bool Button(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => DoButton(content, style, options);
-        public static bool Button(Texture image, params GUILayoutOption[] options) => DoButton(GUIContent.Temp(image), GUI.skin.button, options);
-        public static bool Button(Texture image, GUIStyle style, params GUILayoutOption[] options) => DoButton(GUIContent.Temp(image), style, options);
         static bool DoButton(GUIContent content, GUIStyle style, GUILayoutOption[] options)
             => GUI.DoButton(GUILayoutUtility.GetRect(content, style, options), content, style);
 
         public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => DoToggle(value, GUIContent.Temp(text), GUI.skin.toggle, options);
-        public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] options) => DoToggle(value, GUIContent.Temp(text), style, options);
-        public static bool Toggle(bool value, GUIContent content, params GUILayoutOption[] options) => DoToggle(value, content, GUI.skin.toggle, options);
-        public static bool Toggle(bool value, GUIContent content, GUIStyle style, params GUILayoutOption[] options) => DoToggle(value, content, style, options);
         static bool DoToggle(bool value, GUIContent content, GUIStyle style, GUILayoutOption[] options)
             => GUI.DoToggle(GUILayoutUtility.GetRect(content, style, options), value, content, style);
 
-        public static string TextField(string text, params GUILayoutOption[] options) => DoTextField(text, -1, GUI.skin.textField, options);
         public static string TextField(string text, GUIStyle style, params GUILayoutOption[] options) => DoTextField(text, -1, style, options);
-        public static string TextField(string text, int maxLength, params GUILayoutOption[] options) => DoTextField(text, maxLength, GUI.skin.textField, options);
-        public static string TextField(string text, int maxLength, GUIStyle style, params GUILayoutOption[] options) => DoTextField(text, maxLength, style, options);
         static string DoTextField(string text, int maxLength, GUIStyle style, GUILayoutOption[] options)
         {
             // A text field is one line high and measured with at least one character in it.
@@ -74,8 +48,6 @@ namespace UnityEngine
             return GUI.DoTextField(GUILayoutUtility.GetRect(measure, style, options), text, maxLength, style);
         }
 
-        public static float HorizontalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options)
-            => HorizontalSlider(value, leftValue, rightValue, GUI.skin.horizontalSlider, GUI.skin.horizontalSliderThumb, options);
         public static float HorizontalSlider(float value, float leftValue, float rightValue, GUIStyle slider, GUIStyle thumb, params GUILayoutOption[] options)
         {
             float h = thumb != null && thumb.fixedHeight > 0f ? thumb.fixedHeight : 12f;
@@ -90,17 +62,12 @@ namespace UnityEngine
         // ---- groups ----
         public static void BeginHorizontal(params GUILayoutOption[] options) => GuiLayoutEngine.BeginGroup(false, GUIStyle.none, options);
         public static void BeginHorizontal(GUIStyle style, params GUILayoutOption[] options) => GuiLayoutEngine.BeginGroup(false, style, options);
-        public static void BeginHorizontal(string text, GUIStyle style, params GUILayoutOption[] options) => GuiLayoutEngine.BeginGroup(false, style, options);
         public static void EndHorizontal() => GuiLayoutEngine.EndGroup();
         public static void BeginVertical(params GUILayoutOption[] options) => GuiLayoutEngine.BeginGroup(true, GUIStyle.none, options);
         public static void BeginVertical(GUIStyle style, params GUILayoutOption[] options) => GuiLayoutEngine.BeginGroup(true, style, options);
-        public static void BeginVertical(string text, GUIStyle style, params GUILayoutOption[] options) => GuiLayoutEngine.BeginGroup(true, style, options);
         public static void EndVertical() => GuiLayoutEngine.EndGroup();
 
         public static void BeginArea(Rect screenRect) => BeginArea(screenRect, GUIContent.none, GUIStyle.none);
-        public static void BeginArea(Rect screenRect, string text) => BeginArea(screenRect, GUIContent.Temp(text), GUI.skin.box);
-        public static void BeginArea(Rect screenRect, GUIStyle style) => BeginArea(screenRect, GUIContent.none, style);
-        public static void BeginArea(Rect screenRect, string text, GUIStyle style) => BeginArea(screenRect, GUIContent.Temp(text), style);
         public static void BeginArea(Rect screenRect, GUIContent content, GUIStyle style)
         {
             GUI.BeginGroup(screenRect, content, style);
@@ -116,10 +83,6 @@ namespace UnityEngine
             => BeginScrollView(scrollPosition, false, false, GUIStyle.none, GUIStyle.none, GUIStyle.none, options);
         public static Vector2 BeginScrollView(Vector2 scrollPosition, bool alwaysShowHorizontal, bool alwaysShowVertical, params GUILayoutOption[] options)
             => BeginScrollView(scrollPosition, alwaysShowHorizontal, alwaysShowVertical, GUIStyle.none, GUIStyle.none, GUIStyle.none, options);
-        public static Vector2 BeginScrollView(Vector2 scrollPosition, GUIStyle horizontalScrollbar, GUIStyle verticalScrollbar, params GUILayoutOption[] options)
-            => BeginScrollView(scrollPosition, false, false, horizontalScrollbar, verticalScrollbar, GUIStyle.none, options);
-        public static Vector2 BeginScrollView(Vector2 scrollPosition, GUIStyle style, params GUILayoutOption[] options)
-            => BeginScrollView(scrollPosition, false, false, GUIStyle.none, GUIStyle.none, style, options);
         public static Vector2 BeginScrollView(Vector2 scrollPosition, bool alwaysShowHorizontal, bool alwaysShowVertical, GUIStyle horizontalScrollbar, GUIStyle verticalScrollbar, params GUILayoutOption[] options)
             => BeginScrollView(scrollPosition, alwaysShowHorizontal, alwaysShowVertical, horizontalScrollbar, verticalScrollbar, GUIStyle.none, options);
         public static Vector2 BeginScrollView(Vector2 scrollPosition, bool alwaysShowHorizontal, bool alwaysShowVertical, GUIStyle horizontalScrollbar, GUIStyle verticalScrollbar, GUIStyle background, params GUILayoutOption[] options)
@@ -139,15 +102,8 @@ namespace UnityEngine
     {
         public static Rect GetRect(float width, float height) => GuiLayoutEngine.Leaf(null, GUIStyle.none, null, new Vector2(width, height), 0f);
         public static Rect GetRect(float width, float height, params GUILayoutOption[] options) => GuiLayoutEngine.Leaf(null, GUIStyle.none, options, new Vector2(width, height), 0f);
-        public static Rect GetRect(float width, float height, GUIStyle style) => GuiLayoutEngine.Leaf(null, style, null, new Vector2(width, height), 0f);
-        public static Rect GetRect(float width, float height, GUIStyle style, params GUILayoutOption[] options) => GuiLayoutEngine.Leaf(null, style, options, new Vector2(width, height), 0f);
-        public static Rect GetRect(GUIContent content, GUIStyle style) => GuiLayoutEngine.Leaf(content, style, null, null, 0f);
         public static Rect GetRect(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => GuiLayoutEngine.Leaf(content, style, options, null, 0f);
         internal static Rect GetRect(GUIContent content, GUIStyle style, GUILayoutOption[] options, float minHeight) => GuiLayoutEngine.Leaf(content, style, options, null, minHeight);
-        public static Rect GetRect(float minWidth, float maxWidth, float minHeight, float maxHeight) => GetRect(minWidth, maxWidth, minHeight, maxHeight, GUIStyle.none, null);
-        public static Rect GetRect(float minWidth, float maxWidth, float minHeight, float maxHeight, params GUILayoutOption[] options) => GetRect(minWidth, maxWidth, minHeight, maxHeight, GUIStyle.none, options);
-        public static Rect GetRect(float minWidth, float maxWidth, float minHeight, float maxHeight, GUIStyle style, params GUILayoutOption[] options)
-            => GuiLayoutEngine.Range(style, options, minWidth, maxWidth, minHeight, maxHeight);
 
         /// <summary>The rect of the last control or group laid out; (0,0,1,1) during the Layout event, as in Unity.</summary>
         public static Rect GetLastRect() => GuiLayoutEngine.LastRect;
@@ -166,11 +122,10 @@ namespace UnityEngine
         internal GUILayoutOption[] options;
         internal Rect rect;
 
-        // What a leaf measures: its content, or explicit sizes (GetRect(w, h)), or a range.
+        // What a leaf measures: its content, or explicit sizes (GetRect(w, h)).
         internal GUIContent content;
         internal Vector2? size;
         internal float minHeight;
-        internal float[] range;          // minW, maxW, minH, maxH
         internal int spaceAxis = -1;     // Space / FlexibleSpace: the axis of the group it is in
         internal float spacePixels;
         internal bool flexible;
@@ -189,12 +144,7 @@ namespace UnityEngine
                 return;
             }
             float natural, lo;
-            if (range != null)
-            {
-                lo = range[axis * 2];
-                natural = Math.Max(lo, range[axis * 2 + 1]);
-            }
-            else if (size.HasValue)
+            if (size.HasValue)
             {
                 natural = lo = axis == 0 ? size.Value.x : size.Value.y;
             }
@@ -209,7 +159,7 @@ namespace UnityEngine
             }
             min[axis] = lo;
             max[axis] = natural;
-            stretch[axis] = (axis == 0 ? style.stretchWidth : style.stretchHeight) && range == null ? 1f : 0f;
+            stretch[axis] = (axis == 0 ? style.stretchWidth : style.stretchHeight) ? 1f : 0f;
             hard[axis] = false;
             float fixedSize = axis == 0 ? style.fixedWidth : style.fixedHeight;
             if (fixedSize > 0f) { min[axis] = max[axis] = fixedSize; stretch[axis] = 0f; hard[axis] = true; }
@@ -226,12 +176,7 @@ namespace UnityEngine
                 {
                     case GUILayoutOption.Kind.Width: if (axis == 0) Fix(0, o.value); break;
                     case GUILayoutOption.Kind.Height: if (axis == 1) Fix(1, o.value); break;
-                    case GUILayoutOption.Kind.MinWidth: if (axis == 0) { min[0] = o.value; if (max[0] < o.value) max[0] = o.value; } break;
-                    case GUILayoutOption.Kind.MinHeight: if (axis == 1) { min[1] = o.value; if (max[1] < o.value) max[1] = o.value; } break;
-                    case GUILayoutOption.Kind.MaxWidth: if (axis == 0) { max[0] = o.value; if (min[0] > o.value) min[0] = o.value; hard[0] = true; } break;
-                    case GUILayoutOption.Kind.MaxHeight: if (axis == 1) { max[1] = o.value; if (min[1] > o.value) min[1] = o.value; hard[1] = true; } break;
                     case GUILayoutOption.Kind.ExpandWidth: if (axis == 0) { stretch[0] = o.value; if (o.value > 0f) hard[0] = false; } break;
-                    case GUILayoutOption.Kind.ExpandHeight: if (axis == 1) { stretch[1] = o.value; if (o.value > 0f) hard[1] = false; } break;
                 }
             }
         }
@@ -250,7 +195,6 @@ namespace UnityEngine
         internal readonly bool vertical;
         internal readonly List<LayoutEntry> children = new List<LayoutEntry>();
         internal RectOffset padding = new RectOffset();
-        internal bool isRoot;
         internal Rect rootRect;
         internal int cursor;
         // Where entries that the Layout event did not see go (a call that drew more in a later event).
@@ -417,7 +361,7 @@ namespace UnityEngine
             if (layout || roots.Count == 0)
             {
                 roots.Clear();
-                roots.Add(new LayoutGroup(true) { isRoot = true, rootRect = new Rect(0f, 0f, Screen.width, Screen.height) });
+                roots.Add(new LayoutGroup(true) { rootRect = new Rect(0f, 0f, Screen.width, Screen.height) });
             }
             Enter(roots[0]);
             rootCursor = 1;
@@ -483,13 +427,6 @@ namespace UnityEngine
             return Result(Next(e));
         }
 
-        internal static Rect Range(GUIStyle style, GUILayoutOption[] options, float minW, float maxW, float minH, float maxH)
-        {
-            style ??= GUIStyle.none;
-            var e = new LayoutEntry { content = GUIContent.none, style = style, options = options, range = new[] { minW, maxW, minH, maxH }, margin = style.margin };
-            return Result(Next(e));
-        }
-
         static int Flow()
         {
             var c = Cache;
@@ -534,7 +471,7 @@ namespace UnityEngine
             LayoutGroup area = null;
             if (c.layoutPass)
             {
-                area = new LayoutGroup(true) { isRoot = true, style = style, padding = style.padding };
+                area = new LayoutGroup(true) { style = style, padding = style.padding };
                 c.roots.Add(area);
             }
             else if (c.rootCursor < c.roots.Count)
@@ -543,7 +480,7 @@ namespace UnityEngine
             }
             else
             {
-                area = new LayoutGroup(true) { isRoot = true, style = style, padding = style.padding };
+                area = new LayoutGroup(true) { style = style, padding = style.padding };
             }
             // Inside the area the origin is the area's corner (GUILayout.BeginArea opens a group).
             area.rootRect = new Rect(0f, 0f, screenRect.width, screenRect.height);

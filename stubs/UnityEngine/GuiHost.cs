@@ -164,7 +164,6 @@ namespace UnityEngine.StandIn
             internal KeyCode key;
             internal char character;
             internal Vector2 screen, delta;
-            internal EventModifiers modifiers;
             internal ClickRequest click;
             internal bool typed;
         }
@@ -217,7 +216,6 @@ namespace UnityEngine.StandIn
             Input.s_Up.Clear();
             Input.s_Look = Vector2.zero;
             Input.s_Scroll = Vector2.zero;
-            Input.s_Typed = "";
             s_Events.Clear();
 
             var touched = new HashSet<KeyCode>();
@@ -284,7 +282,6 @@ namespace UnityEngine.StandIn
                 case UserInput.Kind.Type:
                     if (typed) return false;
                     typed = true;
-                    Input.s_Typed += r.text;
                     foreach (char ch in r.text) Queue(new Queued { type = EventType.KeyDown, character = ch, typed = true });
                     return true;
             }
@@ -327,11 +324,6 @@ namespace UnityEngine.StandIn
         static void Queue(Queued q)
         {
             q.screen = Input.s_MouseTopLeft;
-            EventModifiers m = EventModifiers.None;
-            if (Input.s_Held.Contains(KeyCode.LeftShift) || Input.s_Held.Contains(KeyCode.RightShift)) m |= EventModifiers.Shift;
-            if (Input.s_Held.Contains(KeyCode.LeftControl) || Input.s_Held.Contains(KeyCode.RightControl)) m |= EventModifiers.Control;
-            if (Input.s_Held.Contains(KeyCode.LeftAlt) || Input.s_Held.Contains(KeyCode.RightAlt)) m |= EventModifiers.Alt;
-            q.modifiers = m;
             s_Events.Add(q);
         }
 
@@ -351,11 +343,11 @@ namespace UnityEngine.StandIn
             {
                 foreach (var q in s_Events)
                 {
-                    RunPass(drawOrder, new Event { type = EventType.Layout, rawType = EventType.Layout, m_ScreenMouse = q.screen, m_OnScreen = true }, true);
+                    RunPass(drawOrder, new Event { type = EventType.Layout, m_ScreenMouse = q.screen, m_OnScreen = true }, true);
                     var e = new Event
                     {
-                        type = q.type, rawType = q.type, button = q.button, clickCount = q.clickCount, keyCode = q.key, character = q.character,
-                        modifiers = q.modifiers, m_ScreenMouse = q.screen, m_OnScreen = true, m_ByText = q.click != null, m_Typed = q.typed,
+                        type = q.type, button = q.button, clickCount = q.clickCount, keyCode = q.key, character = q.character,
+                        m_ScreenMouse = q.screen, m_OnScreen = true, m_ByText = q.click != null, m_Typed = q.typed,
                     };
                     e.delta = q.delta;
                     s_Click = q.type == EventType.MouseDown ? q.click : null;
@@ -366,11 +358,11 @@ namespace UnityEngine.StandIn
                 }
 
                 Vector2 mouse = Input.s_MouseTopLeft;
-                RunPass(drawOrder, new Event { type = EventType.Layout, rawType = EventType.Layout, m_ScreenMouse = mouse, m_OnScreen = true }, true);
+                RunPass(drawOrder, new Event { type = EventType.Layout, m_ScreenMouse = mouse, m_OnScreen = true }, true);
                 s_Records = new List<GuiRecord>();
                 s_TextFieldsNow = new HashSet<ControlKey>();
                 s_Occurrences.Clear();
-                RunPass(drawOrder, new Event { type = EventType.Repaint, rawType = EventType.Repaint, m_ScreenMouse = mouse, m_OnScreen = true }, false);
+                RunPass(drawOrder, new Event { type = EventType.Repaint, m_ScreenMouse = mouse, m_OnScreen = true }, false);
                 GuiRecord.s_Last = s_Records;
                 s_TextFieldsLast = s_TextFieldsNow;
             }
@@ -559,7 +551,7 @@ namespace UnityEngine.StandIn
         internal static void SeenTextField(int id) { if (Owner != null) s_TextFieldsNow?.Add(Key(id)); }
 
         /// <summary>Records a control drawn in the Repaint event.</summary>
-        internal static void Record(string kind, Rect r, string text, string value, Texture image)
+        internal static void Record(string kind, Rect r, string text, string value)
         {
             if (s_Records == null || Owner == null) return;
             Rect screen = ToScreen(r);

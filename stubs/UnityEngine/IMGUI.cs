@@ -10,10 +10,9 @@ using UnityEngine.StandIn;
 namespace UnityEngine
 {
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
-    public enum TextClipping { Overflow, Clip, Ellipsis }
+    public enum FontStyle { Normal, Bold }
+    public enum TextClipping { Overflow, Clip }
     public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
-    public enum ImagePosition { ImageLeft, ImageAbove, ImageOnly, TextOnly }
 
     [Serializable]
     public class RectOffset
@@ -26,8 +25,6 @@ namespace UnityEngine
         public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
         public int horizontal => left + right;
         public int vertical => top + bottom;
-        public Rect Add(Rect r) => new Rect(r.x - left, r.y - top, r.width + horizontal, r.height + vertical);
-        public Rect Remove(Rect r) => new Rect(r.x + left, r.y + top, r.width - horizontal, r.height - vertical);
         internal RectOffset Copy() => new RectOffset(left, right, top, bottom);
         public override string ToString() => $"RectOffset (l:{left} r:{right} t:{top} b:{bottom})";
     }
@@ -35,20 +32,11 @@ namespace UnityEngine
     public class GUIContent
     {
         public string text { get; set; } = "";
-        public Texture image { get; set; }
-        public string tooltip { get; set; } = "";
         public GUIContent() { }
         public GUIContent(string text) { this.text = text ?? ""; }
-        public GUIContent(Texture image) { this.image = image; }
-        public GUIContent(string text, Texture image) { this.text = text ?? ""; this.image = image; }
-        public GUIContent(string text, string tooltip) { this.text = text ?? ""; this.tooltip = tooltip ?? ""; }
-        public GUIContent(Texture image, string tooltip) { this.image = image; this.tooltip = tooltip ?? ""; }
-        public GUIContent(string text, Texture image, string tooltip) { this.text = text ?? ""; this.image = image; this.tooltip = tooltip ?? ""; }
-        public GUIContent(GUIContent src) { text = src.text; image = src.image; tooltip = src.tooltip; }
         /// <summary>An empty content; a fresh one each time, so a caller cannot change the shared value.</summary>
         public static GUIContent none => new GUIContent("");
         internal static GUIContent Temp(string t) => new GUIContent(t);
-        internal static GUIContent Temp(Texture i) => new GUIContent(i);
     }
 
     [Serializable]
@@ -69,22 +57,15 @@ namespace UnityEngine
         public GUIStyleState hover { get; set; } = new GUIStyleState();
         public GUIStyleState active { get; set; } = new GUIStyleState();
         public GUIStyleState focused { get; set; } = new GUIStyleState();
-        public GUIStyleState onNormal { get; set; } = new GUIStyleState();
-        public GUIStyleState onHover { get; set; } = new GUIStyleState();
-        public GUIStyleState onActive { get; set; } = new GUIStyleState();
-        public GUIStyleState onFocused { get; set; } = new GUIStyleState();
         public RectOffset border { get; set; } = new RectOffset();
         public RectOffset margin { get; set; } = new RectOffset();
         public RectOffset padding { get; set; } = new RectOffset();
-        public RectOffset overflow { get; set; } = new RectOffset();
         public int fontSize { get; set; }
         public FontStyle fontStyle { get; set; }
         public TextAnchor alignment { get; set; }
         public bool wordWrap { get; set; }
         public bool richText { get; set; }
         public TextClipping clipping { get; set; }
-        public ImagePosition imagePosition { get; set; }
-        public Vector2 contentOffset { get; set; }
         public float fixedWidth { get; set; }
         public float fixedHeight { get; set; }
         public bool stretchWidth { get; set; } = true;
@@ -96,10 +77,9 @@ namespace UnityEngine
             if (other == null) return;
             name = other.name;
             normal = other.normal.Copy(); hover = other.hover.Copy(); active = other.active.Copy(); focused = other.focused.Copy();
-            onNormal = other.onNormal.Copy(); onHover = other.onHover.Copy(); onActive = other.onActive.Copy(); onFocused = other.onFocused.Copy();
-            border = other.border.Copy(); margin = other.margin.Copy(); padding = other.padding.Copy(); overflow = other.overflow.Copy();
+            border = other.border.Copy(); margin = other.margin.Copy(); padding = other.padding.Copy();
             fontSize = other.fontSize; fontStyle = other.fontStyle; alignment = other.alignment; wordWrap = other.wordWrap;
-            richText = other.richText; clipping = other.clipping; imagePosition = other.imagePosition; contentOffset = other.contentOffset;
+            richText = other.richText; clipping = other.clipping;
             fixedWidth = other.fixedWidth; fixedHeight = other.fixedHeight; stretchWidth = other.stretchWidth; stretchHeight = other.stretchHeight;
         }
 
@@ -108,7 +88,7 @@ namespace UnityEngine
 
         // ---- text measuring: a plain monospace estimate from the font size ----
         float Size => fontSize > 0 ? fontSize : 13f;
-        float CharWidth => Size * (fontStyle == FontStyle.Bold || fontStyle == FontStyle.BoldAndItalic ? 0.6f : 0.55f);
+        float CharWidth => Size * (fontStyle == FontStyle.Bold ? 0.6f : 0.55f);
         public float lineHeight => Mathf.Round(Size * 1.2f);
 
         string Measured(GUIContent c) => c == null ? "" : richText ? GuiText.StripTags(c.text) : (c.text ?? "");
@@ -125,11 +105,6 @@ namespace UnityEngine
                 w = longest * CharWidth;
                 h = lines.Length * lineHeight;
             }
-            if (content != null && content.image != null)
-            {
-                w += content.image.width;
-                h = Math.Max(h, content.image.height);
-            }
             return new Vector2(Mathf.Ceil(w) + padding.horizontal, Mathf.Ceil(h) + padding.vertical);
         }
 
@@ -142,7 +117,6 @@ namespace UnityEngine
             int lines = 0;
             foreach (var l in t.Split('\n')) lines += Math.Max(1, (l.Length + perLine - 1) / perLine);
             float h = t.Length == 0 ? 0f : lines * lineHeight;
-            if (content != null && content.image != null) h = Math.Max(h, content.image.height);
             return Mathf.Ceil(h) + padding.vertical;
         }
 
@@ -202,12 +176,8 @@ namespace UnityEngine
     public enum EventType
     {
         MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6,
-        Repaint = 7, Layout = 8, DragUpdated = 9, DragPerform = 10, Ignore = 11, Used = 12,
-        ValidateCommand = 13, ExecuteCommand = 14, DragExited = 15, ContextClick = 16,
+        Repaint = 7, Layout = 8, Used = 12, ContextClick = 16,
     }
-
-    [Flags]
-    public enum EventModifiers { None = 0, Shift = 1, Control = 2, Alt = 4, Command = 8, Numeric = 16, CapsLock = 32, FunctionKey = 64 }
 
     /// <summary>A GUI event. Its mouse position is kept on screen and read in the coordinates of the
     /// current GUI.matrix, group and scroll view, as OnGUI code sees it in Unity.</summary>
@@ -221,26 +191,13 @@ namespace UnityEngine
         /// <summary>Set on the key events of a `type TEXT` request.</summary>
         internal bool m_Typed;
 
-        public Event() { }
-        public Event(Event other)
-        {
-            if (other == null) return;
-            type = other.type; rawType = other.rawType; m_Mouse = other.mousePosition; m_Delta = other.delta;
-            button = other.button; clickCount = other.clickCount; keyCode = other.keyCode; character = other.character; modifiers = other.modifiers;
-        }
-
         public static Event current { get; set; }
 
         public EventType type { get; set; }
-        public EventType rawType { get; internal set; }
         public int button { get; set; }
         public int clickCount { get; set; }
         public KeyCode keyCode { get; set; }
         public char character { get; set; }
-        public EventModifiers modifiers { get; set; }
-        public bool shift => (modifiers & EventModifiers.Shift) != 0;
-        public bool control => (modifiers & EventModifiers.Control) != 0;
-        public bool alt => (modifiers & EventModifiers.Alt) != 0;
 
         public Vector2 mousePosition
         {
@@ -255,7 +212,6 @@ namespace UnityEngine
 
         public bool isKey => type == EventType.KeyDown || type == EventType.KeyUp;
         public bool isMouse => type == EventType.MouseDown || type == EventType.MouseUp || type == EventType.MouseMove || type == EventType.MouseDrag || type == EventType.ContextClick;
-        public bool isScrollWheel => type == EventType.ScrollWheel;
 
         /// <summary>Marks the event as taken; later controls and scripts see EventType.Used. Layout and Repaint cannot be used.</summary>
         public void Use()
@@ -270,12 +226,10 @@ namespace UnityEngine
     public static class GUI
     {
         static GUISkin s_Skin;
-        static readonly Rect s_Infinite = new Rect(-1e6f, -1e6f, 2e6f, 2e6f);
 
         public static GUISkin skin => (object)s_Skin != null ? s_Skin : s_Skin = GUISkin.CreateDefault();
         public static Color color { get; set; } = Color.white;
         public static Color contentColor { get; set; } = Color.white;
-        public static Color backgroundColor { get; set; } = Color.white;
         public static bool enabled { get; set; } = true;
         public static bool changed { get; set; }
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
@@ -285,39 +239,25 @@ namespace UnityEngine
         /// <summary>Called before each OnGUI call: Unity starts each one from a clean state.</summary>
         internal static void ResetForCall()
         {
-            color = Color.white; contentColor = Color.white; backgroundColor = Color.white;
+            color = Color.white; contentColor = Color.white;
             enabled = true; changed = false; matrix = Matrix4x4.identity;
         }
         internal static void ResetAll() { ResetForCall(); s_Skin = null; }
 
         // ---- Label, Box ----
-        public static void Label(Rect position, string text) => DoLabel("Label", position, GUIContent.Temp(text), skin.label);
         public static void Label(Rect position, string text, GUIStyle style) => DoLabel("Label", position, GUIContent.Temp(text), style);
-        public static void Label(Rect position, GUIContent content) => DoLabel("Label", position, content, skin.label);
-        public static void Label(Rect position, GUIContent content, GUIStyle style) => DoLabel("Label", position, content, style);
-        public static void Label(Rect position, Texture image) => DoLabel("Label", position, GUIContent.Temp(image), skin.label);
-        public static void Label(Rect position, Texture image, GUIStyle style) => DoLabel("Label", position, GUIContent.Temp(image), style);
 
-        public static void Box(Rect position, string text) => DoLabel("Box", position, GUIContent.Temp(text), skin.box);
         public static void Box(Rect position, string text, GUIStyle style) => DoLabel("Box", position, GUIContent.Temp(text), style);
-        public static void Box(Rect position, GUIContent content) => DoLabel("Box", position, content, skin.box);
-        public static void Box(Rect position, GUIContent content, GUIStyle style) => DoLabel("Box", position, content, style);
-        public static void Box(Rect position, Texture image) => DoLabel("Box", position, GUIContent.Temp(image), skin.box);
-        public static void Box(Rect position, Texture image, GUIStyle style) => DoLabel("Box", position, GUIContent.Temp(image), style);
 
         internal static void DoLabel(string kind, Rect position, GUIContent content, GUIStyle style)
         {
             if (Event.current != null && Event.current.type == EventType.Repaint)
-                GuiState.Record(kind, position, content?.text, null, content?.image);
+                GuiState.Record(kind, position, content?.text, null);
         }
 
         // ---- Button ----
-        public static bool Button(Rect position, string text) => DoButton(position, GUIContent.Temp(text), skin.button);
         public static bool Button(Rect position, string text, GUIStyle style) => DoButton(position, GUIContent.Temp(text), style);
-        public static bool Button(Rect position, GUIContent content) => DoButton(position, content, skin.button);
         public static bool Button(Rect position, GUIContent content, GUIStyle style) => DoButton(position, content, style);
-        public static bool Button(Rect position, Texture image) => DoButton(position, GUIContent.Temp(image), skin.button);
-        public static bool Button(Rect position, Texture image, GUIStyle style) => DoButton(position, GUIContent.Temp(image), style);
 
         internal static bool DoButton(Rect position, GUIContent content, GUIStyle style)
         {
@@ -343,7 +283,7 @@ namespace UnityEngine
                     if (GuiState.IsHot(id)) e.Use();
                     break;
                 case EventType.Repaint:
-                    GuiState.Record("Button", position, text, null, content?.image);
+                    GuiState.Record("Button", position, text, null);
                     break;
             }
             return false;
@@ -351,9 +291,6 @@ namespace UnityEngine
 
         // ---- Toggle ----
         public static bool Toggle(Rect position, bool value, string text) => DoToggle(position, value, GUIContent.Temp(text), skin.toggle);
-        public static bool Toggle(Rect position, bool value, string text, GUIStyle style) => DoToggle(position, value, GUIContent.Temp(text), style);
-        public static bool Toggle(Rect position, bool value, GUIContent content) => DoToggle(position, value, content, skin.toggle);
-        public static bool Toggle(Rect position, bool value, GUIContent content, GUIStyle style) => DoToggle(position, value, content, style);
 
         internal static bool DoToggle(Rect position, bool value, GUIContent content, GUIStyle style)
         {
@@ -376,18 +313,13 @@ namespace UnityEngine
                     }
                     break;
                 case EventType.Repaint:
-                    GuiState.Record("Toggle", position, text, value ? "on" : "off", content?.image);
+                    GuiState.Record("Toggle", position, text, value ? "on" : "off");
                     break;
             }
             return value;
         }
 
         // ---- TextField ----
-        public static string TextField(Rect position, string text) => DoTextField(position, text, -1, skin.textField);
-        public static string TextField(Rect position, string text, GUIStyle style) => DoTextField(position, text, -1, style);
-        public static string TextField(Rect position, string text, int maxLength) => DoTextField(position, text, maxLength, skin.textField);
-        public static string TextField(Rect position, string text, int maxLength, GUIStyle style) => DoTextField(position, text, maxLength, style);
-
         internal static string DoTextField(Rect position, string text, int maxLength, GUIStyle style)
         {
             text ??= "";
@@ -420,7 +352,7 @@ namespace UnityEngine
                     }
                     break;
                 case EventType.Repaint:
-                    GuiState.Record("TextField", position, text, null, null);
+                    GuiState.Record("TextField", position, text, null);
                     GuiState.SeenTextField(id);
                     break;
             }
@@ -428,11 +360,6 @@ namespace UnityEngine
         }
 
         // ---- Slider ----
-        public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue)
-            => DoSlider(position, value, leftValue, rightValue, skin.horizontalSlider, skin.horizontalSliderThumb);
-        public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue, GUIStyle slider, GUIStyle thumb)
-            => DoSlider(position, value, leftValue, rightValue, slider, thumb);
-
         internal static float DoSlider(Rect position, float value, float left, float right, GUIStyle slider, GUIStyle thumb)
         {
             int id = GuiState.NextControlId();
@@ -469,7 +396,7 @@ namespace UnityEngine
                     if (GuiState.IsHot(id)) { GuiState.ReleaseHot(); e.Use(); }
                     break;
                 case EventType.Repaint:
-                    GuiState.Record("Slider", position, null, value.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture), null);
+                    GuiState.Record("Slider", position, null, value.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture));
                     break;
             }
             return value;
@@ -482,15 +409,13 @@ namespace UnityEngine
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect)
         {
             if (Event.current != null && Event.current.type == EventType.Repaint && (object)image != null)
-                GuiState.Record("Texture", position, image.name, null, image);
+                GuiState.Record("Texture", position, image.name, null);
         }
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) => DrawTextureWithTexCoords(position, image, texCoords, true);
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords, bool alphaBlend) => DrawTexture(position, image);
 
         // ---- groups and scroll views: they move the origin and clip what is inside ----
         public static void BeginGroup(Rect position) => BeginGroup(position, GUIContent.none, GUIStyle.none);
-        public static void BeginGroup(Rect position, GUIStyle style) => BeginGroup(position, GUIContent.none, style);
-        public static void BeginGroup(Rect position, string text, GUIStyle style) => BeginGroup(position, GUIContent.Temp(text), style);
         public static void BeginGroup(Rect position, GUIContent content, GUIStyle style)
         {
             if (style != null && style != GUIStyle.none && content != null && !string.IsNullOrEmpty(content.text)) DoLabel("Box", position, content, style);
@@ -500,10 +425,6 @@ namespace UnityEngine
 
         public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect)
             => BeginScrollView(position, scrollPosition, viewRect, false, false, null, null);
-        public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect, bool alwaysShowHorizontal, bool alwaysShowVertical)
-            => BeginScrollView(position, scrollPosition, viewRect, alwaysShowHorizontal, alwaysShowVertical, null, null);
-        public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect, GUIStyle horizontalScrollbar, GUIStyle verticalScrollbar)
-            => BeginScrollView(position, scrollPosition, viewRect, false, false, horizontalScrollbar, verticalScrollbar);
         public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect, bool alwaysShowHorizontal, bool alwaysShowVertical, GUIStyle horizontalScrollbar, GUIStyle verticalScrollbar)
         {
             Event e = Event.current;
@@ -524,7 +445,6 @@ namespace UnityEngine
             return scrollPosition;
         }
         public static void EndScrollView() => GuiState.PopClip();
-        public static void EndScrollView(bool handleScrollWheel) => GuiState.PopClip();
     }
 
     /// <summary>Rich text helpers for measuring and for the recorded text.</summary>

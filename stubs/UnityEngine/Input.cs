@@ -41,34 +41,26 @@ namespace UnityEngine
         internal static Vector2 s_MouseTopLeft = new Vector2(960f, 540f);
         internal static Vector2 s_Look;
         internal static Vector2 s_Scroll;
-        internal static string s_Typed = "";
 
         internal static void ResetState()
         {
             s_Held.Clear(); s_Down.Clear(); s_Up.Clear();
             s_MouseTopLeft = new Vector2(Screen.width / 2f, Screen.height / 2f);
-            s_Look = Vector2.zero; s_Scroll = Vector2.zero; s_Typed = "";
+            s_Look = Vector2.zero; s_Scroll = Vector2.zero;
         }
 
         public static bool GetKey(KeyCode key) => s_Held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => s_Down.Contains(key);
         public static bool GetKeyUp(KeyCode key) => s_Up.Contains(key);
-        public static bool GetKey(string name) => GetKey(KeyNames.Parse(name));
-        public static bool GetKeyDown(string name) => GetKeyDown(KeyNames.Parse(name));
-        public static bool GetKeyUp(string name) => GetKeyUp(KeyNames.Parse(name));
 
         public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
 
         public static bool anyKey => s_Held.Count > 0;
         public static bool anyKeyDown => s_Down.Count > 0;
-        public static string inputString => s_Typed;
 
         /// <summary>Bottom-left origin, as Unity gives it.</summary>
         public static Vector3 mousePosition => new Vector3(s_MouseTopLeft.x, Screen.height - s_MouseTopLeft.y, 0f);
-        public static Vector2 mouseScrollDelta => s_Scroll;
-        public static bool mousePresent => true;
 
         /// <summary>The default input axes: no smoothing, so GetAxis answers as GetAxisRaw.</summary>
         public static float GetAxis(string axisName) => GetAxisRaw(axisName);
@@ -88,7 +80,6 @@ namespace UnityEngine
 
         public static bool GetButton(string buttonName) => Button(buttonName, s_Held);
         public static bool GetButtonDown(string buttonName) => Button(buttonName, s_Down);
-        public static bool GetButtonUp(string buttonName) => Button(buttonName, s_Up);
         static bool Button(string name, HashSet<KeyCode> set)
         {
             switch (name)
@@ -104,7 +95,7 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>Key names as Input.GetKey(string) takes them ("space", "left shift", "a", "1", "[1]", "mouse 0" …).</summary>
+    /// <summary>Key names as Unity's Input.GetKey(string) takes them ("space", "left shift", "a", "1", "[1]", "mouse 0" …), for the host's commands.</summary>
     internal static class KeyNames
     {
         internal static KeyCode Parse(string name)
@@ -146,7 +137,7 @@ namespace UnityEngine
         }
     }
 
-    public enum CursorLockMode { None = 0, Locked = 1, Confined = 2 }
+    public enum CursorLockMode { None = 0, Locked = 1 }
 
     public static class Cursor
     {

@@ -1,5 +1,5 @@
 // Stand-in for Unity: the particle system. No particle is simulated; the system keeps its play state
-// (playing after Play until Stop, or until its duration ends when it does not loop) and the values
+// (playing after Play until its duration ends when it does not loop) and the values
 // set through its modules. Modules are views onto the system, as in Unity: setting a value on a copy
 // of a module sets it on the system.
 using System;
@@ -7,12 +7,12 @@ using UnityEngine.StandIn;
 
 namespace UnityEngine
 {
-    public enum ParticleSystemSimulationSpace { Local = 0, World = 1, Custom = 2 }
-    public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Circle = 10, Edge = 12 }
-    public enum ParticleSystemRenderMode { Billboard = 0, Stretch = 1, HorizontalBillboard = 2, VerticalBillboard = 3, Mesh = 4 }
-    public enum ParticleSystemSortMode { None = 0, Distance = 1, OldestInFront = 2, YoungestInFront = 3 }
-    public enum ParticleSystemCurveMode { Constant = 0, Curve = 1, TwoCurves = 2, TwoConstants = 3 }
-    public enum ParticleSystemGradientMode { Color = 0, Gradient = 1, TwoColors = 2, TwoGradients = 3 }
+    public enum ParticleSystemSimulationSpace { World = 1 }
+    public enum ParticleSystemShapeType { Cone = 4, Box = 5 }
+    public enum ParticleSystemRenderMode { Billboard = 0 }
+    public enum ParticleSystemSortMode { Distance = 1 }
+    public enum ParticleSystemCurveMode { Constant = 0, Curve = 1, TwoConstants = 3 }
+    public enum ParticleSystemGradientMode { Color = 0, Gradient = 1 }
 
     public class ParticleSystemRenderer : Renderer
     {
@@ -52,13 +52,8 @@ namespace UnityEngine
         [NonSerialized] float m_Time;
 
         public bool isPlaying => m_Playing;
-        public bool isStopped => !m_Playing;
-        public float time => m_Time;
         public void Play() => Play(true);
         public void Play(bool withChildren) { m_Playing = true; m_Time = 0f; }
-        public void Stop() => Stop(true);
-        public void Stop(bool withChildren) { m_Playing = false; }
-        public void Clear() { }
 
         public MainModule main => new MainModule(m_Settings);
         public EmissionModule emission => new EmissionModule(m_Settings);
@@ -107,7 +102,6 @@ namespace UnityEngine
             internal MainModule(Settings s) { this.s = s; }
             public bool loop { get => s.loop; set => s.loop = value; }
             public bool playOnAwake { get => s.playOnAwake; set => s.playOnAwake = value; }
-            public float duration { get => s.duration; set => s.duration = value; }
             public int maxParticles { get => s.maxParticles; set => s.maxParticles = value; }
             public MinMaxCurve startLifetime { get => s.startLifetime; set => s.startLifetime = value; }
             public MinMaxCurve startSpeed { get => s.startSpeed; set => s.startSpeed = value; }

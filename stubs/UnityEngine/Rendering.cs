@@ -2,7 +2,6 @@
 // values set on it. A renderer's bounds come from its object's transform and its mesh or sprite.
 using System;
 using System.Collections.Generic;
-using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
@@ -22,108 +21,40 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>Named values (colours, floats, textures) kept by property id.</summary>
+    /// <summary>Named colours kept by property id.</summary>
     [Serializable]
     internal class PropertyValues
     {
         internal Dictionary<int, Color> colors = new Dictionary<int, Color>();
-        internal Dictionary<int, float> floats = new Dictionary<int, float>();
-        internal Dictionary<int, Texture> textures = new Dictionary<int, Texture>();
-        internal PropertyValues Copy() => new PropertyValues
-        {
-            colors = new Dictionary<int, Color>(colors), floats = new Dictionary<int, float>(floats), textures = new Dictionary<int, Texture>(textures),
-        };
+        internal PropertyValues Copy() => new PropertyValues { colors = new Dictionary<int, Color>(colors) };
     }
 
     public class Material : Object
     {
-        [NonSerialized] internal PropertyValues m_Values = new PropertyValues();
-        [NonSerialized] readonly HashSet<string> m_Keywords = new HashSet<string>();
-
         Material() { }
         public Material(Shader shader) { this.shader = shader; name = shader != null ? shader.name : ""; }
         public Material(Material source)
         {
-            shader = source.shader; name = source.name; renderQueue = source.renderQueue;
-            m_Values = source.m_Values.Copy();
-            m_Keywords = new HashSet<string>(source.m_Keywords);
+            shader = source.shader; name = source.name;
         }
 
         public Shader shader { get; set; }
-        public int renderQueue { get; set; } = 2000;
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-
-        public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
-        public void SetColor(int id, Color value) => m_Values.colors[id] = value;
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
-        public Color GetColor(int id) => m_Values.colors.TryGetValue(id, out var c) ? c : Color.white;
-        public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
-        public void SetFloat(int id, float value) => m_Values.floats[id] = value;
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-        public float GetFloat(int id) => m_Values.floats.TryGetValue(id, out var f) ? f : 0f;
-        public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
-        public void SetTexture(int id, Texture value) => m_Values.textures[id] = value;
-        public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
-        public Texture GetTexture(int id) => m_Values.textures.TryGetValue(id, out var t) ? t : null;
-        public bool HasProperty(string name) => true;
-        public void EnableKeyword(string keyword) => m_Keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => m_Keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => m_Keywords.Contains(keyword);
     }
 
     public class MaterialPropertyBlock
     {
         internal PropertyValues m_Values = new PropertyValues();
-        public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public void SetColor(int id, Color value) => m_Values.colors[id] = value;
-        public Color GetColor(int id) => m_Values.colors.TryGetValue(id, out var c) ? c : Color.clear;
-        public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
-        public void SetFloat(int id, float value) => m_Values.floats[id] = value;
-        public float GetFloat(int id) => m_Values.floats.TryGetValue(id, out var f) ? f : 0f;
-        public void Clear() { m_Values = new PropertyValues(); }
-        public bool isEmpty => m_Values.colors.Count == 0 && m_Values.floats.Count == 0 && m_Values.textures.Count == 0;
     }
 
     public class Mesh : Object
     {
-        Vector3[] m_Vertices = new Vector3[0];
-        int[] m_Triangles = new int[0];
-
-        public Vector3[] vertices { get => (Vector3[])m_Vertices.Clone(); set { m_Vertices = value != null ? (Vector3[])value.Clone() : new Vector3[0]; RecalculateBounds(); } }
-        public int[] triangles { get => (int[])m_Triangles.Clone(); set => m_Triangles = value != null ? (int[])value.Clone() : new int[0]; }
-        public int vertexCount => m_Vertices.Length;
         public Bounds bounds { get; set; }
-
-        public void RecalculateBounds()
-        {
-            if (m_Vertices.Length == 0) { bounds = default; return; }
-            var b = new Bounds(m_Vertices[0], Vector3.zero);
-            foreach (var v in m_Vertices) b.Encapsulate(v);
-            bounds = b;
-        }
-        public void RecalculateNormals() { }
-        public void Clear() { m_Vertices = new Vector3[0]; m_Triangles = new int[0]; bounds = default; }
     }
 
     public class MeshFilter : Component
     {
-        [NonSerialized] Mesh m_Instance;
         public Mesh sharedMesh { get; set; }
-        /// <summary>The filter's own copy of the mesh, made on first use.</summary>
-        public Mesh mesh
-        {
-            get
-            {
-                if (m_Instance == null && sharedMesh != null)
-                {
-                    m_Instance = (Mesh)Object.Instantiate(sharedMesh);
-                    sharedMesh = m_Instance;
-                }
-                return sharedMesh;
-            }
-            set { m_Instance = value; sharedMesh = value; }
-        }
     }
 
     public class Renderer : Component
@@ -135,12 +66,8 @@ namespace UnityEngine
 
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
         internal override bool IsOn => m_Enabled;
-        public bool isVisible => m_Enabled && m_GameObject != null && m_GameObject.activeInHierarchy;
-        public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
-        public bool receiveShadows { get; set; } = true;
         public int sortingOrder { get; set; }
         public int sortingLayerID { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
 
         public Material sharedMaterial
         {
@@ -151,7 +78,6 @@ namespace UnityEngine
 
         /// <summary>The renderer's own copies of its materials, made on first use (as Unity does).</summary>
         public Material material { get { Instance(); return sharedMaterial; } set { sharedMaterial = value; m_Instanced = true; } }
-        public Material[] materials { get { Instance(); return sharedMaterials; } set { sharedMaterials = value; m_Instanced = true; } }
         void Instance()
         {
             if (m_Instanced) return;
@@ -162,18 +88,15 @@ namespace UnityEngine
         }
 
         /// <summary>Per-renderer values (index -1) or per-material values (by material index).</summary>
-        public void SetPropertyBlock(MaterialPropertyBlock properties) => SetPropertyBlock(properties, -1);
         public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex)
         {
             if (properties == null) m_Blocks.Remove(materialIndex);
             else m_Blocks[materialIndex] = properties.m_Values.Copy();
         }
-        public void GetPropertyBlock(MaterialPropertyBlock dest) => GetPropertyBlock(dest, -1);
         public void GetPropertyBlock(MaterialPropertyBlock dest, int materialIndex)
         {
             if (dest != null) dest.m_Values = m_Blocks.TryGetValue(materialIndex, out var v) ? v.Copy() : new PropertyValues();
         }
-        public bool HasPropertyBlock() => m_Blocks.Count > 0;
 
         /// <summary>The box the renderer covers in local space (its mesh's bounds; a unit box otherwise).</summary>
         internal virtual Bounds LocalBounds()
@@ -211,7 +134,6 @@ namespace UnityEngine
         public Sprite sprite { get; set; }
         public Color color { get; set; } = Color.white;
         public bool flipX { get; set; }
-        public bool flipY { get; set; }
         internal override Bounds LocalBounds() => sprite != null ? sprite.bounds : new Bounds(Vector3.zero, Vector3.zero);
     }
 
@@ -223,34 +145,23 @@ namespace UnityEngine
         public float endWidth { get; set; } = 1f;
         public float minVertexDistance { get; set; } = 0.1f;
         public bool autodestruct { get; set; }
-        public bool emitting { get; set; } = true;
         public Gradient colorGradient { get; set; } = new Gradient();
-        public void Clear() { }
     }
 
-    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7, DefaultHDR = 9 }
+    public enum RenderTextureFormat { ARGB32 = 0 }
 
     /// <summary>A texture cameras could draw into (its size and state are held).</summary>
     public class RenderTexture : Texture
     {
-        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
         {
-            this.width = width; this.height = height; this.depth = depth; this.format = format;
+            this.width = width; this.height = height;
         }
-        public int depth { get; set; }
-        public RenderTextureFormat format { get; set; }
         public int antiAliasing { get; set; } = 1;
         public bool useMipMap { get; set; }
         [NonSerialized] bool m_Created;
-        public static RenderTexture active { get; set; }
         public bool Create() { m_Created = true; return true; }
         public void Release() { m_Created = false; }
         public bool IsCreated() => m_Created;
     }
-}
-
-namespace UnityEngine.Rendering
-{
-    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
 }

@@ -11,10 +11,9 @@ namespace UnityEngine
     [Flags]
     public enum RigidbodyConstraints
     {
-        None = 0,
         FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8,
         FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64,
-        FreezePosition = 14, FreezeRotation = 112, FreezeAll = 126,
+        FreezeRotation = 112,
     }
 
     public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
@@ -110,10 +109,10 @@ namespace UnityEngine
                     if (m_Contacts.Add(h.collider))
                     {
                         Collider self = Self();
-                        var col = new Collision { m_Collider = h.collider, m_Point = h.point, m_Normal = h.normal, m_RelativeVelocity = relative };
+                        var col = new Collision { m_RelativeVelocity = relative };
                         if (self != null) PhysicsWorld.Send(self, "OnCollisionEnter", col);
                         else PhysicsWorld.SendTo(m_GameObject, "OnCollisionEnter", col);
-                        PhysicsWorld.Send(h.collider, "OnCollisionEnter", new Collision { m_Collider = self, m_Point = h.point, m_Normal = -h.normal, m_RelativeVelocity = -relative });
+                        PhysicsWorld.Send(h.collider, "OnCollisionEnter", new Collision { m_RelativeVelocity = -relative });
                     }
                 }
                 if (m_Destroyed || m_GameObject == null) return;
@@ -132,7 +131,7 @@ namespace UnityEngine
             foreach (var c in m_GameObject.GetComponentsInChildren<Collider>()) PhysicsWorld.Refresh(c);
         }
 
-        /// <summary>A collider of this body, to stand for it in the other side's Collision.</summary>
+        /// <summary>A collider of this body, through which the body's own OnCollisionEnter is sent.</summary>
         Collider Self()
         {
             foreach (var c in m_GameObject.GetComponentsInChildren<Collider>())

@@ -5,27 +5,22 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum FullScreenMode { ExclusiveFullScreen = 0, FullScreenWindow = 1, MaximizedWindow = 2, Windowed = 3 }
+    public enum FullScreenMode { ExclusiveFullScreen = 0, FullScreenWindow = 1, Windowed = 3 }
 
     public struct RefreshRate
     {
         public uint numerator, denominator;
-        public double value => denominator == 0 ? 0 : (double)numerator / denominator;
     }
 
     public struct Resolution
     {
         public int width, height;
         public RefreshRate refreshRateRatio;
-        public int refreshRate => (int)Math.Round(refreshRateRatio.value);
-        public override string ToString() => $"{width} x {height} @ {refreshRate}Hz";
     }
 
     public struct DisplayInfo
     {
-        public ulong handle;
         public int width, height;
-        public RefreshRate refreshRate;
         public string name;
     }
 
@@ -37,11 +32,7 @@ namespace UnityEngine
 
         public static int width => s_Width;
         public static int height => s_Height;
-        public static float dpi => 96f;
         public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.FullScreenWindow;
-        public static bool fullScreen { get => fullScreenMode != FullScreenMode.Windowed; set => fullScreenMode = value ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed; }
-        public static Vector2Int mainWindowPosition { get; private set; }
-        public static DisplayInfo mainWindowDisplayInfo => MainDisplay();
 
         /// <summary>The display's own mode, not the window's.</summary>
         public static Resolution currentResolution => new Resolution { width = DisplayWidth, height = DisplayHeight, refreshRateRatio = s_Hz };
@@ -63,8 +54,6 @@ namespace UnityEngine
             s_Height = Math.Max(1, height);
             fullScreenMode = fullscreenMode;
         }
-        public static void SetResolution(int width, int height, FullScreenMode fullscreenMode, RefreshRate preferredRefreshRate) => SetResolution(width, height, fullscreenMode);
-        public static void SetResolution(int width, int height, bool fullscreen) => SetResolution(width, height, fullscreen ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed);
 
         public static void GetDisplayLayout(List<DisplayInfo> displayLayout)
         {
@@ -72,37 +61,24 @@ namespace UnityEngine
             displayLayout.Add(MainDisplay());
         }
 
-        public static AsyncOperation MoveMainWindowTo(ref DisplayInfo display, Vector2Int position)
-        {
-            mainWindowPosition = position;
-            return new AsyncOperation { isDone = true };
-        }
+        public static AsyncOperation MoveMainWindowTo(ref DisplayInfo display, Vector2Int position) => new AsyncOperation { isDone = true };
 
         static DisplayInfo MainDisplay() => new DisplayInfo
         {
-            handle = 1, width = DisplayWidth, height = DisplayHeight, refreshRate = s_Hz,
-            name = "Stand-in Display",
+            width = DisplayWidth, height = DisplayHeight, name = "Stand-in Display",
         };
 
         internal static void ResetState()
         {
             s_Width = DisplayWidth; s_Height = DisplayHeight;
             fullScreenMode = FullScreenMode.FullScreenWindow;
-            mainWindowPosition = default;
         }
     }
 
     public class Display
     {
         public static Display[] displays { get; } = { new Display() };
-        public static Display main => displays[0];
-        public bool active { get; private set; } = true;
-        public int systemWidth => Screen.DisplayWidth;
-        public int systemHeight => Screen.DisplayHeight;
-        public int renderingWidth => Screen.width;
-        public int renderingHeight => Screen.height;
-        public void Activate() { active = true; }
-        public void Activate(int width, int height, RefreshRate refreshRate) { active = true; }
+        public void Activate() { }
     }
 
     public static class QualitySettings
