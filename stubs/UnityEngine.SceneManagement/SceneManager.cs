@@ -9,15 +9,12 @@ using UnityEngine.StandIn;
 
 namespace UnityEngine.SceneManagement
 {
-    public enum LoadSceneMode { Single, Additive }
+    public enum LoadSceneMode { Single }
 
     public struct Scene
     {
         internal int m_Index;
-        internal string m_Name;
         public int buildIndex => m_Index;
-        public string name => m_Name;
-        public bool IsValid() => m_Name != null;
     }
 
     public static class SceneManager
@@ -33,7 +30,6 @@ namespace UnityEngine.SceneManagement
         public static void LoadScene(int sceneBuildIndex) => LoadScene(sceneBuildIndex, LoadSceneMode.Single);
         public static void LoadScene(int sceneBuildIndex, LoadSceneMode mode) { s_Pending = sceneBuildIndex; }
         public static void LoadScene(string sceneName) => LoadScene(IndexOf(sceneName));
-        public static void LoadScene(string sceneName, LoadSceneMode mode) => LoadScene(IndexOf(sceneName));
 
         static int IndexOf(string sceneName)
         {
@@ -55,7 +51,7 @@ namespace UnityEngine.SceneManagement
         {
             if (!s_Scenes.TryGetValue(index, out var scene)) { Debug.LogError($"Scene {index} is not registered."); return; }
             PlayerLoop.DestroyNow(Registry.AllGameObjects.Where(g => !g.m_Destroyed && g.transform.parent == null && !g.m_AssetRoot && !g.m_DontDestroyOnLoad).Cast<Object>());
-            s_Active = new Scene { m_Index = index, m_Name = scene.name };
+            s_Active = new Scene { m_Index = index };
             Lifecycle.BeginDefer();
             try { scene.build(); }
             finally { Lifecycle.EndDefer(); }
@@ -68,7 +64,5 @@ namespace UnityEngine.SceneManagement
 
 namespace UnityEngine.Events
 {
-    public delegate void UnityAction();
-    public delegate void UnityAction<T0>(T0 arg0);
     public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
 }

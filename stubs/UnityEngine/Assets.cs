@@ -4,9 +4,9 @@ using System;
 
 namespace UnityEngine
 {
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
+    public enum FilterMode { Point, Bilinear }
+    public enum TextureWrapMode { Repeat, Clamp }
+    public enum TextureFormat { RGBA32 = 4 }
 
     public class Texture : Object
     {
@@ -24,18 +24,16 @@ namespace UnityEngine
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, false) { }
         public Texture2D(int width, int height, TextureFormat format, bool mipChain)
         {
-            this.width = width; this.height = height; this.format = format;
+            this.width = width; this.height = height;
             m_Pixels = new Color[Math.Max(0, width * height)];
         }
         static Texture2D s_White;
-        public TextureFormat format { get; }
         public static Texture2D whiteTexture => s_White ??= Filled(Color.white);
         static Texture2D Filled(Color c) { var t = new Texture2D(4, 4); t.SetPixels(FillArray(c, 16)); return t; }
         static Color[] FillArray(Color c, int n) { var a = new Color[n]; for (int i = 0; i < n; i++) a[i] = c; return a; }
 
         public void SetPixels(Color[] colors) { if (colors != null && colors.Length == m_Pixels.Length) Array.Copy(colors, m_Pixels, colors.Length); }
         public void Apply() { }
-        public void Apply(bool updateMipmaps) { }
     }
 
     public class Sprite : Object
@@ -55,11 +53,8 @@ namespace UnityEngine
     public class AudioClip : Object
     {
         public float length { get; set; } = 1f;
-        public int samples => (int)(length * frequency);
-        public int frequency { get; set; } = 44100;
-        public int channels { get; set; } = 1;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
-            => new AudioClip { name = name, length = lengthSamples / (float)frequency, channels = channels, frequency = frequency };
+            => new AudioClip { name = name, length = lengthSamples / (float)frequency };
     }
 }

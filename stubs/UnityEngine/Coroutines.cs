@@ -1,9 +1,8 @@
-// Stand-in for Unity: coroutines, Unity's yield instructions and Invoke. A coroutine runs to its first
+// Stand-in for Unity: coroutines and Unity's yield instructions. A coroutine runs to its first
 // yield at once, then resumes in the phase its yield asks for; nested IEnumerators run in place.
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Reflection;
 using UnityEngine.StandIn;
 
 namespace UnityEngine
@@ -53,16 +52,12 @@ namespace UnityEngine
         }
     }
 
-    public class AsyncOperation : YieldInstruction
-    {
-        public bool isDone { get; internal set; }
-    }
+    public class AsyncOperation : YieldInstruction { }
 
     public sealed class Coroutine : YieldInstruction
     {
         internal MonoBehaviour m_Owner;
         internal readonly Stack<IEnumerator> m_Stack = new Stack<IEnumerator>();
-        internal IEnumerator m_Root;
         internal object m_Wait;
         internal float m_ResumeAt;
         internal int m_YieldFrame;
@@ -73,7 +68,6 @@ namespace UnityEngine
     {
         internal enum Phase { Update, FixedUpdate, EndOfFrame }
         static readonly List<Coroutine> s_Running = new List<Coroutine>();
-        static readonly List<(MonoBehaviour owner, string method, float at, float repeat)> s_Invokes = new List<(MonoBehaviour, string, float, float)>();
 
         internal static Coroutine Start(MonoBehaviour owner, IEnumerator routine)
         {
@@ -83,7 +77,7 @@ namespace UnityEngine
                 Debug.LogError($"Coroutine couldn't be started because the game object '{owner?.name}' is inactive!");
                 return null;
             }
-            var co = new Coroutine { m_Owner = owner, m_Root = routine };
+            var co = new Coroutine { m_Owner = owner };
             co.m_Stack.Push(routine);
             s_Running.Add(co);
             Advance(co);
@@ -91,10 +85,6 @@ namespace UnityEngine
         }
 
         internal static void Stop(MonoBehaviour owner, Coroutine co) { if (co != null) Finish(co); }
-        internal static void Stop(MonoBehaviour owner, IEnumerator routine)
-        {
-            foreach (var co in s_Running.ToArray()) if (co.m_Owner == (object)owner && co.m_Root == routine) Finish(co);
-        }
         internal static void StopAll(MonoBehaviour owner)
         {
             foreach (var co in s_Running.ToArray()) if (ReferenceEquals(co.m_Owner, owner)) Finish(co);
@@ -156,27 +146,7 @@ namespace UnityEngine
             }
         }
 
-        // ---- Invoke ----
-        internal static void Invoke(MonoBehaviour owner, string method, float delay, float repeat)
-            => s_Invokes.Add((owner, method, Time.time + delay, repeat));
-        internal static void CancelInvoke(MonoBehaviour owner, string method)
-            => s_Invokes.RemoveAll(i => ReferenceEquals(i.owner, owner) && (method == null || i.method == method));
-        internal static bool IsInvoking(MonoBehaviour owner, string method)
-            => s_Invokes.Exists(i => ReferenceEquals(i.owner, owner) && i.method == method);
-        internal static void RunInvokes()
-        {
-            foreach (var inv in s_Invokes.ToArray())
-            {
-                if (inv.at > Time.time + 1e-6f) continue;
-                s_Invokes.Remove(inv);
-                if (inv.owner.m_Destroyed) continue;
-                if (inv.repeat > 0f) s_Invokes.Add((inv.owner, inv.method, inv.at + inv.repeat, inv.repeat));
-                var m = inv.owner.GetType().GetMethod(inv.method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                if (m != null) PlayerLoop.Guard(() => m.Invoke(inv.owner, null));
-            }
-        }
-
-        /// <summary>Drops every coroutine and Invoke (between test runs).</summary>
-        internal static void Clear() { s_Running.Clear(); s_Invokes.Clear(); }
+        /// <summary>Drops every coroutine (between test runs).</summary>
+        internal static void Clear() { s_Running.Clear(); }
     }
 }

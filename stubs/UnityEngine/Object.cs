@@ -7,7 +7,7 @@ using UnityEngine.StandIn;
 
 namespace UnityEngine
 {
-    public enum FindObjectsSortMode { None, InstanceID }
+    public enum FindObjectsSortMode { None }
 
     public class Object
     {
@@ -36,11 +36,7 @@ namespace UnityEngine
         // ---- creation ----
         public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Clone(original, null, false, null, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Cloner.Clone(original, parent, false, null, null);
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Cloner.Clone(original, parent, worldPositionStays, null, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Cloner.Clone(original, null, true, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Cloner.Clone(original, parent, true, position, rotation);
-        public static Object Instantiate(Object original) => Cloner.Clone(original, null, false, null, null);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Cloner.Clone(original, null, true, position, rotation);
 
         // ---- destruction ----
         public static void Destroy(Object obj) => Destroy(obj, 0f);
@@ -53,7 +49,6 @@ namespace UnityEngine
             PlayerLoop.QueueDestroy(obj);
         }
         public static void DestroyImmediate(Object obj) { if (!IsNull(obj)) obj.DestroyNow(); }
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => DestroyImmediate(obj);
 
         internal virtual void DestroyNow() { m_Destroyed = true; Registry.Assets.Remove(this); }
 
@@ -66,10 +61,6 @@ namespace UnityEngine
         // ---- finding ----
         public static T FindFirstObjectByType<T>() where T : Object => Registry.Find<T>(false).FirstOrDefault();
         public static T FindAnyObjectByType<T>() where T : Object => FindFirstObjectByType<T>();
-        public static T FindObjectOfType<T>() where T : Object => FindFirstObjectByType<T>();
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => Registry.Find<T>(includeInactive).FirstOrDefault();
-        public static T[] FindObjectsOfType<T>() where T : Object => Registry.Find<T>(false).ToArray();
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => Registry.Find<T>(includeInactive).ToArray();
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => Registry.Find<T>(false).ToArray();
     }
 
@@ -101,8 +92,6 @@ namespace UnityEngine
             foreach (var a in Registry.Assets) if (a is T t && !a.m_Destroyed) list.Add(t);
             return list.ToArray();
         }
-        public static T Load<T>(string path) where T : Object
-            => FindObjectsOfTypeAll<T>().FirstOrDefault(o => o.name == path || path.EndsWith("/" + o.name));
     }
 
     /// <summary>Every live GameObject (scene and prefab) and every asset, for the Find calls.</summary>

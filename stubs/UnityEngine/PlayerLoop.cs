@@ -1,5 +1,5 @@
 // Stand-in for Unity: the player loop. One frame is 1/60 s of game time (not wall time). Order:
-// input, Start, FixedUpdate steps (with physics), Update, coroutines and Invokes, LateUpdate, OnGUI
+// input, Start, FixedUpdate steps (with physics), Update, coroutines, LateUpdate, OnGUI
 // events, end-of-frame coroutines, destruction, then a pending scene load.
 using System;
 using System.Collections.Generic;
@@ -49,7 +49,6 @@ namespace UnityEngine.StandIn
             foreach (var c in Live()) if (c.IsOn && c is IEngineTick t) Guard(t.EngineUpdate);
             Broadcast("Update");
             Coroutines.Resume(Coroutines.Phase.Update);
-            Coroutines.RunInvokes();
             NetworkTick();
             Broadcast("LateUpdate");
 
@@ -223,11 +222,8 @@ namespace UnityEngine
         public static System.IO.TextWriter Output = Console.Error;
         static void Write(string kind, object message) => Output.WriteLine(kind + message);
         public static void Log(object message) => Write("", message);
-        public static void Log(object message, Object context) => Write("", message);
         public static void LogWarning(object message) => Write("Warning: ", message);
-        public static void LogWarning(object message, Object context) => Write("Warning: ", message);
         public static void LogError(object message) => Write("Error: ", message);
-        public static void LogError(object message, Object context) => Write("Error: ", message);
         public static void LogException(Exception exception) => Write("Exception: ", exception);
     }
 }

@@ -61,7 +61,7 @@ namespace UnityEngine
             displayLayout.Add(MainDisplay());
         }
 
-        public static AsyncOperation MoveMainWindowTo(ref DisplayInfo display, Vector2Int position) => new AsyncOperation { isDone = true };
+        public static AsyncOperation MoveMainWindowTo(ref DisplayInfo display, Vector2Int position) => new AsyncOperation();
 
         static DisplayInfo MainDisplay() => new DisplayInfo
         {

@@ -13,8 +13,6 @@ namespace UnityEngine
         internal Quaternion m_LocalRotation = Quaternion.identity;
         internal Vector3 m_LocalScale = Vector3.one;
 
-        public bool hasChanged { get; set; }
-
         public Transform parent
         {
             get => m_Parent;
@@ -40,7 +38,6 @@ namespace UnityEngine
                 Vector3 ps = p != null ? p.lossyScale : Vector3.one;
                 m_LocalScale = new Vector3(Div(ws.x, ps.x), Div(ws.y, ps.y), Div(ws.z, ps.z));
             }
-            hasChanged = true;
             Lifecycle.ApplyActivation(before);
         }
         internal void DetachFromParent()
@@ -74,9 +71,9 @@ namespace UnityEngine
         }
 
         // ---- local ----
-        public Vector3 localPosition { get => m_LocalPosition; set { m_LocalPosition = value; hasChanged = true; } }
-        public Quaternion localRotation { get => m_LocalRotation; set { m_LocalRotation = value.Normalized(); hasChanged = true; } }
-        public Vector3 localScale { get => m_LocalScale; set { m_LocalScale = value; hasChanged = true; } }
+        public Vector3 localPosition { get => m_LocalPosition; set => m_LocalPosition = value; }
+        public Quaternion localRotation { get => m_LocalRotation; set => m_LocalRotation = value.Normalized(); }
+        public Vector3 localScale { get => m_LocalScale; set => m_LocalScale = value; }
 
         // ---- world ----
         public Vector3 position
