@@ -259,16 +259,18 @@ namespace UnityEngine
         public static bool Button(Rect position, string text, GUIStyle style) => DoButton(position, GUIContent.Temp(text), style);
         public static bool Button(Rect position, GUIContent content, GUIStyle style) => DoButton(position, content, style);
 
-        internal static bool DoButton(Rect position, GUIContent content, GUIStyle style)
+        internal static bool DoButton(Rect position, GUIContent content, GUIStyle style) => DoPress("Button", position, content?.text, null);
+
+        /// <summary>A control that fires when pressed and released on it (or clicked by its text).</summary>
+        static bool DoPress(string kind, Rect position, string text, string value)
         {
-            string text = content?.text;
             int id = GuiState.NextControlId();
             Event e = Event.current;
             if (e == null) return false;
             switch (e.type)
             {
                 case EventType.MouseDown:
-                    if (GuiState.Presses(id, "Button", text, position)) e.Use();
+                    if (GuiState.Presses(id, kind, text, position)) e.Use();
                     break;
                 case EventType.MouseUp:
                     if (GuiState.IsHot(id))
@@ -283,7 +285,7 @@ namespace UnityEngine
                     if (GuiState.IsHot(id)) e.Use();
                     break;
                 case EventType.Repaint:
-                    GuiState.Record("Button", position, text, null);
+                    GuiState.Record(kind, position, text, value);
                     break;
             }
             return false;
@@ -293,31 +295,7 @@ namespace UnityEngine
         public static bool Toggle(Rect position, bool value, string text) => DoToggle(position, value, GUIContent.Temp(text), skin.toggle);
 
         internal static bool DoToggle(Rect position, bool value, GUIContent content, GUIStyle style)
-        {
-            string text = content?.text;
-            int id = GuiState.NextControlId();
-            Event e = Event.current;
-            if (e == null) return value;
-            switch (e.type)
-            {
-                case EventType.MouseDown:
-                    if (GuiState.Presses(id, "Toggle", text, position)) e.Use();
-                    break;
-                case EventType.MouseUp:
-                    if (GuiState.IsHot(id))
-                    {
-                        bool fired = GuiState.HotByText || GuiState.MouseHits(position);
-                        GuiState.ReleaseHot();
-                        e.Use();
-                        if (fired) { changed = true; return !value; }
-                    }
-                    break;
-                case EventType.Repaint:
-                    GuiState.Record("Toggle", position, text, value ? "on" : "off");
-                    break;
-            }
-            return value;
-        }
+            => DoPress("Toggle", position, content?.text, value ? "on" : "off") ? !value : value;
 
         // ---- TextField ----
         internal static string DoTextField(Rect position, string text, int maxLength, GUIStyle style)
