@@ -288,9 +288,6 @@ public class PlayerCombat : NetworkBehaviour
         PlayerSoundManager soundManager = obj.GetComponent<PlayerSoundManager>();
         if (soundManager == null) return;
 
-        // Local owner instantly plays ADS sound, peers hear it
-        if ((actionId == 4 || actionId == 5) && soundManager.IsOwner) return;
-
         ItemData targetItem = null;
         if (_inv != null && _inv.allGameItems != null)
         {

@@ -3,9 +3,9 @@ using Unity.Netcode;
 
 /// <summary>
 /// First-person hands of the local player: the timed animations the inventory waits on
-/// (consumables, manual magazine packing, armor), the bodycam aim drift, the visual recoil, the
-/// muzzle point and the owner's own aim-in/out sound. All timers advance in Update;
-/// TacticalInventoryUI finishes its actions when the matching Is...Active flag drops.
+/// (consumables, manual magazine packing, armor), the bodycam aim drift, the visual recoil and the
+/// muzzle point. All timers advance in Update; TacticalInventoryUI finishes its actions when the
+/// matching Is...Active flag drops.
 /// </summary>
 [RequireComponent(typeof(NetworkObject))]
 public class PlayerWeaponViewModel : NetworkBehaviour
@@ -88,7 +88,6 @@ public class PlayerWeaponViewModel : NetworkBehaviour
     private float _muzzleFlashTimer;
     private bool _hasLastCamAngles;
     private Vector2 _lastCamAngles;
-    private bool _wasAds;
 
     public bool IsConsumableActive => _consumablePhase != HandsPhase.None;
     public bool IsConsumingLoopActive => _consumablePhase == HandsPhase.Loop;
@@ -136,7 +135,6 @@ public class PlayerWeaponViewModel : NetworkBehaviour
         TickMagazinePacking(dt);
         TickArmor(dt);
         TickBodycam(dt);
-        TickAdsSound();
 
         if (_muzzleFlashTimer > 0f)
         {
@@ -439,23 +437,6 @@ public class PlayerWeaponViewModel : NetworkBehaviour
             _hasLastCamAngles = true;
         }
         _swayOffset = Vector2.Lerp(_swayOffset, swayTarget, settle);
-    }
-
-    /// <summary>
-    /// The owner hears their own sights go up and down at once; PlayerCombat relays the sound to
-    /// the other players only.
-    /// </summary>
-    private void TickAdsSound()
-    {
-        bool ads = _combat != null && _combat.isADS;
-        if (ads != _wasAds && IsOwner)
-        {
-            WeaponData wd = GetActiveWeaponData();
-            PlayerSoundManager sound = GetComponent<PlayerSoundManager>();
-            AudioClip clip = wd == null ? null : (ads || wd.adsOutSound == null ? wd.adsSound : wd.adsOutSound);
-            if (sound != null && clip != null) sound.PlayWeaponClip(clip, true, false);
-        }
-        _wasAds = ads;
     }
 
     private Vector2 ClampOffset(Vector2 offset)
