@@ -1,4 +1,3 @@
-using System.IO;
 using System.Linq;
 using UnityEngine;
 using Xunit;
@@ -20,7 +19,7 @@ public class EconomyTests
         Assert.Equal(5, profile.currentXP);
         Assert.Equal(money + sale + 5000, profile.totalMoney);
         Assert.Equal(0.1f, profile.goldCoins, 3);
-        var saved = SavedProfile();
+        var saved = Saved.Profile();
         Assert.Equal(2, saved.currentLevel);
         Assert.Equal(5, saved.currentXP);
         Assert.Equal(profile.totalMoney, saved.totalMoney);
@@ -42,7 +41,7 @@ public class EconomyTests
         Assert.Equal(1, profile.prestige);
         Assert.Equal(money + sale + 15000 + 100000, profile.totalMoney);
         Assert.Equal(5.3f, profile.goldCoins, 3);
-        Assert.Equal(1, SavedProfile().prestige);
+        Assert.Equal(1, Saved.Profile().prestige);
     }
 
     static int SellFirstAmmoBox(Play play)
@@ -54,12 +53,5 @@ public class EconomyTests
         play.Do("click " + sell);
         Assert.DoesNotContain(box, Field.Inv.backpackItems);
         return int.Parse(sell.Substring(sell.IndexOf('$') + 1).TrimEnd(')').Replace(",", ""));
-    }
-
-    static PlayerProfileData SavedProfile()
-    {
-        string home = System.Environment.GetEnvironmentVariable("HOME");
-        string file = Directory.GetFiles(Path.Combine(home, "Documents"), "player_profile.json", SearchOption.AllDirectories).Single();
-        return JsonUtility.FromJson<PlayerProfileData>(File.ReadAllText(file));
     }
 }
