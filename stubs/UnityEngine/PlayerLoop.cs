@@ -39,18 +39,20 @@ namespace UnityEngine.StandIn
             while (Time.fixedTime + Time.fixedDeltaTime <= Time.time + 1e-6f)
             {
                 Time.BeginFixedStep();
-                foreach (var c in Live()) if (c.IsOn && c is IEngineFixedTick ft) Guard(ft.EngineFixedUpdate);
-                Broadcast("FixedUpdate");
+                var fixedLive = Live();
+                foreach (var c in fixedLive) if (c.IsOn && c is IEngineFixedTick ft) Guard(ft.EngineFixedUpdate);
+                Broadcast(fixedLive, "FixedUpdate");
                 PhysicsStep(Time.fixedDeltaTime);
                 Coroutines.Resume(Coroutines.Phase.FixedUpdate);
                 Time.EndFixedStep();
             }
 
-            foreach (var c in Live()) if (c.IsOn && c is IEngineTick t) Guard(t.EngineUpdate);
-            Broadcast("Update");
+            var live = Live();
+            foreach (var c in live) if (c.IsOn && c is IEngineTick t) Guard(t.EngineUpdate);
+            Broadcast(live, "Update");
             Coroutines.Resume(Coroutines.Phase.Update);
             NetworkTick();
-            Broadcast("LateUpdate");
+            Broadcast(Live(), "LateUpdate");
 
             var guis = Live().OfType<MonoBehaviour>().Where(mb => mb.isActiveAndEnabled && mb.m_Started && FindMessage(mb.GetType(), "OnGUI", 0) != null).ToList();
             GuiFrame(guis);
@@ -61,9 +63,10 @@ namespace UnityEngine.StandIn
             Sweep();
         }
 
-        static void Broadcast(string message)
+        /// <summary>Sends a message to the started, enabled behaviours of a snapshot (each checked as it comes).</summary>
+        static void Broadcast(List<Component> live, string message)
         {
-            foreach (var c in Live())
+            foreach (var c in live)
                 if (c is MonoBehaviour mb && mb.m_Started && mb.isActiveAndEnabled && !c.m_Destroyed)
                     SendMessage(mb, message);
         }
