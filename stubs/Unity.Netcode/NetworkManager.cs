@@ -98,13 +98,8 @@ namespace Unity.Netcode
                 IsListening = true;
                 m_NextRemoteClientId = 1;
                 SpawnSceneObjects();
-                if (client)
-                {
-                    IsConnectedClient = true;
-                    AddClient(m_LocalClient);
-                    SpawnPlayerFor(ServerClientId);
-                    RaiseConnected(ServerClientId);
-                }
+                // The host's own client is accepted at once, as a remote server accepts one.
+                if (client) HandleConnectedToServer(ServerClientId);
                 return true;
             }
 
@@ -230,10 +225,11 @@ namespace Unity.Netcode
             RaiseDisconnected(clientId);
         }
 
-        /// <summary>Client side: the server has accepted this client under the given id. As Netcode does
-        /// on a connecting client, the scene's NetworkObjects and this client's own player object are
-        /// spawned before the connected callback; here they are made locally (nothing is replicated, so
-        /// the other players' objects and whatever the server spawns later do not appear).</summary>
+        /// <summary>The server has accepted this client (the host's own, or one in another process) under
+        /// the given id. As Netcode does on a connecting client, the scene's NetworkObjects (those not
+        /// spawned yet) and this client's own player object are spawned before the connected callback; a
+        /// joined client makes them locally (nothing is replicated, so the other players' objects and
+        /// whatever the server spawns later do not appear).</summary>
         internal void HandleConnectedToServer(ulong localClientId)
         {
             m_LocalClient.ClientId = localClientId;
