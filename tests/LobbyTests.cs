@@ -88,7 +88,7 @@ public class LobbyTests
         EconomyManager.Instance.AddMoneyLocal(5000);
         int cost = LobbyLoadoutUI.GetTotalLoadoutCost();
         play.Do("click LOADOUT", "wait 2", "click CONFIRM LOADOUT MANIFEST", "wait 2", "click CLOSE [ESC]", "wait 2",
-            "click DEPLOY SQUAD", "wait 200");
+            "click DEPLOY SQUAD", "wait 5");
 
         Assert.True(NetworkMenu.IsGameActive);
         Assert.Equal(7000 - cost, EconomyManager.Profile.totalMoney);
