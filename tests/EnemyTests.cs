@@ -114,13 +114,14 @@ public class EnemyTests
         Transform player = PlayerController.LocalInstance.transform;
         var inv = player.GetComponent<TacticalInventoryUI>();
         // A civilian in a sedan, whose head shows above the roof.
-        var crew = CrewOf(CarOf(NearestSeated(e => e.archetype.Value == EnemyAI.AIState.Peaceful && CarOf(e).name.StartsWith("Car_Sedan"))));
+        var civilian = NearestSeated(e => e.archetype.Value == EnemyAI.AIState.Peaceful && CarOf(e).name.StartsWith("Car_Sedan"));
+        var crew = CrewOf(CarOf(civilian));
         KeepOnly(crew.ToArray());
-        // The player carries zip ties (the shop sells them) and stands by the civilian's car.
+        // The player carries zip ties (the shop sells them) and stands by the civilian's door, within reach.
         inv.GrantDirectItem("Zip Ties", 5, true, -1, "", "weapon_default", false);
-        MoveCar(crew, new Vector3(player.position.x + 2f, 0f, player.position.z + 1f));
+        Vector3 seat = civilian.transform.position - CarOf(civilian).transform.position;
+        MoveCar(crew, new Vector3(player.position.x - Mathf.Sign(seat.x) * 1.5f - seat.x, 0f, player.position.z + 0.5f - seat.z));
         play.Do("wait 2");
-        var civilian = crew.OrderBy(e => Flat(e.transform.position - player.position)).First();
         int money = EconomyManager.Profile.totalMoney;
         int rescued = PlayerStatsManager.Data.totalCiviliansRescued;
 
@@ -136,7 +137,8 @@ public class EnemyTests
 
     // ---------------------------------------------------------------- the player's moves
 
-    static Play Deploy() => Play.Start().Do("key Space", "wait 60", "click DEPLOY SQUAD", "wait 200");
+    // Arranged: 30 frames in, before any enemy has seen the player (they engage at random), the test keeps its enemies.
+    static Play Deploy() => Play.Start().Do("key Space", "wait 60", "click DEPLOY SQUAD", "wait 30");
 
     /// <summary>Turns the mouse until the camera looks at the point, as the user aims.</summary>
     static void AimAt(Play play, Vector3 point)
