@@ -68,17 +68,17 @@ public class EnemyTests
         KeepOnly(enemy);
         Vector3 spot = player.position + player.forward * 3f;
         play.Do("hold Mouse1", "wait 5");
-        AimAt(play, spot + Vector3.up);
-        // A wounded enemy (the fight has left it 1 HP) steps in front of the player's sights.
-        enemy.health.Value = 1f;
-        Place(enemy, spot);
         int money = EconomyManager.Profile.totalMoney;
         int xp = EconomyManager.Profile.currentXP, level = EconomyManager.Profile.currentLevel;
         int kills = PlayerStatsManager.Data.totalEnemiesKilled;
 
         for (int shot = 0; shot < 4 && enemy.currentAction.Value != EnemyAI.ActionState.Dead; shot++)
         {
-            if (shot > 0) AimAt(play, enemy.transform.position + Vector3.up);
+            // A wounded enemy (the fight has left it 1 HP) steps in front of the player's sights; once
+            // more if its armour blocked the whole shot or it ran for cover.
+            enemy.health.Value = 1f;
+            Place(enemy, spot);
+            AimAt(play, spot + Vector3.up);
             play.Do("key Mouse0", "wait 30");
         }
         play.Do("release Mouse1");

@@ -138,7 +138,8 @@ public class LobbyTests
     [Fact] public void TheRecordShowsADeployment() => Isolation.Run(typeof(LobbyTests), nameof(Record));
     static void Record()
     {
-        var play = Play.Start().Do("key Space", "wait 60", "click DEPLOY SQUAD", "wait 200",
+        // Leaves 30 frames in, before the crews can have shot the player (a fallen player's Escape opens no menu).
+        var play = Play.Start().Do("key Space", "wait 60", "click DEPLOY SQUAD", "wait 30",
             "key Escape", "wait 5", "click DISCONNECT FROM HIGHWAY", "wait 200",
             "click RECORD", "wait 2", "click 3. SURVIVAL & SQUAD", "wait 2");
 
