@@ -115,11 +115,12 @@ public class EnemyTests
         var inv = player.GetComponent<TacticalInventoryUI>();
         // A civilian in a sedan, whose head shows above the roof.
         var civilian = NearestSeated(e => e.archetype.Value == EnemyAI.AIState.Peaceful && CarOf(e).name.StartsWith("Car_Sedan"));
-        var crew = CrewOf(CarOf(civilian));
+        CarSeats car = CarOf(civilian);
+        var crew = CrewOf(car);
         KeepOnly(crew.ToArray());
         // The player carries zip ties (the shop sells them) and stands by the civilian's door, within reach.
         inv.GrantDirectItem("Zip Ties", 5, true, -1, "", "weapon_default", false);
-        Vector3 seat = civilian.transform.position - CarOf(civilian).transform.position;
+        Vector3 seat = civilian.transform.position - car.transform.position;
         MoveCar(crew, new Vector3(player.position.x - Mathf.Sign(seat.x) * 1.5f - seat.x, 0f, player.position.z + 0.5f - seat.z));
         play.Do("wait 2");
         int money = EconomyManager.Profile.totalMoney;
