@@ -416,6 +416,7 @@ public partial class NetworkMenu : NetworkBehaviour
             _isAttemptingConnection = true;
             _connectionTimer = 0f;
         }
+        else if (LoadingScreen.Instance != null) LoadingScreen.Instance.Hide();
     }
 
     private IEnumerator DeploySequence()

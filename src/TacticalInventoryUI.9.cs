@@ -293,6 +293,7 @@ public partial class TacticalInventoryUI : NetworkBehaviour
                     if (targetMag.currentAmmo >= targetMag.data.maxCapacity)
                     {
                         Notify("MAGAZINE IS ALREADY FULL!");
+                        ReturnItem(); itemPlaced = true;
                     }
                     else if (targetMag.currentAmmo > 0 && targetMag.loadedAmmoData != null && targetMag.loadedAmmoData != _draggedItem.data)
                     {
@@ -365,6 +366,7 @@ public partial class TacticalInventoryUI : NetworkBehaviour
                         if (targetMag.currentAmmo >= targetMag.data.maxCapacity)
                         {
                             Notify("MAGAZINE IS ALREADY FULL!");
+                            ReturnItem(); itemPlaced = true;
                         }
                         else if (targetMag.currentAmmo > 0 && targetMag.loadedAmmoData != null && targetMag.loadedAmmoData != _draggedItem.data)
                         {

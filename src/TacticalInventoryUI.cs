@@ -170,8 +170,8 @@ public partial class TacticalInventoryUI : NetworkBehaviour
     public void InitializeStarterGear(bool force = false)
     {
         // Runs once per instance unless forced. Start and OnNetworkSpawn both call this, and the
-        // flag keeps the second call from clearing the kit or charging the loadout twice. With
-        // force set, everything is wiped and rebuilt, and a confirmed loadout is charged again.
+        // flag keeps the second call from clearing the kit. With force set (the match start),
+        // everything is wiped and rebuilt, and a confirmed loadout is charged for that match.
         if (_starterGearGranted && !force) return;
         _starterGearGranted = true;
         
@@ -189,15 +189,15 @@ public partial class TacticalInventoryUI : NetworkBehaviour
 
         if (LobbyLoadoutUI.IsLoadoutConfirmed && LobbyLoadoutUI.SavedLoadout != null && LobbyLoadoutUI.SavedLoadout.Count > 0)
         {
-            // 1. Deduct money exactly once
+            // 1. Deduct money once per match, at its start (forced)
             int totalCost = LobbyLoadoutUI.GetTotalLoadoutCost();
             // The manager path is preferred. The direct profile path clamps at zero and saves. For
             // example, 500 money against an 800 cost leaves 0.
-            if (EconomyManager.Instance != null)
+            if (force && EconomyManager.Instance != null)
             {
                 EconomyManager.Instance.RemoveMoneyLocal(totalCost);
             }
-            else if (EconomyManager.Profile != null)
+            else if (force && EconomyManager.Profile != null)
             {
                 EconomyManager.Profile.totalMoney = Mathf.Max(0, EconomyManager.Profile.totalMoney - totalCost);
                 EconomyManager.SaveProfile();

@@ -130,6 +130,25 @@ public class InventoryTests
         Assert.Equal(charges, Field.InRuck(name).currentAmmo);
     }
 
+    [Fact] public void AQuickSlotItemMovedInTheBackpackKeepsItsSlot() => Isolation.Run(typeof(InventoryTests), nameof(QuickSlotItemMoved));
+    static void QuickSlotItemMoved()
+    {
+        var play = Field.Deploy().Do("key Tab");
+        var inv = Field.Inv;
+        int slot = Array.FindIndex(inv.quickHotbars, i => i != null && inv.backpackItems.Contains(i));
+        var item = inv.quickHotbars[slot];
+        var others = inv.backpackItems.Where(i => i != item).ToList();
+        var free = Enumerable.Range(0, inv.backpackCols * inv.backpackRows).Select(c => (x: c % inv.backpackCols, y: c / inv.backpackCols))
+            .First(c => (c.x != item.gridX || c.y != item.gridY) && inv.CanFit(item, c.x, c.y, others, inv.backpackCols, inv.backpackRows));
+        var from = Field.RuckIcon(item.data.itemName);
+        var to = new Rect(from.x + (free.x - item.gridX) * inv.cellSize, from.y + (free.y - item.gridY) * inv.cellSize, from.width, from.height);
+
+        play.Do(Field.MouseAt(from), "down 0", "wait 2", Field.MouseAt(to), "wait 2", "up 0", "wait 2");
+
+        Assert.Equal((free.x, free.y), (item.gridX, item.gridY));
+        Assert.Same(item, inv.quickHotbars[slot]);
+    }
+
     [Fact] public void AMagazineFedWeaponPickedUpComesWithItsDefaultMagazineHoldingItsRounds() => Isolation.Run(typeof(InventoryTests), nameof(WeaponComesWithMagazine));
     static void WeaponComesWithMagazine()
     {

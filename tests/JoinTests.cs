@@ -69,6 +69,19 @@ public class JoinTests
         Assert.False(NetworkManager.Singleton.IsListening);
     }
 
+    [Fact] public void ConnectWithAnAddressTheTransportCannotUseHidesTheLoadingScreen() => Isolation.Run(typeof(JoinTests), nameof(ConnectWithNoAddress));
+    static void ConnectWithNoAddress()
+    {
+        var play = Play.Start().Do("key Space", "wait 60", "click CONNECT VIA IP", "mouse 960 505", "down 0", "up 0");
+        for (int i = 0; i < "127.0.0.1".Length; i++) play.Do("key Backspace");
+        play.Do("click CONNECT", "wait 90");
+
+        Assert.False(NetworkManager.Singleton.IsListening);
+        Assert.DoesNotContain("ESTABLISHING SECURE UPLINK", play.Screen);
+        Assert.Contains("HOST IP ADDRESS:", play.Screen);
+        Assert.Contains("DEPLOY SQUAD", play.Screen);
+    }
+
     /// <summary>Runs both players a few frames at a time until the client's screen (or the host) shows
     /// what is awaited, for a bounded number of rounds.</summary>
     static void Until(Play host, PlayerProcess client, Func<string, bool> shows, string what)
