@@ -484,6 +484,8 @@ public static partial class SceneBuilder
         a.StartBlockadePrefab = MakeStartBlockade();
         a.DeliveryCratePrefab = MakeDeliveryCrate(a);
         a.PlayerPrefab = MakePlayer(a);
+        // The project's graphics settings: the URP asset the settings' render scale and upscaling reach.
+        UnityEngine.Rendering.GraphicsSettings.defaultRenderPipeline = ScriptableObject.CreateInstance<UnityEngine.Rendering.Universal.UniversalRenderPipelineAsset>();
         return a;
     }
 }

@@ -93,6 +93,7 @@ public static partial class SceneBuilder
         highway.totalCarsInPool = 80;
         highway.totalEnemiesInPool = 80;
         highway.roadLayerMask = LayerMask.GetMask("Road");
+        UnityEngine.StandIn.PlayerLoop.WalkableLayers = highway.roadLayerMask; // the navigation mesh is baked from the road
 
         var dayNightGo = new GameObject("DayNightCycle");
         dayNightGo.AddComponent<NetworkObject>();

@@ -107,26 +107,30 @@ public class EnemyTests
         Assert.False(corpse.isSearchable.Value);
     }
 
-    [Fact] public void ACivilianRescuedWithZipTiesPaysTheSquadAndUsesATie() => Isolation.Run(typeof(EnemyTests), nameof(RescueCivilian));
+    [Fact] public void ACivilianSeatedInACarOnTheRoadIsRescuedWithZipTiesAndPaysTheSquad() => Isolation.Run(typeof(EnemyTests), nameof(RescueCivilian));
     static void RescueCivilian()
     {
         var play = Deploy();
         Transform player = PlayerController.LocalInstance.transform;
         var inv = player.GetComponent<TacticalInventoryUI>();
-        // A civilian in a sedan, whose head shows above the roof.
+        // A civilian in a sedan, as the highway laid it out: the car stands on the road's surface (its top at 0).
         var civilian = NearestSeated(e => e.archetype.Value == EnemyAI.AIState.Peaceful && CarOf(e).name.StartsWith("Car_Sedan"));
         CarSeats car = CarOf(civilian);
+        Assert.Equal(HighwayManager.Instance.carYOffset, car.transform.position.y, 3);
         var crew = CrewOf(car);
         KeepOnly(crew.ToArray());
-        // The player carries zip ties (the shop sells them) and stands by the civilian's door, within reach.
+        // The player carries zip ties (the shop sells them); the car waits a few metres up the road, the
+        // civilian's door on the player's way.
         inv.GrantDirectItem("Zip Ties", 5, true, -1, "", "weapon_default", false);
         Vector3 seat = civilian.transform.position - car.transform.position;
-        MoveCar(crew, new Vector3(player.position.x - Mathf.Sign(seat.x) * 1.5f - seat.x, 0f, player.position.z + 0.5f - seat.z));
-        play.Do("wait 2");
-        int money = EconomyManager.Profile.totalMoney;
+        Vector3 door = new Vector3(player.position.x, 0f, player.position.z + 6f);
+        MoveCar(crew, door - new Vector3(seat.x + Mathf.Sign(seat.x) * 1.7f, 0f, seat.z));
         int rescued = PlayerStatsManager.Data.totalCiviliansRescued;
 
-        AimAt(play, civilian.transform.position + Vector3.up * 1.9f);
+        // Walks up to the door (the metres walked pay too) and looks level at the civilian.
+        WalkTo(play, door, 0.3f);
+        int money = EconomyManager.Profile.totalMoney;
+        AimAt(play, new Vector3(civilian.transform.position.x, PlayerController.LocalCamera.transform.position.y, civilian.transform.position.z));
         Assert.Contains("RESCUE CIVILIAN", play.Screen);
         play.Do("key F", "wait 2");
 

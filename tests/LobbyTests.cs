@@ -116,7 +116,7 @@ public class LobbyTests
 
         // The XP of kills made under the active contract: tier 1 reached, and three level-ups pay $15,000.
         EconomyManager.Instance.AddXPLocal(BattlePassUI.XP_PER_TIER);
-        play.Do("click UNLOCK PASS", "wait 2");
+        play.Do("wait 2", "click UNLOCK PASS", "wait 2");
 
         var saved = Saved.Profile();
         Assert.Contains("BP_SEASON_1", saved.unlockedBattlePasses);
@@ -135,7 +135,7 @@ public class LobbyTests
 
         // One gold, as level-up rewards add up to it.
         EconomyManager.Instance.AddGoldCoinsLocal(1f);
-        play.Do("click LAUNCH REQUISITION", "wait 2");
+        play.Do("wait 2", "click LAUNCH REQUISITION", "wait 2");
 
         var saved = Saved.Profile();
         Assert.Equal(0f, saved.goldCoins);

@@ -1,5 +1,5 @@
-// Stand-in for the Unity AI Navigation package: NavMeshLink holds the link set on it (all ground is
-// walkable in the stand-in, so it joins nothing that was apart).
+// Stand-in for the Unity AI Navigation package: NavMeshLink holds the link set on it (agents walk
+// straight in the stand-in, so no path takes it).
 namespace Unity.AI.Navigation
 {
     public class NavMeshLink : UnityEngine.Behaviour

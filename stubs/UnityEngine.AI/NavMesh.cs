@@ -1,5 +1,6 @@
-// Stand-in for Unity's navigation (UnityEngine.AI). All ground counts as walkable: SamplePosition
-// answers the point itself, and an agent walks straight towards its destination at its speed.
+// Stand-in for Unity's navigation (UnityEngine.AI). The mesh is the tops of the colliders on the walkable
+// layers (PlayerLoop.WalkableLayers), as a mesh baked from them would be; an agent walks straight towards its
+// destination at its speed (obstacles and links are not honoured).
 using System;
 using UnityEngine.StandIn;
 
@@ -16,11 +17,12 @@ namespace UnityEngine.AI
     {
         public const int AllAreas = -1;
 
-        /// <summary>Every point is on the mesh, so the nearest mesh point is the point itself.</summary>
+        /// <summary>The nearest point of the walkable surface within maxDistance; false where there is none.</summary>
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
         {
-            hit = new NavMeshHit { position = sourcePosition };
-            return true;
+            bool found = PhysicsWorld.NearestTop(sourcePosition, maxDistance, PlayerLoop.WalkableLayers, out Vector3 point);
+            hit = new NavMeshHit { position = point };
+            return found;
         }
     }
 

@@ -111,13 +111,13 @@ namespace UnityEngine.StandIn
         /// <summary>The controls drawn in the last frame, in draw order.</summary>
         public static IReadOnlyList<GuiRecord> LastFrame => s_Last;
 
-        /// <summary>One line per control. Unless <paramref name="all"/>, controls with no text are left out except interactive ones.</summary>
+        /// <summary>One line per control. Unless <paramref name="all"/>, controls with no text are left out except interactive ones and textures.</summary>
         public static string Describe(bool all = false)
         {
             var sb = new StringBuilder();
             foreach (var r in s_Last)
             {
-                if (!all && !r.Interactive && string.IsNullOrWhiteSpace(r.PlainText)) continue;
+                if (!all && !r.Interactive && r.Kind != "Texture" && string.IsNullOrWhiteSpace(r.PlainText)) continue;
                 sb.Append(r).Append('\n');
             }
             return sb.ToString();
@@ -273,6 +273,7 @@ namespace UnityEngine.StandIn
                     UserInput.LastClickText = r.text;
                     UserInput.LastClickTarget = req.target;
                     UserInput.LastClickFound = req.target != null;
+                    if (req.target == null) return true; // no control, no press
                     if (!Input.s_Held.Contains(KeyCode.Mouse0)) KeyDown(KeyCode.Mouse0, false);
                     s_ReleaseNext.Add((KeyCode.Mouse0, false));
                     Queue(new Queued { type = EventType.MouseDown, button = 0, clickCount = 1, click = req });

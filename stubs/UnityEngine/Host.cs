@@ -8,6 +8,9 @@ namespace UnityEngine.StandIn
 {
     public static partial class PlayerLoop
     {
+        /// <summary>The layers whose colliders' tops make the navigation mesh (a baked mesh's source objects); all by default.</summary>
+        public static int WalkableLayers = ~0;
+
         /// <summary>Registers the builder of a scene, as the build settings list scenes.</summary>
         public static void RegisterScene(int index, string name, Action build) => SceneManager.Register(index, name, build);
 

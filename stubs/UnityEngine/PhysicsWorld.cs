@@ -314,6 +314,24 @@ namespace UnityEngine.StandIn
             return found;
         }
 
+        /// <summary>The nearest point on the tops of the solid colliders of the layers, within maxDistance.</summary>
+        internal static bool NearestTop(Vector3 position, float maxDistance, int layerMask, out Vector3 point)
+        {
+            EnsureCache();
+            point = position;
+            float best = maxDistance;
+            bool found = false;
+            foreach (var e in s_Cache)
+            {
+                if (!Passes(e.c, layerMask, QueryTriggerInteraction.Ignore) || !e.c.m_GameObject.activeInHierarchy) continue;
+                Vector3 min = e.bounds.min, max = e.bounds.max;
+                var top = new Vector3(Mathf.Clamp(position.x, min.x, max.x), max.y, Mathf.Clamp(position.z, min.z, max.z));
+                float d = Vector3.Distance(top, position);
+                if (d <= best) { best = d; point = top; found = true; }
+            }
+            return found;
+        }
+
         /// <summary>A solid (non-trigger) sphere sweep for moving things, ignoring a hierarchy's own colliders.</summary>
         internal static RaycastHit? Sweep(Vector3 origin, Vector3 direction, float radius, float maxDistance, Transform ignoreUnder)
         {

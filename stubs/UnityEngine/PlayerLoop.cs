@@ -211,7 +211,7 @@ namespace UnityEngine
             {
                 string p = Environment.GetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH");
                 if (string.IsNullOrEmpty(p))
-                    p = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "unity-standin");
+                    p = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".config", "unity3d", "unity-standin");
                 System.IO.Directory.CreateDirectory(p);
                 return p;
             }
