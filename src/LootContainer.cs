@@ -38,6 +38,7 @@ public class LootContainer : NetworkBehaviour
 
     public List<ContainerItemEntry> storedItems = new List<ContainerItemEntry>();
     private List<GuaranteedDrop> _guaranteed = new List<GuaranteedDrop>();
+    private bool _tablesRolled; // the tables went into storedItems once; closing the emptied container rolls them no more
 
     public void AddGuaranteedDrop(ItemData item, int amount, int magAmmo, string attachments = "", string skinId = "weapon_default")
     {
@@ -73,7 +74,7 @@ public class LootContainer : NetworkBehaviour
         bool isPeaceful = (enemyAI != null && enemyAI.archetype.Value == EnemyAI.AIState.Peaceful);
         bool isPlayerCorpse = enemyAI != null;
 
-        if (!isPlayerCorpse && possibleItems != null)
+        if (!isPlayerCorpse && !_tablesRolled && possibleItems != null)
         {
             foreach (var setup in possibleItems)
             {
@@ -133,7 +134,7 @@ public class LootContainer : NetworkBehaviour
         }
         _guaranteed.Clear();
 
-        if (!isPlayerCorpse && !isPeaceful && possibleWeapons != null && possibleWeapons.Count > 0)
+        if (!isPlayerCorpse && !isPeaceful && !_tablesRolled && possibleWeapons != null && possibleWeapons.Count > 0)
         {
             WeaponData selectedWeapon = possibleWeapons[Random.Range(0, possibleWeapons.Count)];
             
@@ -242,6 +243,7 @@ public class LootContainer : NetworkBehaviour
 
     public void PopulateFromPossibleTables()
     {
+        _tablesRolled = true;
         EnemyAI enemyAI = GetComponent<EnemyAI>();
         bool isPeaceful = (enemyAI != null && enemyAI.archetype.Value == EnemyAI.AIState.Peaceful);
         bool isPlayerCorpse = enemyAI != null;

@@ -106,7 +106,10 @@ public partial class TacticalInventoryUI : NetworkBehaviour
         // --- DRAW LEFT DOCKED PANEL ---
         if (_lootingContainer != null)
         {
-            float dist = Vector3.Distance(transform.position, _lootingContainer.transform.position);
+            // Measured to the container's collider (its pivot without one), as F reaches it: a car's
+            // trunk lies beyond 3.5 units of its pivot.
+            Collider lootCol = _lootingContainer.GetComponentInChildren<Collider>();
+            float dist = lootCol != null ? Mathf.Sqrt(lootCol.bounds.SqrDistance(transform.position)) : Vector3.Distance(transform.position, _lootingContainer.transform.position);
             // Past 3.5 units the loot session closes. The operative layout is then drawn in the
             // same frame so the left dock is never blank.
             if (dist > 3.5f)

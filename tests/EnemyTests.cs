@@ -140,6 +140,45 @@ public class EnemyTests
         Assert.True(civilian.transform.position.y < -100f);
     }
 
+    [Fact] public void AnAbandonedCarsTrunkOpensWithFAtItsEndAndTakeAllLeavesNoSecondRoll() => Isolation.Run(typeof(EnemyTests), nameof(SearchAbandonedCar));
+    static void SearchAbandonedCar()
+    {
+        var play = Deploy();
+        Transform player = PlayerController.LocalInstance.transform;
+        var inv = player.GetComponent<TacticalInventoryUI>();
+        // A van whose crew has got out: its trunk turns searchable (as EnemyAI makes it); the crews are gone.
+        var van = Object.FindObjectsByType<CarSeats>(FindObjectsSortMode.None).Where(c => c.name.StartsWith("Car_Van") && c.transform.position.y > -50f)
+            .OrderBy(c => Flat(c.transform.position - player.position)).First();
+        KeepOnly();
+        var trunk = van.GetComponent<LootContainer>();
+        trunk.isSearchable.Value = true;
+        trunk.containerName = "ABANDONED CAR";
+        // It stands 10 m up the road; the player walks up to its near end and stops 1.4 m short, beyond
+        // 3.5 m of its middle. The ruck is emptied to make room for the whole trunk.
+        van.transform.position = new Vector3(player.position.x, van.transform.position.y, player.position.z + 10f);
+        Physics.SyncTransforms();
+        Bounds body = van.carMainCollider.bounds;
+        inv.backpackItems.Clear();
+        WalkTo(play, new Vector3(player.position.x, 0f, body.min.z - 1.4f), 0.2f);
+        AimAt(play, new Vector3(body.center.x, PlayerController.LocalCamera.transform.position.y, body.center.z));
+        Assert.True(Flat(van.transform.position - player.position) > 3.5f);
+        Assert.Contains("SEARCH ABANDONED CAR", play.Screen);
+
+        UnityEngine.Random.InitState(1); // a trunk that holds something
+        play.Do("key F", "wait 2");
+        Assert.Contains("// CONTAINER: ABANDONED CAR", play.Screen);
+        var loot = trunk.storedItems.Select(i => i.itemName).ToList();
+        Assert.NotEmpty(loot);
+
+        var lying = Object.FindObjectsByType<PickupItem>(FindObjectsSortMode.None).ToList();
+        play.Do("click TAKE ALL", "wait 30");
+
+        var carried = Names(inv);
+        foreach (var name in loot) Assert.True(carried.Remove(name), name + " taken");
+        Assert.False(trunk.isSearchable.Value);
+        Assert.Empty(Object.FindObjectsByType<PickupItem>(FindObjectsSortMode.None).Except(lying));
+    }
+
     // ---------------------------------------------------------------- the player's moves
 
     // Arranged: 30 frames in, before any enemy has seen the player (they engage at random), the test keeps its enemies.
