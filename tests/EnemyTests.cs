@@ -16,10 +16,10 @@ public class EnemyTests
         Transform player = PlayerController.LocalInstance.transform;
         // A breacher, the role that rushes the player once out of its car.
         var breacher = NearestSeated(e => e.specialistRole.Value == EnemyAI.CombatRole.Breacher_Rusher);
-        var crew = CrewOf(CarOf(breacher));
-        KeepOnly(crew.ToArray());
-        // Its car stands 12 m ahead on the player's lane, as the player meets cars walking up the highway.
-        MoveCar(crew, new Vector3(player.position.x, 0f, player.position.z + 12f));
+        // It rides alone (the rest of a crew, once out, can shoot the player down before it arrives); its car
+        // stands 12 m ahead on the player's lane, as the player meets cars walking up the highway.
+        KeepOnly(breacher);
+        MoveCar(new List<EnemyAI> { breacher }, new Vector3(player.position.x, 0f, player.position.z + 12f));
         float seated = Flat(breacher.transform.position - player.position);
 
         float nearest = seated;
