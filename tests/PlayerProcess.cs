@@ -54,12 +54,12 @@ public sealed class PlayerProcess : IDisposable
         Do($"wait {frames}", "screen", EndOfScreen);
         lock (_lines)
         {
-            for (int tries = 0; ; tries++)
+            for (int tries = 0; ; ) // a second without a line counts as a try
             {
                 int end = _lines.FindIndex(from, l => l == "unknown command: " + EndOfScreen);
                 if (end >= 0) return string.Join("\n", _lines.GetRange(from, end - from));
                 if (_process.HasExited || tries == 120) throw new InvalidOperationException("The player process printed no screen; its log:\n" + Log);
-                Monitor.Wait(_lines, TimeSpan.FromSeconds(1));
+                if (!Monitor.Wait(_lines, TimeSpan.FromSeconds(1))) tries++;
             }
         }
     }
