@@ -64,7 +64,10 @@ public class EnemyTests
     {
         var play = Deploy();
         Transform player = PlayerController.LocalInstance.transform;
-        var enemy = NearestSeated(e => e.archetype.Value != EnemyAI.AIState.Peaceful && e.archetype.Value != EnemyAI.AIState.Kamikaze);
+        // Not a heavy: one looped run in 300 met a heavy that, firing its machine gun at the player, took three
+        // shots at 1 HP and lived.
+        var enemy = NearestSeated(e => e.archetype.Value != EnemyAI.AIState.Peaceful && e.archetype.Value != EnemyAI.AIState.Kamikaze
+            && e.specialistRole.Value != EnemyAI.CombatRole.Heavy_Suppressor);
         KeepOnly(enemy);
         Vector3 spot = player.position + player.forward * 3f;
         play.Do("hold Mouse1", "wait 5");

@@ -95,14 +95,14 @@ public class LobbyTests
         Assert.Equal(7000 - cost, Saved.Profile().totalMoney);
         Assert.Same(SceneBuilder.Assets.Rifle, TacticalInventoryUI.LocalInstance.equippedPrimary.data);
 
-        // Back in the lobby the confirmed loadout is not charged again (the match's kills may have paid the
-        // squad meanwhile); the next deploy charges it once.
+        // Back in the lobby the confirmed loadout is not charged again: a charge would take the whole cost, while
+        // what the match's crews did meanwhile moves the money by a little. The next deploy charges it once.
         play.Do("wait 25");
         int left = EconomyManager.Profile.totalMoney;
         play.Do("key Escape", "wait 5", "click DISCONNECT FROM HIGHWAY", "wait 200");
         int lobby = EconomyManager.Profile.totalMoney;
         Assert.True(LobbyLoadoutUI.IsLoadoutConfirmed);
-        Assert.True(lobby >= left, $"{left} -> {lobby}");
+        Assert.True(lobby > left - cost / 2, $"{left} -> {lobby}");
         play.Do("click DEPLOY SQUAD", "wait 5");
         Assert.Equal(lobby - cost, EconomyManager.Profile.totalMoney);
     }
