@@ -44,7 +44,7 @@ public partial class TacticalInventoryUI : NetworkBehaviour
             {
                 if (quickHotbars[h] != null && quickHotbars[h].data != null)
                 {
-                    if (quickHotbars[h].currentAmmo <= 0 || !backpackItems.Contains(quickHotbars[h]) && _draggedItem != quickHotbars[h])
+                    if (quickHotbars[h].currentAmmo <= 0 || (!backpackItems.Contains(quickHotbars[h]) && _draggedItem != quickHotbars[h]))
                     {
                         string savedName = quickHotbars[h].data.itemName;
                         InventoryItem replacement = backpackItems.Find(b => b != null && b.data != null && b.data.itemName == savedName && b.currentAmmo > 0);
