@@ -439,6 +439,7 @@ public partial class EnemyAI : NetworkBehaviour
         {
             var inv = NetworkManager.Singleton.LocalClient.PlayerObject.GetComponent<TacticalInventoryUI>();
             if (inv != null) inv.Notify($"SECURED CIVILIAN: +${amount}");
+            var combat = NetworkManager.Singleton.LocalClient.PlayerObject.GetComponent<PlayerCombat>(); if (combat != null) combat.PlayRescueCivilianVoice();
         }
     }
 }

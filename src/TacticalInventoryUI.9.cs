@@ -390,6 +390,7 @@ public partial class TacticalInventoryUI : NetworkBehaviour
                     Notify("NO MAGAZINE INSERTED IN WEAPON!");
                 }
             }
+            if (!itemPlaced && (hoveredItem.data.type == ItemType.Magazine || hoveredItem.data.type == ItemType.Weapon)) { ReturnItem(); itemPlaced = true; }
         }
         // 2. MAGAZINES INTO WEAPON
         else if (hoveredItem != null && hoveredItem.data != null && _draggedItem.data.type == ItemType.Magazine && hoveredItem.data.type == ItemType.Weapon)
@@ -414,6 +415,7 @@ public partial class TacticalInventoryUI : NetworkBehaviour
             {
                 Notify("MAGAZINE CATEGORY MISMATCH!");
             }
+            if (!itemPlaced) { ReturnItem(); itemPlaced = true; }
         }
 
         // 3. EQUIPPED SLOTS & GRID

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.AI;
+using UnityEngine.StandIn;
 using Object = UnityEngine.Object;
 using Xunit;
 
@@ -141,6 +142,8 @@ public class EnemyTests
         Assert.Equal(rescued + 1, PlayerStatsManager.Data.totalCiviliansRescued);
         Assert.Equal(4, inv.backpackItems.Single(i => i.data.itemName == "Zip Ties").currentAmmo);
         Assert.True(civilian.transform.position.y < -100f);
+        // The rescuer's operator says the rescue line.
+        Assert.Contains(AudioRecord.Sounding(player.GetComponent<PlayerSoundManager>().uiSource), c => c.name.Contains("_VoRescue"));
     }
 
     [Fact] public void AnAbandonedCarsTrunkOpensWithFAtItsEndAndTakeAllLeavesNoSecondRoll() => Isolation.Run(typeof(EnemyTests), nameof(SearchAbandonedCar));

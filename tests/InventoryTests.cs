@@ -149,6 +149,36 @@ public class InventoryTests
         Assert.Same(item, inv.quickHotbars[slot]);
     }
 
+    [Fact] public void ARefusedDropShowsItsOwnRefusalAndLeavesTheItemInItsCell() => Isolation.Run(typeof(InventoryTests), nameof(RefusedDrops));
+    static void RefusedDrops()
+    {
+        var play = Field.Deploy();
+        var inv = Field.Inv;
+        var weapon = inv.equippedPrimary;
+        var spare = Field.InRuck(weapon.attachedMagazine.data.itemName);
+        var box = inv.backpackItems.First(i => i.data.type == ItemType.AmmoBox);
+        var shells = new InventoryItem(SceneBuilder.Assets.Ammo12Ga, 0, 0, 24, "");
+        Assert.True(inv.TryAddExistingItem(shells));
+        inv.equippedSecondary = new InventoryItem(SceneBuilder.Assets.Shotgun, -1, -1, 6);
+        play.Do("key Tab");
+        var ruck = GuiRecord.LastFrame.First(g => g.Text.StartsWith("// MAIN RUCK COMPARTMENT")).Rect;
+        Func<InventoryItem, string> cell = i => Field.MouseAt(new Rect(ruck.x + i.gridX * inv.cellSize, ruck.y + ruck.height + i.gridY * inv.cellSize, inv.cellSize, inv.cellSize));
+        void Refused(InventoryItem item, string target, string message)
+        {
+            play.Do(cell(item), "down 0", "wait 2", target, "wait 2", "up 0", "wait 2");
+            Assert.Contains(">> " + message, play.Screen);
+            Assert.Contains(item, inv.backpackItems);
+            Assert.Equal(1, inv.backpackItems.Count(i => i.gridX == item.gridX && i.gridY == item.gridY));
+        }
+
+        Refused(shells, cell(spare), "AMMO CATEGORY MISMATCH!");
+        var second = Field.Drawn("SECONDARY WEAPON 2");
+        Refused(spare, Field.MouseAt(new Rect(second.x, second.y, second.width, 100f)), "THIS WEAPON DOES NOT ACCEPT MAGAZINES!");
+        play.Do(Field.MouseAt(Field.PrimarySlot()), "down 1", "up 1", "click • UNLOAD AMMO");
+        Field.WaitUntil(play, () => weapon.attachedMagazine == null, 600);
+        Refused(box, Field.MouseAt(Field.PrimarySlot()), "NO MAGAZINE INSERTED IN WEAPON!");
+    }
+
     [Fact] public void AMagazineFedWeaponPickedUpComesWithItsDefaultMagazineHoldingItsRounds() => Isolation.Run(typeof(InventoryTests), nameof(WeaponComesWithMagazine));
     static void WeaponComesWithMagazine()
     {
