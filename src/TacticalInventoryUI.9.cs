@@ -293,7 +293,6 @@ public partial class TacticalInventoryUI : NetworkBehaviour
                     if (targetMag.currentAmmo >= targetMag.data.maxCapacity)
                     {
                         Notify("MAGAZINE IS ALREADY FULL!");
-                        ReturnItem(); itemPlaced = true;
                     }
                     else if (targetMag.currentAmmo > 0 && targetMag.loadedAmmoData != null && targetMag.loadedAmmoData != _draggedItem.data)
                     {
@@ -366,7 +365,6 @@ public partial class TacticalInventoryUI : NetworkBehaviour
                         if (targetMag.currentAmmo >= targetMag.data.maxCapacity)
                         {
                             Notify("MAGAZINE IS ALREADY FULL!");
-                            ReturnItem(); itemPlaced = true;
                         }
                         else if (targetMag.currentAmmo > 0 && targetMag.loadedAmmoData != null && targetMag.loadedAmmoData != _draggedItem.data)
                         {
