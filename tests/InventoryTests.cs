@@ -52,8 +52,11 @@ static class Field
     public static Rect RuckIcon(string itemName) =>
         Drawn("Icon_" + itemName, GuiRecord.LastFrame.First(g => g.Text.StartsWith("// MAIN RUCK COMPARTMENT")).Rect.y, Drawn("// OPERATIVE LOADOUT & RIG").y);
 
-    /// <summary>The primary weapon slot (its header sits at the slot's top).</summary>
-    public static Rect PrimarySlot() { var h = Drawn("PRIMARY WEAPON 1"); return new Rect(h.x, h.y, h.width, 100f); }
+    /// <summary>The primary weapon slot.</summary>
+    public static Rect PrimarySlot() => Slot("PRIMARY WEAPON 1");
+
+    /// <summary>An equip slot (its header sits at the slot's top).</summary>
+    public static Rect Slot(string header) { var h = Drawn(header); return new Rect(h.x, h.y, h.width, 100f); }
 
     public static string MouseAt(Rect r) =>
         string.Format(CultureInfo.InvariantCulture, "mouse {0:F0} {1:F0}", r.x + r.width / 2f, r.y + r.height / 2f);
@@ -172,8 +175,7 @@ public class InventoryTests
         }
 
         Refused(shells, cell(spare), "AMMO CATEGORY MISMATCH!");
-        var second = Field.Drawn("SECONDARY WEAPON 2");
-        Refused(spare, Field.MouseAt(new Rect(second.x, second.y, second.width, 100f)), "THIS WEAPON DOES NOT ACCEPT MAGAZINES!");
+        Refused(spare, Field.MouseAt(Field.Slot("SECONDARY WEAPON 2")), "THIS WEAPON DOES NOT ACCEPT MAGAZINES!");
         play.Do(Field.MouseAt(Field.PrimarySlot()), "down 1", "up 1", "click • UNLOAD AMMO");
         Field.WaitUntil(play, () => weapon.attachedMagazine == null, 600);
         Refused(box, Field.MouseAt(Field.PrimarySlot()), "NO MAGAZINE INSERTED IN WEAPON!");
