@@ -100,6 +100,10 @@ public class CarNavObstacle : MonoBehaviour
         // center and size stay unchanged.
         if (renderers == null || renderers.Length == 0) return;
 
+        // Bounds are measured with the car unrotated so they match the obstacle's local axes.
+        Quaternion savedRotation = transform.rotation;
+        transform.rotation = Quaternion.identity;
+
         // Задаем стартовые границы в центре машины
         Bounds bounds = new Bounds(transform.position, Vector3.zero);
         // Bounds start from the first renderer, so the pivot is not forced inside them. If every
@@ -138,6 +142,7 @@ public class CarNavObstacle : MonoBehaviour
         float scaleZ = Mathf.Max(0.001f, Mathf.Abs(lossyScale.z));
 
         Vector3 localCenter = transform.InverseTransformPoint(worldCenter);
+        transform.rotation = savedRotation;
 
         _obstacle.center = localCenter;
         _obstacle.size = new Vector3(
