@@ -69,11 +69,12 @@ public class ChunkCollidersGenerator : MonoBehaviour
             Matrix4x4 relativeMatrix = container.transform.worldToLocalMatrix * mf.transform.localToWorldMatrix;
             
             // The matrix puts the mesh's world transform into container space. Column 3 is the
-            // position, and the lengths of columns 0–2 are the axis scales.
+            // position, and the lengths of columns 0–2 are the axis scales (X is negated when the
+            // matrix is mirrored, so the rotation is built from columns 2 and 1).
             colGo.transform.localPosition = relativeMatrix.GetColumn(3);
-            colGo.transform.localRotation = relativeMatrix.rotation;
+            colGo.transform.localRotation = Quaternion.LookRotation(relativeMatrix.GetColumn(2), relativeMatrix.GetColumn(1));
             colGo.transform.localScale = new Vector3(
-                relativeMatrix.GetColumn(0).magnitude,
+                (relativeMatrix.determinant < 0f ? -1f : 1f) * relativeMatrix.GetColumn(0).magnitude,
                 relativeMatrix.GetColumn(1).magnitude,
                 relativeMatrix.GetColumn(2).magnitude
             );

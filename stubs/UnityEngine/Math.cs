@@ -307,6 +307,23 @@ namespace UnityEngine
         }
         /// <summary>The rotation part of a TRS matrix (its scale taken out of the axes).</summary>
         public Quaternion rotation => Quaternion.LookRotation(((Vector3)GetColumn(2)).normalized, ((Vector3)GetColumn(1)).normalized);
+        /// <summary>Expanded along row 0; the minor of column c uses the three other columns a, b, e.</summary>
+        public float determinant
+        {
+            get
+            {
+                float d = 0f;
+                for (int c = 0; c < 4; c++)
+                {
+                    int a = c == 0 ? 1 : 0, b = c <= 1 ? 2 : 1, e = c <= 2 ? 3 : 2;
+                    float minor = this[1, a] * (this[2, b] * this[3, e] - this[2, e] * this[3, b])
+                                - this[1, b] * (this[2, a] * this[3, e] - this[2, e] * this[3, a])
+                                + this[1, e] * (this[2, a] * this[3, b] - this[2, b] * this[3, a]);
+                    d += (c % 2 == 0 ? 1f : -1f) * this[0, c] * minor;
+                }
+                return d;
+            }
+        }
     }
 
     public static class Mathf
