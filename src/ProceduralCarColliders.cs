@@ -142,9 +142,10 @@ colChild.transform.SetParent(container.transform, false);
 // Вычисляем локальную трансформацию относительно контейнера Car_Colliders
 Matrix4x4 relativeMatrix = container.transform.worldToLocalMatrix * mf.transform.localToWorldMatrix;
 colChild.transform.localPosition = relativeMatrix.GetColumn(3);
-colChild.transform.localRotation = relativeMatrix.rotation;
+// A mirrored matrix keeps its mirroring in a negative X scale, with the rotation built from columns 2 and 1.
+colChild.transform.localRotation = Quaternion.LookRotation(relativeMatrix.GetColumn(2), relativeMatrix.GetColumn(1));
 colChild.transform.localScale = new Vector3(
-relativeMatrix.GetColumn(0).magnitude,
+(relativeMatrix.determinant < 0f ? -1f : 1f) * relativeMatrix.GetColumn(0).magnitude,
 relativeMatrix.GetColumn(1).magnitude,
 relativeMatrix.GetColumn(2).magnitude
 );

@@ -305,8 +305,6 @@ namespace UnityEngine
                 }
             return r;
         }
-        /// <summary>The rotation part of a TRS matrix (its scale taken out of the axes).</summary>
-        public Quaternion rotation => Quaternion.LookRotation(((Vector3)GetColumn(2)).normalized, ((Vector3)GetColumn(1)).normalized);
         /// <summary>Expanded along row 0; the minor of column c uses the three other columns a, b, e.</summary>
         public float determinant
         {
