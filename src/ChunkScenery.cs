@@ -34,6 +34,7 @@ public class ChunkScenery : NetworkBehaviour
 
     private Transform _sceneryContainer;
     private Coroutine _sceneryCoroutine;
+    private Random.State _rngState;
 
     public override void OnNetworkSpawn()
     {
@@ -88,17 +89,27 @@ public class ChunkScenery : NetworkBehaviour
         // Seeding from chunkZ gives every client the same layout for the same value, e.g. 150.25
         // becomes seed 15025.
         Random.InitState((int)(chunkZ * 100f));
+        _rngState = Random.state;
+        Random.state = oldState;
 
         // Растягиваем генерацию декора по нескольким кадрам
         yield return StartCoroutine(GenerateSideAsync(-1f));
         yield return StartCoroutine(GenerateSideAsync(1f));
         yield return StartCoroutine(GenerateVinesAsync());
+    }
 
-        Random.state = oldState;
+    // Exchanges the global random state with this chunk's own sequence. Calls come in pairs
+    // around each stretch of drawing, so code running between frames keeps its own state.
+    private void SwapRandomState()
+    {
+        Random.State current = Random.state;
+        Random.state = _rngState;
+        _rngState = current;
     }
 
     private IEnumerator GenerateSideAsync(float sideMultiplier)
     {
+        SwapRandomState();
         if (buildingPrefabs != null && buildingPrefabs.Length > 0)
         {
             // Одно здание на сторону
@@ -121,7 +132,9 @@ public class ChunkScenery : NetworkBehaviour
                 b.transform.localPosition = new Vector3(randomXOffset, buildingYOffset, randomZ);
                 b.transform.localRotation = rotation;
 
+                SwapRandomState();
                 yield return null; // Каждый бетонный блок в отдельном кадре!
+                SwapRandomState();
             }
         }
 
@@ -143,14 +156,21 @@ public class ChunkScenery : NetworkBehaviour
                 t.transform.localScale = new Vector3(randomScale, randomScale, randomScale);
 
                 // Yields after trees 0, 2 and 4, so at most two trees are spawned per frame.
-                if (i % 2 == 0) yield return null; // Чередуем генерацию на разных кадрах
+                if (i % 2 == 0)
+                {
+                    SwapRandomState();
+                    yield return null; // Чередуем генерацию на разных кадрах
+                    SwapRandomState();
+                }
             }
         }
+        SwapRandomState();
     }
 
     private IEnumerator GenerateVinesAsync()
     {
         if (vinePrefabs == null || vinePrefabs.Length == 0) yield break;
+        SwapRandomState();
 
         // A vine appears in about 25% of chunks. It is centred at x = 0 across the road, and the
         // negative scale mirrors it.
@@ -168,5 +188,6 @@ public class ChunkScenery : NetworkBehaviour
             float flipDir = (Random.value > 0.5f) ? 1.0f : -1.0f;
             line.transform.localScale = new Vector3(vineScaleX * flipDir, Random.Range(0.8f, 1.2f), 1f);
         }
+        SwapRandomState();
     }
 }
