@@ -116,7 +116,17 @@ public class EconomyManager : NetworkBehaviour
         {
             Debug.LogError($"[ECONOMY] Error loading profile: {e.Message}");
             // Keeps whatever Profile already held; a new default is created only if it is null.
-            // Nothing is written here.
+            // The profile file is not written here; an existing file is first copied aside so later
+            // saves cannot erase its contents.
+            try
+            {
+                if (File.Exists(SavePath))
+                    File.Copy(SavePath, SavePath + "." + DateTime.Now.ToString("yyyyMMddHHmmss") + ".bak", true);
+            }
+            catch (Exception copyError)
+            {
+                Debug.LogError($"[ECONOMY] Error copying unreadable profile: {copyError.Message}");
+            }
             if (Profile == null) Profile = new PlayerProfileData();
         }
     }

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using UnityEngine;
 using Xunit;
@@ -42,6 +43,23 @@ public class EconomyTests
         Assert.Equal(money + sale + 15000 + 100000, profile.totalMoney);
         Assert.Equal(5.3f, profile.goldCoins, 3);
         Assert.Equal(1, Saved.Profile().prestige);
+    }
+
+    [Fact] public void AnUnreadableProfileOrRecordIsKeptAsideBeforeTheNextSave() => Isolation.Run(typeof(EconomyTests), nameof(UnreadableFiles));
+    static void UnreadableFiles()
+    {
+        // Arranged: both files were cut off halfway through a save.
+        Saved.ProfileBeforeStart(new PlayerProfileData { totalMoney = 123456 });
+        string profile = File.ReadAllText(Saved.ProfilePath);
+        profile = profile.Substring(0, profile.Length / 2);
+        File.WriteAllText(Saved.ProfilePath, profile);
+        File.WriteAllText(Saved.StatisticsPath, "{\"totalDeaths\": 7, ");
+
+        Field.Deploy();
+
+        Assert.Equal(EconomyManager.Profile.totalMoney, Saved.Profile().totalMoney); // the file was saved over since
+        Assert.Equal(profile, File.ReadAllText(Assert.Single(Directory.GetFiles(Path.GetDirectoryName(Saved.ProfilePath), "player_profile.json.*.bak"))));
+        Assert.Equal("{\"totalDeaths\": 7, ", File.ReadAllText(Assert.Single(Directory.GetFiles(Path.GetDirectoryName(Saved.StatisticsPath), "player_statistics.json.*.bak"))));
     }
 
     static int SellFirstAmmoBox(Play play)
