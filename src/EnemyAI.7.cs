@@ -244,7 +244,7 @@ public partial class EnemyAI : NetworkBehaviour
             if (!_agent.isStopped) { _agent.isStopped = true; SetCrouchControlled(true, 1.8f); PlayHealSoundRpc(); }
             if (_isRepairingArmorNow)
             {
-                int repairCeiling = Mathf.RoundToInt(_equippedArmor.armorDurability * 0.5f);
+                int repairCeiling = _equippedArmor != null ? Mathf.RoundToInt(_equippedArmor.armorDurability * 0.5f) : 0;
                 // Armour is repaired only up to half its durability, so durability 30 gives a
                 // ceiling of 15. CeilToInt means each frame adds at least one hit while the rate
                 // is positive.
