@@ -417,6 +417,8 @@ public partial class EnemyAI : NetworkBehaviour
     public void RescueCivilianServerRpc(RpcParams rpcParams = default)
     {
         if (archetype.Value != AIState.Peaceful || currentAction.Value == ActionState.Dead) return;
+        // Уже спасённый гражданский убран под карту — повторно не награждаем.
+        if (transform.position == new Vector3(0, -1000f, 0)) return;
         
         int rescueAmount = UnityEngine.Random.Range(60, 81); 
         if (EconomyManager.Instance != null) EconomyManager.Instance.AddMoneyToAllClientRpc(rescueAmount);
