@@ -644,6 +644,7 @@ Rect xRect = new Rect(overlayRect.x + overlayRect.width - 50, overlayRect.y + 14
         if (DrawLayoutBtn("< RETURN TO CATALOG", _btnSecondary, "btn_gacha_back_catalog", GUILayout.Width(220), GUILayout.Height(38)))
         {
             _selectedBannerIndex = -1;
+            GUILayout.EndHorizontal();
             return;
         }
 
