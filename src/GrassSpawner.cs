@@ -159,7 +159,11 @@ public class GrassSpawner : NetworkBehaviour
                 // Yielding every 40 cells spreads the 363 cells over about 10 frames.
                 if (iterationCounter % 40 == 0)
                 {
+                    Random.State genState = UnityEngine.Random.state;
+                    UnityEngine.Random.state = oldState;
                     yield return null;
+                    oldState = UnityEngine.Random.state;
+                    UnityEngine.Random.state = genState;
                 }
 
                 float currentGrassDens, currentMossDens, currentTrashDens;
