@@ -433,6 +433,16 @@ public class HighwayManager : NetworkBehaviour
                 MovePlayerToStart(client.ClientId);
             }
         }
+
+        ResetLocalProgressClientRpc();
+    }
+
+    [ClientRpc]
+    private void ResetLocalProgressClientRpc()
+    {
+        _highestLocalZ = 5f;
+        localDistance = 0f;
+        _awardedMeters = 0;
     }
 
     [ClientRpc]
@@ -1180,9 +1190,9 @@ public class HighwayManager : NetworkBehaviour
             LootContainer[] containers = FindObjectsByType<LootContainer>(FindObjectsSortMode.None);
             foreach (LootContainer lc in containers)
             {
-                // Cars carry CarSeats and are pooled, so only other loot containers are despawned
-                // here. Both scans search the whole scene on each call.
-                if (lc != null && lc.GetComponent<CarSeats>() == null)
+                // Cars carry CarSeats and enemies carry EnemyAI and both are pooled, so only other
+                // loot containers are despawned here. Both scans search the whole scene on each call.
+                if (lc != null && lc.GetComponent<CarSeats>() == null && lc.GetComponent<EnemyAI>() == null)
                 {
                     if (lc.transform.position.z < zThreshold)
                     {

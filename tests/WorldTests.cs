@@ -10,10 +10,12 @@ public class WorldTests
     [Fact] public void WalkingForwardRecyclesTheRearmostChunkAheadAndRaisesRunDistance() => Isolation.Run(typeof(WorldTests), nameof(WalkForward));
     static void WalkForward()
     {
-        var play = DeployOnEmptyHighway();
+        var play = DeployOnEmptyHighway(enemyPool: true);
         var highway = HighwayManager.Instance;
         float[] before = ChunkZs();
         Assert.Equal(0f, highway.runDistance.Value);
+        int pooled = Object.FindObjectsByType<EnemyAI>(FindObjectsSortMode.None).Length;
+        Assert.True(pooled > 0);
 
         play.Do("hold W", "wait 1600", "release W");
 
@@ -28,6 +30,8 @@ public class WorldTests
         var front = Object.FindObjectsByType<ChunkSettings>(FindObjectsSortMode.None).First(c => c.transform.position.z == after.Last());
         Assert.True(front.transform.Find("SceneryContainer").childCount > 0);
         Assert.NotEmpty(front.GetComponentsInChildren<GrassBillboard>());
+        // The enemies waiting in the pool below the road are still there after the recycle.
+        Assert.Equal(pooled, Object.FindObjectsByType<EnemyAI>(FindObjectsSortMode.None).Length);
     }
 
     [Fact] public void GeneratedChunksCarryCarsLaidOutByPatternWithCrewsSeatedByTier() => Isolation.Run(typeof(WorldTests), nameof(TrafficAndCrews));
@@ -111,13 +115,14 @@ public class WorldTests
     }
 
     /// <summary>Starts the game and deploys onto a highway without traffic.</summary>
-    static Play DeployOnEmptyHighway()
+    static Play DeployOnEmptyHighway(bool enemyPool = false)
     {
         var play = Play.Start();
         // Arranged: no cars or crews, so a straight walk is neither blocked by cars nor cut short by crews (they engage within seconds).
+        // Crews are seated only in cars, so a pool of enemies may stay.
         var highway = Object.FindFirstObjectByType<HighwayManager>();
         highway.carPrefabs = new GameObject[0];
-        highway.enemyPrefab = null;
+        if (!enemyPool) highway.enemyPrefab = null;
         return play.Do("key Space", "wait 60", "click DEPLOY SQUAD", "wait 200");
     }
 
