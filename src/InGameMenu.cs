@@ -182,8 +182,11 @@ public class InGameMenu : NetworkBehaviour
             // closed.
             if (NetworkMenu.IsEscMenuOpen)
             {
-                // Go back or close if already open
-                if (_currentTab != MenuTab.Main)
+                // Go back or close if already open. While a control row is listening, Escape only
+                // cancels listening.
+                if (_rebindingAction != PlayerInputBindings.CombatAction.None)
+                    _rebindingAction = PlayerInputBindings.CombatAction.None;
+                else if (_currentTab != MenuTab.Main)
                     _nextTab = MenuTab.Main;
                 else
                     NetworkMenu.IsEscMenuOpen = false;
@@ -1167,12 +1170,6 @@ public class InGameMenu : NetworkBehaviour
             }
         }
 
-        // The timer only counts down while this tab is being drawn.
-        if (_conflictTimer > 0f)
-        {
-            _conflictTimer -= Time.unscaledDeltaTime;
-        }
-
         GUILayout.BeginVertical(GUILayout.Height(sh));
         
         float panelWidth = sw - 36f;
@@ -1271,6 +1268,13 @@ public class InGameMenu : NetworkBehaviour
         GUILayout.EndHorizontal();
 
         GUILayout.EndVertical();
+
+        // The timer only counts down while this tab is being drawn, once per frame after the
+        // Repaint pass, so every pass of a frame sees the same value.
+        if (_conflictTimer > 0f && Event.current.type == EventType.Repaint)
+        {
+            _conflictTimer -= Time.unscaledDeltaTime;
+        }
     }
 
     private void DrawRebindableControlRow(PlayerInputBindings.CombatAction action, string description)
