@@ -97,7 +97,7 @@ public class LootContainer : NetworkBehaviour
                     if (setup.isMagazine || setup.item is MagazineData || setup.item.type == ItemType.Magazine)
                     {
                         int magCap = setup.item.maxCapacity > 0 ? setup.item.maxCapacity : setup.maxMagCapacity;
-                        amount = Random.Range(Mathf.Max(15, magCap / 2), magCap + 1);
+                        amount = Random.Range(Mathf.Min(magCap, Mathf.Max(15, magCap / 2)), magCap + 1);
                         magAmmo = -1;
                     }
                     else if (setup.item.type == ItemType.AmmoBox)
@@ -148,7 +148,7 @@ public class LootContainer : NetworkBehaviour
                 else
                 {
                     int magCap = selectedWeapon.defaultMagazine != null ? selectedWeapon.defaultMagazine.maxCapacity : 30;
-                    int loadedAmmo = Random.Range(Mathf.Max(15, magCap / 2), magCap + 1);
+                    int loadedAmmo = Random.Range(Mathf.Min(magCap, Mathf.Max(15, magCap / 2)), magCap + 1);
                     SpawnDrop(selectedWeapon, 1, loadedAmmo, "", false);
                 }
             }
@@ -157,7 +157,7 @@ public class LootContainer : NetworkBehaviour
                 if (Random.value < 0.35f)
                 {
                     int magCap = selectedWeapon.defaultMagazine.maxCapacity;
-                    int magAmmo = Random.Range(Mathf.Max(15, magCap / 2), magCap + 1);
+                    int magAmmo = Random.Range(Mathf.Min(magCap, Mathf.Max(15, magCap / 2)), magCap + 1);
                     SpawnDrop(selectedWeapon.defaultMagazine, magAmmo, -1, "", false); 
                 }
                 else if (selectedWeapon.defaultMagazine.ammoBoxTemplate != null)
@@ -271,7 +271,7 @@ public class LootContainer : NetworkBehaviour
                     if (setup.isMagazine || setup.item is MagazineData || setup.item.type == ItemType.Magazine)
                     {
                         int magCap = setup.item.maxCapacity > 0 ? setup.item.maxCapacity : setup.maxMagCapacity;
-                        amount = Random.Range(Mathf.Max(15, magCap / 2), magCap + 1);
+                        amount = Random.Range(Mathf.Min(magCap, Mathf.Max(15, magCap / 2)), magCap + 1);
                     }
                     else if (setup.item.type == ItemType.AmmoBox)
                     {
@@ -307,7 +307,7 @@ public class LootContainer : NetworkBehaviour
             if (Random.value < 0.25f)
             {
                 int magCap = selectedWeapon.defaultMagazine != null ? selectedWeapon.defaultMagazine.maxCapacity : 30;
-                int loadedAmmo = Random.Range(Mathf.Max(15, magCap / 2), magCap + 1);
+                int loadedAmmo = Random.Range(Mathf.Min(magCap, Mathf.Max(15, magCap / 2)), magCap + 1);
                 
                 storedItems.Add(new ContainerItemEntry
                 {
