@@ -215,9 +215,9 @@ public partial class NetworkMenu : NetworkBehaviour
         GUILayout.Space(18f);
 
         // ---- MIDDLE PANEL: CALLSIGN DETAILS + CUSTOMIZATION TRIGGERS ----
-        int previewIndex = (_hoveredOpModalIndex >= 0 && _hoveredOpModalIndex < availableSkins.Length) ? _hoveredOpModalIndex : SelectedSkinIndex;
+        int previewIndex = (availableSkins != null && _hoveredOpModalIndex >= 0 && _hoveredOpModalIndex < availableSkins.Length) ? _hoveredOpModalIndex : SelectedSkinIndex;
         var focusedSkin = (availableSkins != null && previewIndex >= 0 && previewIndex < availableSkins.Length) ? availableSkins[previewIndex] : null;
-        var savedOperatorSkin = (SelectedSkinIndex >= 0 && SelectedSkinIndex < availableSkins.Length) ? availableSkins[SelectedSkinIndex] : null;
+        var savedOperatorSkin = (availableSkins != null && SelectedSkinIndex >= 0 && SelectedSkinIndex < availableSkins.Length) ? availableSkins[SelectedSkinIndex] : null;
         
         bool focusedIsUnlocked = (focusedSkin != null && IsOperatorUnlocked(focusedSkin));
         // This is true only when both skins exist and differ. It enables the stat deltas, so the
