@@ -366,15 +366,16 @@ public partial class NetworkMenu : NetworkBehaviour
             }
 
             // Conflict alert indicator
-            if (_conflictTimer > 0f)
+            bool showConflict = _conflictTimer > 0f;
+            if (showConflict && Event.current != null && Event.current.type == EventType.Repaint)
             {
                 // Unscaled time keeps the countdown running when the time scale is zero. It only
                 // ticks while this tab is drawn, so the banner waits on other tabs.
                 _conflictTimer -= Time.unscaledDeltaTime;
             }
-            // The timer is checked again after the decrement, so the banner disappears in the same
-            // pass that the timer reaches zero.
-            if (_conflictTimer > 0f)
+            // Visibility is read before the decrement, so the banner disappears on the frame after
+            // the timer reaches zero.
+            if (showConflict)
             {
                 GUILayout.BeginVertical(_conflictBoxStyle);
                 GUILayout.Label("<color=#FF4444><b>⚠ " + _conflictMessage + "</b></color>", _brightHeaderStyle);
