@@ -555,10 +555,10 @@ public class PhysicalBullet : MonoBehaviour
             // Surface and environment volume settings, multiplied together.
             float surfaceBus = EconomyManager.Profile != null ? EconomyManager.Profile.surfaceImpactVol : 1f;
             float envBus = EconomyManager.Profile != null ? EconomyManager.Profile.worldEnvVol : 1f;
-            // Guard against zero-init profiles so a corrupt zero never silences impacts.
-            if (surfaceBus <= 0.001f) surfaceBus = 1f;
-            // Example: both buses stored as 0 become 1 × 1, so impacts play at full volume.
-            if (envBus <= 0.001f) envBus = 1f;
+            // Near-zero settings count as fully muted.
+            if (surfaceBus <= 0.001f) surfaceBus = 0f;
+            // Example: either bus stored as 0 gives a product of 0, so impacts are silent.
+            if (envBus <= 0.001f) envBus = 0f;
             float occlusion = surfaceBus * envBus;
             // Keeps the product of the two buses within 0–1.
             occlusion = Mathf.Clamp01(occlusion);
