@@ -842,7 +842,7 @@ public class PlayerController : NetworkBehaviour
             }
 
             // Calculate elastic squad tether barrier if multiple players are in the session
-            if (NetworkManager.Singleton != null && NetworkManager.Singleton.ConnectedClientsList != null && NetworkManager.Singleton.ConnectedClientsList.Count > 1)
+            if (NetworkManager.Singleton != null && NetworkManager.Singleton.IsServer && NetworkManager.Singleton.ConnectedClientsList != null && NetworkManager.Singleton.ConnectedClientsList.Count > 1)
             {
                 float tetherFrontZ = float.MaxValue;
                 bool foundAlly = false;
