@@ -196,9 +196,10 @@ public class PlayerHUD : NetworkBehaviour
         if (!HighwayManager.Instance.isAwaitingOperativesAtGateway.Value) return;
 
         // Skip drawing when only one client is connected
-        if (NetworkManager.Singleton == null || 
-            NetworkManager.Singleton.ConnectedClientsList == null || 
-            NetworkManager.Singleton.ConnectedClientsList.Count <= 1) return;
+        if (NetworkManager.Singleton == null ||
+            (NetworkManager.Singleton.IsServer &&
+            (NetworkManager.Singleton.ConnectedClientsList == null ||
+            NetworkManager.Singleton.ConnectedClientsList.Count <= 1))) return;
 
         int reached = HighwayManager.Instance.operativesAtGatewayCount.Value;
         int total = HighwayManager.Instance.totalOperativesCount.Value;
@@ -1053,7 +1054,7 @@ public class PlayerHUD : NetworkBehaviour
             // The countdown only advances while this method gets this far: weapon out, player not
             // downed, and no menu hiding the HUD. While the crosshair is hidden, the damage tally
             // stays frozen.
-            _damageNumberTimer -= Time.deltaTime;
+            if (Event.current.type == EventType.Repaint) _damageNumberTimer -= Time.deltaTime;
             float elapsed = DAMAGE_NUMBER_LIFETIME - _damageNumberTimer;
 
             // Smooth in/out fade curve
@@ -1899,8 +1900,9 @@ public class PlayerHUD : NetworkBehaviour
             GUI.Label(new Rect(0f, vH * 0.15f, vW, 40f), "WARNING: SIGNAL LOST IN FOG", _fogAlertStyle);
             string warnText;
             if (NetworkManager.Singleton != null &&
-                NetworkManager.Singleton.ConnectedClientsList != null &&
-                NetworkManager.Singleton.ConnectedClientsList.Count > 1)
+                (!NetworkManager.Singleton.IsServer ||
+                (NetworkManager.Singleton.ConnectedClientsList != null &&
+                NetworkManager.Singleton.ConnectedClientsList.Count > 1)))
             {
                 warnText = $"RETURN TO SQUAD OR FACE TERMINATION: {currentCountdown:F1}s";
             }
