@@ -197,7 +197,7 @@ public class PlayerSkinManager : NetworkBehaviour
 
             PlayerCombat combat = GetComponent<PlayerCombat>();
             InventoryItem activeWep = combat.GetActiveWeapon();
-            string wepName = (activeWep != null && activeWep.data != null) ? activeWep.data.itemName : "";
+            string wepName = ClampToFixed32((activeWep != null && activeWep.data != null) ? activeWep.data.itemName : "");
             if (currentWeaponName.Value.ToString() != wepName)
             {
                 currentWeaponName.Value = wepName;
@@ -408,6 +408,21 @@ public class PlayerSkinManager : NetworkBehaviour
         }
     }
 
+    private static string ClampToFixed32(string s)
+    {
+        if (string.IsNullOrEmpty(s)) return "";
+        int cut = 0, bytes = 0;
+        while (cut < s.Length)
+        {
+            int len = (char.IsHighSurrogate(s[cut]) && cut + 1 < s.Length) ? 2 : 1;
+            int size = System.Text.Encoding.UTF8.GetByteCount(s.Substring(cut, len));
+            if (bytes + size > FixedString32Bytes.UTF8MaxLengthInBytes) break;
+            bytes += size;
+            cut += len;
+        }
+        return s.Substring(0, cut);
+    }
+
     private void UpdateWeaponVisual(string wepName)
     {
         if (weaponSpriteRenderer == null || weaponTransform == null) return;
@@ -429,7 +444,7 @@ public class PlayerSkinManager : NetworkBehaviour
 
         foreach (ItemData data in inv.allGameItems)
         {
-            if (data != null && data.itemName == wepName && data.icon != null)
+            if (data != null && ClampToFixed32(data.itemName) == wepName && data.icon != null)
             {
                 if (!_cachedWeaponSprites.ContainsKey(wepName))
                 {
