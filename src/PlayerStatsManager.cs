@@ -89,8 +89,18 @@ public class PlayerStatsManager : MonoBehaviour
         catch (Exception e)
         {
             // On a read or parse failure Data keeps whatever it held before, and the file is not
-            // written here.
+            // written here; an existing file is first copied aside so later saves cannot erase its
+            // contents.
             Debug.LogError("[STATS] Error loading statistics: " + e.Message);
+            try
+            {
+                if (File.Exists(SavePath))
+                    File.Copy(SavePath, SavePath + "." + DateTime.Now.ToString("yyyyMMddHHmmss") + ".bak", true);
+            }
+            catch (Exception copyError)
+            {
+                Debug.LogError("[STATS] Error copying unreadable statistics: " + copyError.Message);
+            }
             if (Data == null) Data = new PlayerStatsData();
         }
     }
