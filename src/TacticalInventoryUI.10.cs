@@ -270,7 +270,7 @@ public partial class TacticalInventoryUI : NetworkBehaviour
         {
             if (DrawBtn(new Rect(cr.x + 2, cr.y + currentY, menuW - 4, btnH), "• EQUIP GRENADE", _contextBtnStyle, "ctx_equip_tac"))
             {
-                backpackItems.Remove(_contextTarget);
+                RemoveItemFromAnySource(_contextTarget);
                 InventoryItem oldG = equippedTactical; equippedTactical = _contextTarget; equippedTactical.gridX = -1; equippedTactical.gridY = -1;
                 if (oldG != null && oldG.data != null && oldG.currentAmmo > 0)
                 {

@@ -152,6 +152,20 @@ public class InventoryTests
         Assert.Same(item, inv.quickHotbars[slot]);
     }
 
+    [Fact] public void EquipGrenadeOnTheGrenadeInTheTacticalSlotLeavesItThereAndOnlyThere() => Isolation.Run(typeof(InventoryTests), nameof(EquipGrenadeAgain));
+    static void EquipGrenadeAgain()
+    {
+        var play = Field.Deploy();
+        var inv = Field.Inv;
+        var grenade = inv.equippedTactical = new InventoryItem(SceneBuilder.Assets.ImpactGrenade, -1, -1, 1);
+        play.Do("key Tab");
+
+        play.Do(Field.MouseAt(Field.Slot("TACTICAL")), "down 1", "up 1", "click EQUIP GRENADE", "wait 2");
+
+        Assert.Same(grenade, inv.equippedTactical);
+        Assert.DoesNotContain(grenade, inv.backpackItems);
+    }
+
     [Fact] public void ARefusedDropShowsItsOwnRefusalAndLeavesTheItemInItsCell() => Isolation.Run(typeof(InventoryTests), nameof(RefusedDrops));
     static void RefusedDrops()
     {
