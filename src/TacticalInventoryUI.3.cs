@@ -4,6 +4,8 @@ using Unity.Netcode;
 
 public partial class TacticalInventoryUI : NetworkBehaviour
 {
+    private float _armorRepairRemainder;
+
     private void Update()
     {
         if (!IsOwner) return;
@@ -245,7 +247,9 @@ public partial class TacticalInventoryUI : NetworkBehaviour
                                 {
                                     _armorActionAccumulator -= intVal;
                                     // Gunner ups the per-tick yield by 25%, but does not raise max capacity
-                                    int effectiveRepair = Mathf.RoundToInt(intVal * repairMult);
+                                    float repairExact = intVal * repairMult + _armorRepairRemainder;
+                                    int effectiveRepair = Mathf.FloorToInt(repairExact);
+                                    _armorRepairRemainder = repairExact - effectiveRepair;
                                     targetArmor.currentAmmo = Mathf.Min(targetArmor.data.maxCapacity, targetArmor.currentAmmo + effectiveRepair);
                                     _actionTargetItem.currentAmmo -= intVal;
                                     _actionTargetItem.isInspected = true;
