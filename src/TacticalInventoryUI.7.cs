@@ -381,9 +381,9 @@ public partial class TacticalInventoryUI : NetworkBehaviour
     {
         if (newItem == null || newItem.data == null) return;
 
-        // An item coming from a container is taken out of its source first, so it is not listed in
-        // two places once it is equipped.
-        if (newItem.containerSlotIndex >= 0)
+        // An item coming from a container is taken out of its source once the equip is certain, so
+        // it is not listed in two places once it is equipped.
+        if (newItem.containerSlotIndex >= 0 && (currentEquipped == null || currentEquipped == newItem))
         {
             RemoveItemFromAnySource(newItem);
         }
@@ -438,6 +438,10 @@ public partial class TacticalInventoryUI : NetworkBehaviour
 
             if (spotX != -1)
             {
+                if (newItem.containerSlotIndex >= 0)
+                {
+                    RemoveItemFromAnySource(newItem);
+                }
                 // This records the displaced piece and the cell it is headed for, for use while
                 // the unequip action is running.
                 _armorSwapItem = currentEquipped; // GUI MEMORY: track displaced armor
