@@ -29,10 +29,12 @@ public partial class TacticalInventoryUI : NetworkBehaviour
             if (!leftDockRect.Contains(m) && !rightDockRect.Contains(m))
             {
                 // Dropped outside both docks: the item leaves the container and is spawned on the
-                // ground. The magazine round count is sent, or -1 when no magazine is attached.
+                // ground. The magazine round count is sent, or -2 for a weapon with no magazine and
+                // -1 otherwise, along with the weapon's attachments.
                 RemoveDraggedFromGridLocal();
-                int magAmmo = _draggedItem.attachedMagazine != null && _draggedItem.attachedMagazine.data != null ? _draggedItem.attachedMagazine.currentAmmo : -1;
-                SpawnDropServerRpc(_draggedItem.data.itemName, _draggedItem.currentAmmo, true, magAmmo, "", _draggedItem.skinId);
+                int magAmmo = _draggedItem.attachedMagazine != null && _draggedItem.attachedMagazine.data != null ? _draggedItem.attachedMagazine.currentAmmo : (_draggedItem.data.type == ItemType.Weapon ? -2 : -1);
+                string contAttStr = _draggedItem.data.type == ItemType.Weapon && _draggedItem.attachments != null ? string.Join(",", _draggedItem.attachments.Where(a => a.Value != null && a.Value.data != null).Select(a => $"{a.Key}:{a.Value.data.itemName}")) : "";
+                SpawnDropServerRpc(_draggedItem.data.itemName, _draggedItem.currentAmmo, true, magAmmo, contAttStr, _draggedItem.skinId);
                 Notify("DROPPED " + _draggedItem.data.itemName.ToUpper() + " ON GROUND");
                 
                 if (_soundManager != null) _soundManager.PlayUISound(PlayerSoundManager.UISound.Place);
@@ -576,7 +578,7 @@ public partial class TacticalInventoryUI : NetworkBehaviour
             // if its count is above zero and is silently dropped when there is no room.
             backpackItems.Remove(item);
             InventoryItem oldTac = equippedTactical; equippedTactical = item; equippedTactical.gridX = -1; equippedTactical.gridY = -1;
-            if (oldTac != null && oldTac.data != null && oldTac.currentAmmo > 0)
+            if (oldTac != null && oldTac != item && oldTac.data != null && oldTac.currentAmmo > 0)
             {
                 if (!TryAddExistingItem(oldTac)) SpawnDropServerRpc(oldTac.data.itemName, oldTac.currentAmmo, oldTac.isInspected, -1, "", oldTac.skinId);
             }
