@@ -269,7 +269,7 @@ public partial class TacticalInventoryUI : NetworkBehaviour
                             // when the weapon has one, otherwise the ammo category does. With no
                             // match, the weapon's own ammoBoxTemplate stays.
                             LoadoutItemEntry matchingAmmoEntry = LobbyLoadoutUI.SavedLoadout.Find(e => 
-                                e.itemData != null && e.itemData.type == ItemType.AmmoBox && 
+                                e != null && e.itemData != null && e.itemData.type == ItemType.AmmoBox && 
                                 ((wd.caliber != AmmoCaliber.None && e.itemData.caliber == wd.caliber) || 
                                  (wd.caliber == AmmoCaliber.None && e.itemData.GetEffectiveAmmoCategory() == wpnCat)));
                             if (matchingAmmoEntry != null)
