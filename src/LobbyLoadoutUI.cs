@@ -599,7 +599,7 @@ public class LobbyLoadoutUI : MonoBehaviour
         if (item == null) return;
         IsLoadoutConfirmed = false;
 
-        LoadoutItemEntry existing = SavedLoadout.Find(x => x.itemData == item);
+        LoadoutItemEntry existing = SavedLoadout.Find(x => x != null && x.itemData == item);
         if (existing != null)
         {
             existing.quantity += qty;
