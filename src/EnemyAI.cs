@@ -647,7 +647,7 @@ public partial class EnemyAI : NetworkBehaviour
         if (cam != null)
             return Vector3.Distance(transform.position, cam.transform.position);
 
-        if (NetworkManager.Singleton != null && NetworkManager.Singleton.ConnectedClientsList != null)
+        if (NetworkManager.Singleton != null && NetworkManager.Singleton.IsServer && NetworkManager.Singleton.ConnectedClientsList != null)
         {
             IReadOnlyList<NetworkClient> clients = NetworkManager.Singleton.ConnectedClientsList;
             float nearest = float.MaxValue;
@@ -666,8 +666,8 @@ public partial class EnemyAI : NetworkBehaviour
                 return nearest;
         }
 
-        // With no camera and no player objects this returns 0, the same as a player standing on
-        // the bot.
+        // With no camera and no player objects, or on a client, where the client list is the
+        // server's alone, this returns 0, the same as a player standing on the bot.
         return 0f;
     }
 
