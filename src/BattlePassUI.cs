@@ -590,6 +590,7 @@ public class BattlePassUI : MonoBehaviour
         if (DrawLayoutBtn("< RETURN TO WARBONDS", _btnSecondary, "btn_bp_back_catalog", GUILayout.Width(200f), GUILayout.Height(38f)))
         {
             _selectedPassIndex = -1;
+            GUILayout.EndHorizontal();
             return;
         }
         GUILayout.Space(12f);
