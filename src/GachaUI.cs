@@ -344,7 +344,7 @@ _btnSecondary = new GUIStyle(GUI.skin.button);
         float posY = 100f;
         Rect widgetRect = new Rect(posX, posY, wW, hW);
         
-        DrawBorderedBox(widgetRect, new Color(0.96f, 0.78f, 0.22f, CROSS_FADE_SPEED), new Color(0.08f, 0.10f, 0.09f, 0.95f), 1.5f);
+        DrawBorderedBox(widgetRect, new Color(0.96f, 0.78f, 0.22f, 0.85f), new Color(0.08f, 0.10f, 0.09f, 0.95f), 1.5f);
         Rect innerGrid = new Rect(posX + 4, posY + 4, wW - 8, hW - 8);
         DrawBlueprintGrid(innerGrid, 28f, new Color(0.18f, 0.28f, 0.20f, 0.22f));
 

@@ -235,7 +235,7 @@ private void DrawMainLobbyScreen(float vw, float vh)
             startBtnLabel = "INSUFFICIENT FUNDS FOR LOADOUT!";
             startBtnStyleToUse = new GUIStyle(_btnSecondary)
             {
-                normal = { textColor = new Color(1.0f, DOUBLE_CLICK_THRESHOLD, DOUBLE_CLICK_THRESHOLD, 1.0f) }
+                normal = { textColor = new Color(1.0f, 0.35f, 0.35f, 1.0f) }
             };
         }
         else if (!enoughSpace)
@@ -243,7 +243,7 @@ private void DrawMainLobbyScreen(float vw, float vh)
             startBtnLabel = "INSUFFICIENT RUCK SPACE!";
             startBtnStyleToUse = new GUIStyle(_btnSecondary)
             {
-                normal = { textColor = new Color(1.0f, DOUBLE_CLICK_THRESHOLD, DOUBLE_CLICK_THRESHOLD, 1.0f) }
+                normal = { textColor = new Color(1.0f, 0.35f, 0.35f, 1.0f) }
             };
         }
         else if (isHost)
@@ -273,14 +273,14 @@ private void DrawMainLobbyScreen(float vw, float vh)
         {
             GUILayout.Space(4f);
             GUIStyle errStyle = new GUIStyle(_dimLabelStyle);
-            errStyle.normal.textColor = new Color(1.0f, DOUBLE_CLICK_THRESHOLD, DOUBLE_CLICK_THRESHOLD, 1.0f);
+            errStyle.normal.textColor = new Color(1.0f, 0.35f, 0.35f, 1.0f);
             GUILayout.Label("ERROR: INSUFFICIENT FUNDS FOR LOADOUT!", errStyle);
         }
         else if (!enoughSpace)
         {
             GUILayout.Space(4f);
             GUIStyle errStyle = new GUIStyle(_dimLabelStyle);
-            errStyle.normal.textColor = new Color(1.0f, DOUBLE_CLICK_THRESHOLD, DOUBLE_CLICK_THRESHOLD, 1.0f);
+            errStyle.normal.textColor = new Color(1.0f, 0.35f, 0.35f, 1.0f);
             GUILayout.Label("ERROR: RUCK CAPACITY EXCEEDED!", errStyle);
         }
         else if (_hasDuplicateSkins && isHost)
@@ -436,7 +436,7 @@ private void DrawMainLobbyScreen(float vw, float vh)
         float modalWidth = vw - 60f;
         float modalHeight = vh - 60f;
         Rect winRect = new Rect(30, 30, modalWidth, modalHeight);
-        DrawBorderedBox(winRect, new Color(0.24f, DOUBLE_CLICK_THRESHOLD, 0.26f, 0.95f), new Color(0.07f, 0.09f, 0.08f, 0.98f), 2f);
+        DrawBorderedBox(winRect, new Color(0.24f, 0.35f, 0.26f, 0.95f), new Color(0.07f, 0.09f, 0.08f, 0.98f), 2f);
 
         // X close button (top-right)
         Rect closeBtnRect = new Rect(winRect.x + winRect.width - 50, winRect.y + 14, 36, 36);

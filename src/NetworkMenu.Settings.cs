@@ -22,7 +22,7 @@ public partial class NetworkMenu : NetworkBehaviour
         float boxW = Mathf.Min(1220f, vw - 60);
         float boxH = Mathf.Min(840f, vh - 60);
         Rect r = new Rect((vw - boxW) * 0.5f, (vh - boxH) * 0.5f, boxW, boxH);
-        DrawBorderedBox(r, new Color(0.24f, DOUBLE_CLICK_THRESHOLD, 0.26f, 0.95f), new Color(0.07f, 0.09f, 0.08f, 0.98f), 2f);
+        DrawBorderedBox(r, new Color(0.24f, 0.35f, 0.26f, 0.95f), new Color(0.07f, 0.09f, 0.08f, 0.98f), 2f);
         
         float pad = 20f;
         float cw = r.width - (pad * 2);
@@ -43,7 +43,7 @@ public partial class NetworkMenu : NetworkBehaviour
         GUILayout.Space(8f);
         if (DrawLayoutBtn("3. TACTICAL CONTROLS", _settingsCategoryTab == 2 ? _tabActiveStyle : _tabInactiveStyle, "sett_tab_ctrl", GUILayout.Width(tabW), GUILayout.Height(38f))) { if (_settingsCategoryTab != 2) _settingsScrollPos = Vector2.zero; _settingsCategoryTab = 2; }
         GUILayout.EndHorizontal();
-        GUILayout.Space(CONNECTION_TIMEOUT);
+        GUILayout.Space(10f);
         
         // These fall back to the default skin when the custom slider styles or their textures are
         // not ready, so the sliders still render.
@@ -71,15 +71,15 @@ public partial class NetworkMenu : NetworkBehaviour
         if (_settingsCategoryTab == 0)
         {
             // Compact 3-Column Audio Telemetry Categorization
-            DrawCompactAudio3ColCard("MOVEMENT AUDIO CHANNELS", ref _myVol, "LOCAL OPERATIVE", ref _teamVol, "SQUAD ALLIED", ref _enemyMoveVol, "HOSTILE THREATS", scrollContentW - CONNECTION_TIMEOUT, sTrack, sThumb);
-            DrawCompactAudio3ColCard("COMBAT & IMPACT CHANNELS", ref _myHitVol, "LOCAL HIT CONFIRM", ref _teamHitVol, "SQUAD IMPACTS", ref _enemyHitVol, "HOSTILE DAMAGE", scrollContentW - CONNECTION_TIMEOUT, sTrack, sThumb);
-            DrawCompactAudio3ColCard("BALLISTIC WEAPONS AUDIO", ref _myWpnVol, "PRIMARY FIREARMS", ref _teamWpnVol, "SQUAD GUNFIRE", ref _enemyWpnVol, "HOSTILE COMBAT", scrollContentW - CONNECTION_TIMEOUT, sTrack, sThumb);
-            DrawCompactAudio3ColCard("INTERFACE & INTERACTION", ref _uiVol, "UI CLICKS / SFX", ref _uiHoverVol, "UI HOVER SOUNDS", ref _worldEnvVol, "WORLD AMBIENT", scrollContentW - CONNECTION_TIMEOUT, sTrack, sThumb);
+            DrawCompactAudio3ColCard("MOVEMENT AUDIO CHANNELS", ref _myVol, "LOCAL OPERATIVE", ref _teamVol, "SQUAD ALLIED", ref _enemyMoveVol, "HOSTILE THREATS", scrollContentW - 10f, sTrack, sThumb);
+            DrawCompactAudio3ColCard("COMBAT & IMPACT CHANNELS", ref _myHitVol, "LOCAL HIT CONFIRM", ref _teamHitVol, "SQUAD IMPACTS", ref _enemyHitVol, "HOSTILE DAMAGE", scrollContentW - 10f, sTrack, sThumb);
+            DrawCompactAudio3ColCard("BALLISTIC WEAPONS AUDIO", ref _myWpnVol, "PRIMARY FIREARMS", ref _teamWpnVol, "SQUAD GUNFIRE", ref _enemyWpnVol, "HOSTILE COMBAT", scrollContentW - 10f, sTrack, sThumb);
+            DrawCompactAudio3ColCard("INTERFACE & INTERACTION", ref _uiVol, "UI CLICKS / SFX", ref _uiHoverVol, "UI HOVER SOUNDS", ref _worldEnvVol, "WORLD AMBIENT", scrollContentW - 10f, sTrack, sThumb);
             
             // Premium Ballistics & Acoustics Subgroup
-            DrawCompactAudio3ColCard("BALLISTIC ACOUSTICS & LAYERS", ref _bulletFlybyVol, "BULLET FLYBY / WHIZZ", ref _shellCasingVol, "SHELL CASING DROPS", ref _surfaceImpactVol, "SURFACE LAYER IMPACTS", scrollContentW - CONNECTION_TIMEOUT, sTrack, sThumb);
+            DrawCompactAudio3ColCard("BALLISTIC ACOUSTICS & LAYERS", ref _bulletFlybyVol, "BULLET FLYBY / WHIZZ", ref _shellCasingVol, "SHELL CASING DROPS", ref _surfaceImpactVol, "SURFACE LAYER IMPACTS", scrollContentW - 10f, sTrack, sThumb);
             
-            DrawOrdnanceAndConcussionAudioCard(scrollContentW - CONNECTION_TIMEOUT, sTrack, sThumb);
+            DrawOrdnanceAndConcussionAudioCard(scrollContentW - 10f, sTrack, sThumb);
         }
         else if (_settingsCategoryTab == 1)
         {
@@ -440,7 +440,7 @@ public partial class NetworkMenu : NetworkBehaviour
         // pair makes IMGUI layout fail for the whole modal.
         GUILayout.EndVertical();
         GUILayout.EndScrollView();
-        GUILayout.Space(CONNECTION_TIMEOUT);
+        GUILayout.Space(10f);
         GUILayout.BeginHorizontal();
         GUILayout.FlexibleSpace();
         // Only the label changes on the controls tab. The click still runs the same apply, save

@@ -42,7 +42,7 @@ public partial class NetworkMenu : NetworkBehaviour
         }
         GUILayout.EndHorizontal();
 
-        GUILayout.Space(CONNECTION_TIMEOUT);
+        GUILayout.Space(10f);
         float rowH = mh - barH - 48f;
         float totalAvailW = mw - 36f;
         // Example with mw = 1000: totalAvailW = 964, leftW = round(385.6) = 386, rightW =
@@ -116,7 +116,7 @@ public partial class NetworkMenu : NetworkBehaviour
                 }
 
                 Color borderColor = isSelectedCard ? new Color(0.96f, 0.78f, 0.22f, 1f) : 
-                                   (unlocked ? new Color(0.25f, DOUBLE_CLICK_THRESHOLD, 0.28f, 0.85f) : new Color(0.55f, 0.2f, 0.2f, 0.85f));
+                                   (unlocked ? new Color(0.25f, 0.35f, 0.28f, 0.85f) : new Color(0.55f, 0.2f, 0.2f, 0.85f));
                 Color bgColor = isSelectedCard ? new Color(0.18f, 0.24f, 0.16f, 0.98f) : 
                                (unlocked ? new Color(0.11f, 0.14f, 0.12f, 0.90f) : new Color(0.14f, 0.08f, 0.08f, 0.90f));
 
@@ -194,7 +194,7 @@ public partial class NetworkMenu : NetworkBehaviour
                 // Overlays for locked weapons
                 if (!unlocked)
                 {
-                    GUIStyle lockOverlayLbl = new GUIStyle(_pressAnyKeyStyle) { fontSize = 16, normal = { textColor = new Color(0.92f, DOUBLE_CLICK_THRESHOLD, DOUBLE_CLICK_THRESHOLD, 1f) } };
+                    GUIStyle lockOverlayLbl = new GUIStyle(_pressAnyKeyStyle) { fontSize = 16, normal = { textColor = new Color(0.92f, 0.35f, 0.35f, 1f) } };
                     GUI.Label(thumbRect, "LOCKED", lockOverlayLbl);
                 }
 
@@ -296,7 +296,7 @@ public partial class NetworkMenu : NetworkBehaviour
             // The image area shrinks with the panel but never below 100px.
             float holoH = Mathf.Max(100f, rowH - 150f);
             Rect holoArea = GUILayoutUtility.GetRect(rightW - 32f, holoH);
-            DrawBorderedBox(holoArea, new Color(0.24f, DOUBLE_CLICK_THRESHOLD, 0.26f, 0.85f), new Color(0.04f, 0.06f, 0.05f, 0.95f), 1.5f);
+            DrawBorderedBox(holoArea, new Color(0.24f, 0.35f, 0.26f, 0.85f), new Color(0.04f, 0.06f, 0.05f, 0.95f), 1.5f);
             DrawBlueprintGrid(holoArea, 38f, new Color(0.18f, 0.28f, 0.2f, 0.28f));
 
             Texture2D holoTex = displayedItem.icon;
@@ -325,7 +325,7 @@ public partial class NetworkMenu : NetworkBehaviour
                 if (lockVar != null)
                 {
                     string reqDetails = GetUnlockSourceDescription(null, null, lockVar);
-                    GUIStyle holoLockLbl = new GUIStyle(_pressAnyKeyStyle) { fontSize = 18, normal = { textColor = new Color(0.92f, DOUBLE_CLICK_THRESHOLD, DOUBLE_CLICK_THRESHOLD, 1f) } };
+                    GUIStyle holoLockLbl = new GUIStyle(_pressAnyKeyStyle) { fontSize = 18, normal = { textColor = new Color(0.92f, 0.35f, 0.35f, 1f) } };
                     GUI.Label(holoArea, reqDetails, holoLockLbl);
                 }
             }
@@ -391,7 +391,7 @@ public partial class NetworkMenu : NetworkBehaviour
                 GUILayout.Label("BALLISTIC PERFORMANCE", _brightHeaderStyle);
                 // The boolean after the unit is true for stats such as damage and range, and false
                 // for weight, spread and recoil.
-                DrawWpnStatRow("BULLET IMPACT", itemWpn.damage, pinnedDamage, CONNECTION_TIMEOUT, 120f, "HP", true, isPinned, "0.##");
+                DrawWpnStatRow("BULLET IMPACT", itemWpn.damage, pinnedDamage, 10f, 120f, "HP", true, isPinned, "0.##");
                 DrawWpnStatRow("FIRE RATE", pinnedRPM, pinnedROFRPM, 150f, 1200f, "RPM", true, isPinned, "F0");
                 DrawWpnStatRow("EFFECTIVE RANGE", itemWpn.range, pinnedRange, 20f, 150f, "M", true, isPinned, "0.##");
                 DrawWpnStatRow("CHASSIS WEIGHT", itemWpn.weightKg, pinnedWeight, 0.5f, 12f, "KG", false, isPinned, "0.0");
@@ -402,7 +402,7 @@ public partial class NetworkMenu : NetworkBehaviour
                 float pinnedSpread = (pinWpn != null) ? pinWpn.hipSpread * 100f : itemWpn.hipSpread * 100f;
                 float pinnedVRecoil = (pinWpn != null) ? pinWpn.adsVerticalRecoil : itemWpn.adsVerticalRecoil;
                 DrawWpnStatRow("HIPFIRE SPREAD", itemWpn.hipSpread * 100f, pinnedSpread, 1f, 15f, "%", false, isPinned, "0.##");
-                DrawWpnStatRow("ADS SPREAD (-35%)", itemWpn.adsSpread * 100f, pinnedSpread * 0.65f, 0.2f, CONNECTION_TIMEOUT, "%", false, isPinned, "0.##");
+                DrawWpnStatRow("ADS SPREAD (-35%)", itemWpn.adsSpread * 100f, pinnedSpread * 0.65f, 0.2f, 10f, "%", false, isPinned, "0.##");
                 DrawWpnStatRow("ADS VERT RECOIL", itemWpn.adsVerticalRecoil, pinnedVRecoil, 0.05f, 1.5f, "", false, isPinned, "0.##");
             }
             else if (displayedItem.type == ItemType.AmmoBox)
@@ -427,7 +427,7 @@ public partial class NetworkMenu : NetworkBehaviour
                 DrawWpnStatRow("HORIZONTAL RECOIL", displayedItem.ammoHorizontalRecoilModifier * 100f, pinHRec, 20f, 200f, "%", false, isPinned, "F0");
                 DrawWpnStatRow("HIPFIRE SPREAD", displayedItem.ammoHipSpreadModifier * 100f, pinHip, 20f, 200f, "%", false, isPinned, "F0");
                 DrawWpnStatRow("ADS SPREAD ACC", displayedItem.ammoAdsSpreadModifier * 100f, pinAds, 20f, 200f, "%", false, isPinned, "F0");
-                DrawWpnStatRow("PACK CAPACITY", displayedItem.maxCapacity, pinCap, CONNECTION_TIMEOUT, 100f, "RND", true, isPinned, "F0");
+                DrawWpnStatRow("PACK CAPACITY", displayedItem.maxCapacity, pinCap, 10f, 100f, "RND", true, isPinned, "F0");
             }
             else if (displayedItem is MagazineData mag)
             {
@@ -446,9 +446,9 @@ public partial class NetworkMenu : NetworkBehaviour
 
                 GUILayout.Label("BALLISTIC PROTECTION METRICS", _brightHeaderStyle);
                 DrawWpnStatRow("ARMOR DURABILITY", arm.armorDurability, pinDurability, 20f, 250f, "PTS", true, isPinned, "F0");
-                DrawWpnStatRow("DAMAGE ABSORPTION", arm.damageAbsorptionPercent, pinAbsorption, CONNECTION_TIMEOUT, 90f, "%", true, isPinned, "F0");
+                DrawWpnStatRow("DAMAGE ABSORPTION", arm.damageAbsorptionPercent, pinAbsorption, 10f, 90f, "%", true, isPinned, "F0");
                 DrawWpnStatRow("RICOCHET CHANCE", arm.fullBlockChancePercent, pinBlock, 0f, 50f, "%", true, isPinned, "F0");
-                DrawWpnStatRow("MOBILITY IMPACT", arm.speedModifierPercent, pinSpeed, -15f, CONNECTION_TIMEOUT, "%", true, isPinned, "F1");
+                DrawWpnStatRow("MOBILITY IMPACT", arm.speedModifierPercent, pinSpeed, -15f, 10f, "%", true, isPinned, "F1");
             }
             else if (displayedItem is ExplosiveData exp)
             {
@@ -461,7 +461,7 @@ public partial class NetworkMenu : NetworkBehaviour
                 GUILayout.Label("ORDNANCE PERFORMANCE", _brightHeaderStyle);
                 DrawWpnStatRow("DETONATION DAMAGE", exp.damage, pinDmg, 20f, 300f, "HP", true, isPinned, "F0");
                 DrawWpnStatRow("BLAST RADIUS", exp.explosionRadius, pinRad, 2f, 20f, "M", true, isPinned, "F1");
-                DrawWpnStatRow("ARMOR DESTRUCTION", exp.armorDamage, pinArmDmg, 1f, CONNECTION_TIMEOUT, "AP", true, isPinned, "F0");
+                DrawWpnStatRow("ARMOR DESTRUCTION", exp.armorDamage, pinArmDmg, 1f, 10f, "AP", true, isPinned, "F0");
                 DrawWpnStatRow("FUSE DELAY", exp.fuseTime, pinFuse, 0.5f, 6f, "sec", false, isPinned, "F1");
             }
             else if (displayedItem is MedkitData med)
@@ -492,7 +492,7 @@ public partial class NetworkMenu : NetworkBehaviour
                 {
                     DrawWpnStatRow("HYDRATION RATE", med.waterPerSecond, pinWater, 5f, 60f, "H2O/s", true, isPinned, "0.##");
                 }
-                DrawWpnStatRow("TOTAL CHARGES", med.maxCapacity, pinCap, CONNECTION_TIMEOUT, 100f, "UNITS", true, isPinned, "F0");
+                DrawWpnStatRow("TOTAL CHARGES", med.maxCapacity, pinCap, 10f, 100f, "UNITS", true, isPinned, "F0");
             }
             else if (displayedItem.type == ItemType.Attachment)
             {
