@@ -240,10 +240,9 @@ public class EconomyManager : NetworkBehaviour
             float lightnessBonus = Mathf.Max(0.5f, 9.5f - weapon.weightKg) * 160f;
             
             int estimatedPrice = Mathf.RoundToInt(baseCost + dmgComponent + rangeComponent + accuracyComponent + lightnessBonus);
-            // The floor reuses FIXED_XP_PER_LEVEL (1500), so changing the XP step moves the
-            // minimum weapon price. E.g. damage 30, fireRate 0.1, range 100, spread 0.1, 3.5 kg:
-            // 14260 rounds down to 14200.
-            return Mathf.Max(FIXED_XP_PER_LEVEL, (estimatedPrice / 100) * 100); 
+            // The price has a floor of 1500. E.g. damage 30, fireRate 0.1, range 100, spread 0.1,
+            // 3.5 kg: 14260 rounds down to 14200.
+            return Mathf.Max(1500, (estimatedPrice / 100) * 100); 
         }
 
         return item.price > 0 ? item.price : 1000;
