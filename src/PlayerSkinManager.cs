@@ -411,6 +411,9 @@ public class PlayerSkinManager : NetworkBehaviour
     private static string ClampToFixed32(string s)
     {
         if (string.IsNullOrEmpty(s)) return "";
+        // A name that fits, as every short one does, is returned without any copy (this runs each
+        // frame for the owner).
+        if (System.Text.Encoding.UTF8.GetByteCount(s) <= FixedString32Bytes.UTF8MaxLengthInBytes) return s;
         int cut = 0, bytes = 0;
         while (cut < s.Length)
         {
