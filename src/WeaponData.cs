@@ -91,8 +91,8 @@ public class WeaponData : ItemData
     public float hipVerticalRecoil = 2.0f;
     public float hipHorizontalRecoil = 0.5f;
 
-    [Header("--- RECOIL & SPREAD (ADS MODE) ---")]
     [HideInInspector] public float adsSpread => hipSpread * 0.65f;
+    [Header("--- RECOIL & SPREAD (ADS MODE) ---")]
     public float adsVerticalRecoil = 0.5f;
     public float adsHorizontalRecoil = 0.1f;
 
@@ -129,7 +129,7 @@ public class WeaponData : ItemData
             return WeaponTier.Tier1;
         }
     }
-    [Header("--- AMMO PENETRATION BRIDGE ---")]
+    // --- AMMO PENETRATION BRIDGE ---
     public int armorPenetration
     {
         get
