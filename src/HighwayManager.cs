@@ -74,6 +74,7 @@ public class HighwayManager : NetworkBehaviour
     public NetworkVariable<bool> isAwaitingOperativesAtGateway = new NetworkVariable<bool>(false, NetworkVariableReadPermission.Everyone, NetworkVariableWritePermission.Server);
     public NetworkVariable<int> operativesAtGatewayCount = new NetworkVariable<int>(0, NetworkVariableReadPermission.Everyone, NetworkVariableWritePermission.Server);
     public NetworkVariable<int> totalOperativesCount = new NetworkVariable<int>(0, NetworkVariableReadPermission.Everyone, NetworkVariableWritePermission.Server);
+    public NetworkVariable<bool> isMatchLost = new NetworkVariable<bool>(false, NetworkVariableReadPermission.Everyone, NetworkVariableWritePermission.Server); // PlayerCombat.IsMatchLost
 
     private float _highestLocalZ = 5f; 
     private float _highestZReached = 5f; 

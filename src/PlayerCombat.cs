@@ -90,8 +90,8 @@ public class PlayerCombat : NetworkBehaviour
     public NetworkVariable<bool> isTacticalLightOn = new NetworkVariable<bool>(false,
         NetworkVariableReadPermission.Everyone, NetworkVariableWritePermission.Server);
 
-    // Общий флаг проигранного матча
-    public static NetworkVariable<bool> IsMatchLost = new NetworkVariable<bool>(false,
+    // Общий флаг проигранного матча: он живёт на сетевом объекте HighwayManager, так его видят и клиенты
+    public static NetworkVariable<bool> IsMatchLost => HighwayManager.Instance != null ? HighwayManager.Instance.isMatchLost : new NetworkVariable<bool>(false,
         NetworkVariableReadPermission.Everyone, NetworkVariableWritePermission.Server);
 
     public float maxHP => GetMaxHP();
