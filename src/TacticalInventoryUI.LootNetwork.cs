@@ -79,6 +79,10 @@ public partial class TacticalInventoryUI : NetworkBehaviour {
         if (NetworkManager.Singleton.SpawnManager.SpawnedObjects.TryGetValue(objectId, out NetworkObject netObj)) {
             PickupItem pickup = netObj.GetComponentInChildren<PickupItem>();
             if (pickup == null) pickup = netObj.GetComponentInParent<PickupItem>();
+            // Only within the sender's reach: its ray starts at the eyes, not the feet, and ends on the item's
+            // collider, not its pivot, so twice the interact distance is allowed.
+            NetworkObject senderPlayer = NetworkManager.Singleton.SpawnManager.GetPlayerNetworkObject(rpcParams.Receive.SenderClientId);
+            if (senderPlayer == null || Vector3.Distance(senderPlayer.transform.position, netObj.transform.position) > interactDistance * 2f) return;
             if (pickup != null && pickup.itemData != null) {
                 string itemName = pickup.itemData.itemName;
                 int ammo = pickup.ammo.Value;
