@@ -1124,7 +1124,7 @@ public class TacticalShopUI : NetworkBehaviour
     [Rpc(SendTo.Server, InvokePermission = RpcInvokePermission.Everyone)]
     private void BuyCartServerRpc(int[] tabIndices, int[] itemIndices, int[] qtys, string serializedSkins, ulong clientId)
     {
-        if (deliveryCratePrefab == null) return;
+        if (deliveryCratePrefab == null || itemIndices.Length != tabIndices.Length || qtys.Length != tabIndices.Length) return;
 
         string[] skinArray = string.IsNullOrEmpty(serializedSkins) ? new string[0] : serializedSkins.Split(';');
 
